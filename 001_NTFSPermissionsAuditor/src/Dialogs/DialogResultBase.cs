@@ -1,0 +1,7 @@
+namespace NTFSPermissionsAuditor.Dialogs
+{
+    public class DialogResultBase
+    {
+        public DialogResult DialogResult { get; set; }
+    }
+}

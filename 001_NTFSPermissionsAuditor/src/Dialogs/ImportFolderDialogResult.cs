@@ -1,0 +1,7 @@
+namespace NTFSPermissionsAuditor.Dialogs
+{
+    public class ImportFolderDialogResult : DialogResultBase
+    {
+        public string ImportPath { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace NTFSPermissionsAuditor.Dialogs;
+
+public partial class YesNoQuestionDialogWindow : Window
+{
+    public YesNoQuestionDialogWindow()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace NTFSPermissionsAuditor.Filters
+{
+    public interface IFilterValue
+    {
+        Dictionary<int, string> GetDictionary();
+
+        string GetEnumName(int enumKey);
+    }
+}

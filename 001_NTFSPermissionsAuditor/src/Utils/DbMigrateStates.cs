@@ -1,0 +1,11 @@
+namespace NTFSPermissionsAuditor.Utils
+{
+    public enum DbMigrateStates
+    {
+        None,
+        NotFound,
+        MigrationDone,
+        AskLater,
+        DontMigrate
+    }
+}

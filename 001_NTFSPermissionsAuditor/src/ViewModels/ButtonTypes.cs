@@ -1,0 +1,8 @@
+namespace NTFSPermissionsAuditor.ViewModels
+{
+    public enum ButtonTypes
+    {
+        Profile,
+        GenerateReport
+    }
+}
