@@ -119,6 +119,8 @@ namespace NTFSPermissionsAuditor {
         }
 
         private void Application_Startup(object sender, StartupEventArgs e) {
+            // create or update the database schema before the first query
+            ServiceProvider?.GetRequiredService<SQLiteDbContext>().Database.Migrate();
             ServiceProvider?.GetRequiredService<MainViewModel>();
 
             var mw = ServiceProvider?.GetService<MainWindow>();

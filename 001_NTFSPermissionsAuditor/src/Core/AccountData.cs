@@ -8,7 +8,9 @@ using System.ComponentModel.DataAnnotations.Schema;
 using CommunityToolkit.Mvvm.ComponentModel;
 using NTFSPermissionsAuditor.Utils;
 using NTFSPermissionsAuditor.Models;
+using ObjectType = NTFSPermissionsAuditor.Enums.AccountType;
 using Microsoft.Extensions.DependencyInjection;
+using Task = System.Threading.Tasks.Task;
 
 namespace NTFSPermissionsAuditor.Core
 {
@@ -21,25 +23,25 @@ namespace NTFSPermissionsAuditor.Core
         private List<AccountData> groupMembers = new List<AccountData>();
         public readonly object accountStateLock = new object();
         [ObservableProperty] private string sidValue;
-        [ObservableProperty] private string displayName;
-        [ObservableProperty] private string domainNameNetBIOS;
-        [ObservableProperty] private string domainNameDNS;
-        [ObservableProperty] private string description;
-        [ObservableProperty] private string accountName;
-        [ObservableProperty] private string manager;
-        [ObservableProperty] private string department;
-        [ObservableProperty] private string jobTitle;
+        [ObservableProperty] private string? displayName;
+        [ObservableProperty] private string? domainNameNetBIOS;
+        [ObservableProperty] private string? domainNameDNS;
+        [ObservableProperty] private string? description;
+        [ObservableProperty] private string? accountName;
+        [ObservableProperty] private string? manager;
+        [ObservableProperty] private string? department;
+        [ObservableProperty] private string? jobTitle;
         [ObservableProperty] private bool disabled;
         [ObservableProperty] private int type;
         private ObservableCollection<FolderLight> childFolders;
         private bool justCreated = true;
         private volatile bool _processed;
         [ObservableProperty] private bool noGroupMembers;
-        [ObservableProperty] private string email;
+        [ObservableProperty] private string? email;
         [ObservableProperty] public bool cannotFindSIDDetails;
 
         public int ReportId { get; set; }
-        public string GroupMembersString { get; set; }
+        public string? GroupMembersString { get; set; }
 
         [NotMapped]
         public SecurityIdentifier Sid { get => sid; set => SetProperty(ref sid, value); }

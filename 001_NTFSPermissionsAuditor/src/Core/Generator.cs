@@ -2,6 +2,7 @@ using Alphaleonis.Win32.Filesystem;
 using Microsoft.Extensions.Logging;
 using NTFSPermissionsAuditor.Models;
 using NTFSPermissionsAuditor.Utils;
+using Task = System.Threading.Tasks.Task;
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
@@ -145,9 +146,9 @@ namespace NTFSPermissionsAuditor.Core
         // Profile-time filters (BaseFilterGroup + ShowOnlyChangedFolders shortcut). Returned
         // list is non-null when at least one filter is active; null means "no profile filters".
         //
-        // ShowOnlyChangedFolders expands to "AssignedPermissions OR AuditPermissions":
-        // either side staying at zero (None) marks the folder filtered-out, while any
-        // Add/Remove/Changed on either side renders the row visible.
+        // ShowOnlyChangedFolders expands to "permissions are not identical to the parent
+        // directory": a folder whose permissions match its parent's is filtered out (the top
+        // folder always stays), and its parents stay visible when a child folder differs.
         public static List<Filters.FilterLinkGroup> BuildProfileFilterGroups(Profile profile)
         {
             List<Filters.FilterLinkGroup> groups = null;
@@ -161,14 +162,10 @@ namespace NTFSPermissionsAuditor.Core
                 {
                     groups = new List<Filters.FilterLinkGroup>();
                 }
-                // Both groups are "must-stay" criteria (exclude None).
+                // A "must-stay" criterion: permissions differ from the parent's ("1" = identical).
                 Filters.FilterLinkGroup afp = new Filters.FilterLinkGroup();
-                afp.Group.Add(new Filters.FilterItem(true) { Field = (int)ReportExplorerHelper.TreeViewFields.AssignedPermissions, Operation = FilterOperations.DoesNotEqual, FilterValue = ((int)Folder.PermissionState.None).ToString(), FilterLink = (int)FilterLogicalLinks.None });
+                afp.Group.Add(new Filters.FilterItem(true) { Field = Enums.FieldType.PermMatchParent, Operation = Enums.FilterOperation.NotEquals, FilterValue = "1", FilterLink = Filters.FilterItem.NO_LINK });
                 groups.Add(afp);
-
-                Filters.FilterLinkGroup ap = new Filters.FilterLinkGroup();
-                ap.Group.Add(new Filters.FilterItem(true) { Field = (int)ReportExplorerHelper.TreeViewFields.AuditPermissions, Operation = FilterOperations.DoesNotEqual, FilterValue = ((int)Folder.PermissionState.None).ToString(), FilterLink = (int)FilterLogicalLinks.None });
-                groups.Add(ap);
             }
             return groups;
         }

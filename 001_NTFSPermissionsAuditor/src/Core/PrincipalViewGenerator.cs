@@ -3,6 +3,7 @@ using NTFSPermissionsAuditor.Filters;
 using NTFSPermissionsAuditor.Models;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using System.Windows;
 using static NTFSPermissionsAuditor.Filters.FilterItem;
 

@@ -2,6 +2,7 @@ using Microsoft.Extensions.Logging;
 using NTFSPermissionsAuditor.Filters;
 using NTFSPermissionsAuditor.Models;
 using System.Linq;
+using Task = System.Threading.Tasks.Task;
 
 namespace NTFSPermissionsAuditor.Core
 {

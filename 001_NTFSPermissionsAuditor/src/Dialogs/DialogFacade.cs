@@ -3,7 +3,7 @@ using System.Windows;
 using Microsoft.Extensions.Logging;
 using NTFSPermissionsAuditor.Filters;
 using NTFSPermissionsAuditor.Models;
-using NTFSPermissionsAuditor.Utils.EmailHelper;
+using static NTFSPermissionsAuditor.Utils.EmailHelper;
 
 namespace NTFSPermissionsAuditor.Dialogs
 {
@@ -26,7 +26,7 @@ namespace NTFSPermissionsAuditor.Dialogs
             else
                 window.Owner = Application.Current.MainWindow;
             (window.DataContext as DirectoryViewModel).Reset();
-            (window.DataContext as DirectoryViewModel).Mode = DirectoryViewModel.DirectoryMode.Normal;
+            (window.DataContext as DirectoryViewModel).Mode = (int)DirectoryViewModel.ModeType.Single;
             if (!String.IsNullOrEmpty(lastDirectory))
                 (window.DataContext as DirectoryViewModel).FolderPath = lastDirectory;
             window.ShowDialog();
@@ -48,7 +48,7 @@ namespace NTFSPermissionsAuditor.Dialogs
             else
                 window.Owner = Application.Current.MainWindow;
             (window.DataContext as DirectoryViewModel).Reset();
-            (window.DataContext as DirectoryViewModel).Mode = DirectoryViewModel.DirectoryMode.ImportCsv;
+            (window.DataContext as DirectoryViewModel).Mode = (int)DirectoryViewModel.ModeType.Import;
             if (!String.IsNullOrEmpty(lastDirectory))
                 (window.DataContext as DirectoryViewModel).FolderPath = lastDirectory;
             window.ShowDialog();
@@ -70,7 +70,7 @@ namespace NTFSPermissionsAuditor.Dialogs
             else
                 window.Owner = Application.Current.MainWindow;
             (window.DataContext as DirectoryViewModel).Reset();
-            (window.DataContext as DirectoryViewModel).Mode = DirectoryViewModel.DirectoryMode.FindShares;
+            (window.DataContext as DirectoryViewModel).Mode = (int)DirectoryViewModel.ModeType.Share;
             if (!String.IsNullOrEmpty(lastDirectory))
                 (window.DataContext as DirectoryViewModel).FolderPath = lastDirectory;
             window.ShowDialog();

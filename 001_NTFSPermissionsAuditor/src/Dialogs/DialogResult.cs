@@ -1,7 +1,12 @@
 namespace NTFSPermissionsAuditor.Dialogs
 {
+    /// <summary>
+    /// Indicates the user's selection in a messagebox
+    /// </summary>
     public enum DialogResult
     {
+        Undefined = 0,
+
         // Add
         Yes,
         Save,
@@ -14,5 +19,6 @@ namespace NTFSPermissionsAuditor.Dialogs
 
         // Other
         Other,
+        Error
     }
 }

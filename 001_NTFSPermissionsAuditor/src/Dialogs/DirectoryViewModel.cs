@@ -8,6 +8,7 @@ using System.DirectoryServices.ActiveDirectory;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using System.Windows;
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -43,7 +44,12 @@ namespace NTFSPermissionsAuditor.Dialogs
 
         public string ShareComputers { get; set; }
 
-        public string ShareDomain { get; set; }
+        private string shareDomain;
+        public string ShareDomain
+        {
+            get { return shareDomain; }
+            set { SetProperty(ref shareDomain, value); }
+        }
 
         public ObservableRangeCollection<ShareItem> SharesList { get; set; }
 
@@ -87,6 +93,8 @@ namespace NTFSPermissionsAuditor.Dialogs
 
         [ObservableProperty]
         private string securityWarningMessage = string.Empty;
+
+        public enum ModeType { Single = 1, Import = 2, Share = 3 }
 
         private int _mode = (int)ModeType.Single;
         

@@ -13,7 +13,6 @@ public partial class UserCredentialsDialogWindow : Window
     public UserCredentialsDialogWindow(string username)
     {
         InitializeComponent();
-        DataContext = this;
 
         SaveCommand = new RelayCommand(() =>
         {
@@ -29,5 +28,6 @@ public partial class UserCredentialsDialogWindow : Window
         });
 
         Username = username;
+        DataContext = this;
     }
 }

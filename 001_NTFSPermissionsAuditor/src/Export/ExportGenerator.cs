@@ -121,7 +121,7 @@ namespace NTFSPermissionsAuditor.Export
 
         // Folder tree used for export split selection: the whole tree normally, or only one top folder +
         // its subtree when XLSX export is split by top-level folder.
-        private IEnumerable<Folder> ExportFolderTree => splitSubtree ?? reportData.FolderTree;
+        private IEnumerable<Folder> ExportFolderTree => (IEnumerable<Folder>)splitSubtree ?? reportData.FolderTree;
 
         private string savePath = string.Empty;
         private string directoriesText = string.Empty;
@@ -1250,7 +1250,7 @@ namespace NTFSPermissionsAuditor.Export
         {
             if (excludeGroupsFromXLSXExport == true)
             {
-                if (accDataType == (int)AccountData.AccountDataType.Group)
+                if (accDataType == Enums.AccountType.Group)
                 {
                     return false;
                 }
@@ -1388,7 +1388,7 @@ namespace NTFSPermissionsAuditor.Export
                     {
                         foreach (var (accountDataItem, folderLightItem) in StreamAccountRows())
                         {
-                            if (!excludeGroupsFromXLSXExport || accountDataItem.Type != (int)AccountData.AccountDataType.Group)
+                            if (!excludeGroupsFromXLSXExport || accountDataItem.Type != Enums.AccountType.Group)
                                 metaRowIndex = FillXLSX(workbook, ref migrantRange, accountDataItem, folderLightItem, metaRowIndex);
                         }
                         cancellationToken.ThrowIfCancellationRequested();
@@ -1397,7 +1397,7 @@ namespace NTFSPermissionsAuditor.Export
                     {
                         foreach (var currentAccountData in reportData.PrincipalTree)
                         {
-                            if (!excludeGroupsFromXLSXExport || currentAccountData.Type != (int)AccountData.AccountDataType.Group)
+                            if (!excludeGroupsFromXLSXExport || currentAccountData.Type != Enums.AccountType.Group)
                             {
                                 foreach (var currentFolderLight in currentAccountData.ChildFolders)
                                 {
@@ -1438,7 +1438,7 @@ namespace NTFSPermissionsAuditor.Export
 
                     foreach (var item in (streamedAccountView ? exportCache : reportData._cache).AccountDataCache.Values.OrderBy(x => x.AccountName).ToList())
                     {
-                        if (item.Type == (int)AccountData.AccountDataType.Group && item.GroupMembers.Count > 0 && !uniqueExportedGroups.Contains(item.SidValue))
+                        if (item.Type == Enums.AccountType.Group && item.GroupMembers.Count > 0 && !uniqueExportedGroups.Contains(item.SidValue))
                         {
                             uniqueExportedGroups.Add(item.SidValue);
                             membersWorksheet.Range[memRowIndex, 1].Text = item.AccountName + " Members";

@@ -121,29 +121,29 @@ namespace NTFSPermissionsAuditor.Filters
         {
             switch (fieldType)
             {
-                case FieldType.ACCOUNT_NAME:
-                case FieldType.ACCOUNT_SID:
-                case FieldType.FOLDER_OWNER:
-                case FieldType.ACCOUNT_DOMAIN:
-                case FieldType.DOMAIN_NAME_DNS:
-                case FieldType.ACCOUNT_DOMAIN_SID:
-                case FieldType.FOLDER_FILTER_STATUS:
-                case PrincipalFieldType.MANAGER:
-                case PrincipalFieldType.DEPARTMENT:
-                case PrincipalFieldType.JOB_TITLE:
+                case FieldType.AccName:
+                case FieldType.AccSID:
+                case FieldType.DirectoryOwner:
+                case FieldType.AccDomainNameNetBios:
+                case FieldType.AccDomainNameDns:
+                case FieldType.AccDomainSid:
+                case FieldType.DirectoryFullPerm:
+                case FieldType.AccManager:
+                case FieldType.AccDepartment:
+                case FieldType.AccJobTitle:
                     return new StringFilterEditor(this, readOnly);
-                case FieldType.PERMISSION_ALLOW_DENY:
-                case FieldType.IS_INHERITED:
-                case FieldType.FOLDER_INHERITED:
-                case FieldType.NO_GROUP_MEMBERS:
-                case FieldType.CANNOT_FIND_SID:
-                case FieldType.ACCOUNT_DISABLED:
-                case FieldType.INHERITS_PERM_FROM_PARENT:
+                case FieldType.PermAllowAccess:
+                case FieldType.IsInherited:
+                case FieldType.DirectoryInherits:
+                case FieldType.AccGroupNoMembers:
+                case FieldType.AccLookupFailed:
+                case FieldType.AccDisabled:
+                case FieldType.PermMatchParent:
                     return new BooleanFilterEditorUserControl(this, readOnly);
-                case FieldType.ACCOUNT_TYPE:
-                case FieldType.PERMISSION_TYPE:
-                case FieldType.BASIC_PERMISSION_TYPE:
-                case FieldType.ADVANCED_PERMISSION_TYPE:
+                case FieldType.AccType:
+                case FieldType.PermApplyScope:
+                case FieldType.PermBasic:
+                case FieldType.PermAdvanced:
                     return new DropDownFilterEditorUserControl(this, readOnly);
 
                 default:
@@ -166,13 +166,13 @@ namespace NTFSPermissionsAuditor.Filters
 
             switch (Field)
             {
-                case FieldType.PERMISSION_TYPE:
+                case FieldType.PermApplyScope:
                     return new AppliesToType();
-                case FieldType.ACCOUNT_TYPE:
+                case FieldType.AccType:
                     return new AccountType();
-                case FieldType.BASIC_PERMISSION_TYPE:
+                case FieldType.PermBasic:
                     return new BasicPermissionType();
-                case FieldType.ADVANCED_PERMISSION_TYPE:
+                case FieldType.PermAdvanced:
                     return new AdvancedPermissionType();
 
                 default:
@@ -187,9 +187,9 @@ namespace NTFSPermissionsAuditor.Filters
 
             switch (Field)
             {
-                case FieldType.PERMISSION_ALLOW_DENY:
+                case FieldType.PermAllowAccess:
                     return BoolType.AllowDeny;
-                case FieldType.CANNOT_FIND_SID:
+                case FieldType.AccLookupFailed:
                     return BoolType.YesNo;
                 default:
                     return BoolType.TrueFalse;
@@ -205,7 +205,7 @@ namespace NTFSPermissionsAuditor.Filters
 
         public FilterItem()
         {
-            this.field = AvailableFieldTypes.First(x => x.Key == FieldType.ACCOUNT_NAME).Key;
+            this.field = AvailableFieldTypes.First(x => x.Key == FieldType.AccName).Key;
         }
 
         public FilterItem(bool tempFilter)
@@ -304,7 +304,10 @@ namespace NTFSPermissionsAuditor.Filters
             MeetFilterConditions,
             DoesNotMatch,
             ChildMeetFilterConditions,
-            ChildMemberMeetFilterConditions
+            ChildMemberMeetFilterConditions,
+            // Other names of the "no filter applied" state
+            NotApplicable = NotFiltered,
+            NoFilterConditions = NotFiltered
         }
 
         public static FilterStates GetFilterState(Folder folder, List<FilterLinkGroup> reportFilterGroups, bool deleteNoMatches = false)
@@ -385,55 +388,55 @@ namespace NTFSPermissionsAuditor.Filters
             object filterValue = null;
             switch (this.Field)
             {
-                case FieldType.ACCOUNT_NAME:
+                case FieldType.AccName:
                     filterValue = permission.AccountName;
                     break;
-                case FieldType.ACCOUNT_SID:
+                case FieldType.AccSID:
                     filterValue = permission.SidString;
                     break;
-                case FieldType.ACCOUNT_TYPE:
+                case FieldType.AccType:
                     filterValue = permission.Type;
                     break;
-                case FieldType.PERMISSION_TYPE:
+                case FieldType.PermApplyScope:
                     filterValue = permission.AppliesTo;
                     break;
-                case FieldType.BASIC_PERMISSION_TYPE:
+                case FieldType.PermBasic:
                     filterValue = permission.BasicPermList;
                     break;
-                case FieldType.ADVANCED_PERMISSION_TYPE:
+                case FieldType.PermAdvanced:
                     filterValue = permission.PermissionRights;
                     break;
-                case FieldType.PERMISSION_ALLOW_DENY:
+                case FieldType.PermAllowAccess:
                     filterValue = permission.Allow ? 1 : 0;
                     break;
-                case FieldType.IS_INHERITED:
+                case FieldType.IsInherited:
                     filterValue = permission.IsInherited ? 1 : 0;
                     break;
-                case FieldType.ACCOUNT_DOMAIN:
+                case FieldType.AccDomainNameNetBios:
                     filterValue = permission.AccountData.DomainNameNetBIOS;
                     break;
-                case FieldType.DOMAIN_NAME_DNS:
+                case FieldType.AccDomainNameDns:
                     filterValue = permission.AccountData.DomainNameDNS;
                     break;
-                case FieldType.ACCOUNT_DOMAIN_SID:
+                case FieldType.AccDomainSid:
                     filterValue = permission.AccountData.Sid.AccountDomainSid == null ? string.Empty : permission.AccountData.Sid.AccountDomainSid.Value;
                     break;
-                case FieldType.NO_GROUP_MEMBERS:
+                case FieldType.AccGroupNoMembers:
                     filterValue = permission.AccountData.NoGroupMembers ? 1 : 0;
                     break;
-                case FieldType.CANNOT_FIND_SID:
+                case FieldType.AccLookupFailed:
                     filterValue = permission.AccountData.CannotFindSIDDetails ? 1 : 0;
                     break;
-                case FieldType.ACCOUNT_DISABLED:
+                case FieldType.AccDisabled:
                     filterValue = permission.AccountData.Disabled ? 1 : 0;
                     break;
-                case PrincipalFieldType.MANAGER:
+                case FieldType.AccManager:
                     filterValue = permission.Manager;
                     break;
-                case PrincipalFieldType.DEPARTMENT:
+                case FieldType.AccDepartment:
                     filterValue = permission.Department;
                     break;
-                case PrincipalFieldType.JOB_TITLE:
+                case FieldType.AccJobTitle:
                     filterValue = permission.JobTitle;
                     break;
             }
@@ -463,10 +466,10 @@ namespace NTFSPermissionsAuditor.Filters
 
             switch (this.Field)
             {
-                case FieldType.FOLDER_OWNER:
+                case FieldType.DirectoryOwner:
                     filterValue = folder.Owner;
                     break;
-                case FieldType.INHERITS_PERM_FROM_PARENT:
+                case FieldType.PermMatchParent:
                     filterValue = 0; //not inherits
                     if (folder.ParentFolder == null) //Top Folder, does not inherit
                         return true;
@@ -505,15 +508,15 @@ namespace NTFSPermissionsAuditor.Filters
 
                     break;
 
-                case FieldType.FOLDER_INHERITED:
+                case FieldType.DirectoryInherits:
                     filterValue = folder.Inherited ? 1 : 0;
                     break;
 
-                case FieldType.FOLDER_FILTER_STATUS:
+                case FieldType.DirectoryFullPerm:
                     filterValue = bool.FalseString; //default
                     FilterItem permissionFilter = new FilterItem(true);
-                    permissionFilter.Field = FieldType.ACCOUNT_NAME; 
-                    permissionFilter.Operation = (int)FilterOperation.Equal;
+                    permissionFilter.Field = FieldType.AccName; 
+                    permissionFilter.Operation = (int)FilterOperation.IsEqual;
                     permissionFilter.FilterValue = this.FilterValue;
 
                     foreach (Permission p in folder.FolderPermissions)
@@ -543,14 +546,14 @@ namespace NTFSPermissionsAuditor.Filters
             switch (this.Field)
             {
                 //BooleanType Filters
-                case FieldType.FOLDER_FILTER_STATUS:
+                case FieldType.DirectoryFullPerm:
                     switch (this.Operation)
                     {
                         case (int)FilterOperation.Contains:
                             {
                                 return filterValue.Equals(bool.TrueString);
                             }
-                        case (int)FilterOperation.Not_Contains:
+                        case (int)FilterOperation.NotContains:
                             {
                                 return filterValue.Equals(bool.FalseString);
                             }
@@ -558,28 +561,28 @@ namespace NTFSPermissionsAuditor.Filters
                     break;
 
                 //Enum Filters
-                case FieldType.ADVANCED_PERMISSION_TYPE:
+                case FieldType.PermAdvanced:
                     switch (this.Operation)
                     {
                         case (int)FilterOperation.Contains:
                             {
                                 return (((int)(FileSystemRights)filterValue & Convert.ToInt32(this.FilterValue)) == Convert.ToInt32(this.FilterValue));
                             }
-                        case (int)FilterOperation.Not_Contains:
+                        case (int)FilterOperation.NotContains:
                             {
                                 return ((((int)(FileSystemRights)filterValue & Convert.ToInt32(this.FilterValue)) == Convert.ToInt32(this.FilterValue)) ? false : true);
                             }
                     }
                     break;
                 //NumericSubEnum /List<int> Filters
-                case FieldType.BASIC_PERMISSION_TYPE:
+                case FieldType.PermBasic:
                     switch (this.Operation)
                     {
                         case (int)FilterOperation.Contains:
                             {
                                 return ((List<int>)filterValue).Contains(Convert.ToInt32(this.FilterValue));
                             }
-                        case (int)FilterOperation.Not_Contains:
+                        case (int)FilterOperation.NotContains:
                             {
                                 return (((List<int>)filterValue).Contains(Convert.ToInt32(this.FilterValue)) ? false : true);
                             } 
@@ -590,11 +593,11 @@ namespace NTFSPermissionsAuditor.Filters
                 default:
                     switch (this.Operation)
                     {
-                        case (int)FilterOperation.Equal:
+                        case (int)FilterOperation.IsEqual:
                             {
                                 return Convert.ToString(filterValue).ToLower().Equals(this.FilterValue.ToLower());
                             }
-                        case (int)FilterOperation.Not_Equal:
+                        case (int)FilterOperation.NotEquals:
                             {
                                 return (Convert.ToString(filterValue).ToLower().Equals(this.FilterValue.ToLower()) ? false : true);
                             }
@@ -602,31 +605,31 @@ namespace NTFSPermissionsAuditor.Filters
                             {
                                 return Convert.ToString(filterValue).ToLower().Contains(this.FilterValue.ToLower());
                             }
-                        case (int)FilterOperation.Not_Contains:
+                        case (int)FilterOperation.NotContains:
                             {
                                 return (Convert.ToString(filterValue).ToLower().Contains(this.FilterValue.ToLower()) ? false : true);
                             }
-                        case (int)FilterOperation.Starts_With:
+                        case (int)FilterOperation.StartsWith:
                             {
                                 return Convert.ToString(filterValue).ToLower().StartsWith(this.FilterValue.ToLower());
                             }
-                        case (int)FilterOperation.Ends_With:
+                        case (int)FilterOperation.EndsWith:
                             {
                                 return Convert.ToString(filterValue).ToLower().EndsWith(this.FilterValue.ToLower());
                             }
-                        case (int)FilterOperation.Not_Starts_With:
+                        case (int)FilterOperation.NotStartsWith:
                             {
                                 return (Convert.ToString(filterValue).ToLower().StartsWith(this.FilterValue.ToLower()) ? false : true);
                             }
-                        case (int)FilterOperation.Not_Ends_With:
+                        case (int)FilterOperation.NotEndsWith:
                             {
                                 return (Convert.ToString(filterValue).ToLower().EndsWith(this.FilterValue.ToLower()) ? false : true);
                             }
-                        case (int)FilterOperation.Is_Blank:
+                        case (int)FilterOperation.IsEmpty:
                             {
                                 return string.IsNullOrEmpty(Convert.ToString(filterValue));
                             }
-                        case (int)FilterOperation.Not_Is_Blank:
+                        case (int)FilterOperation.NotEmpty:
                             {
                                 return (string.IsNullOrEmpty(Convert.ToString(filterValue)) ? false : true);
                             }

@@ -513,6 +513,7 @@ public partial class Permission : ObservableObject, IEquatable<Permission>
 
     ObservableCollection<Permission> _groupMemberPermissions = null;
     public static int MaxInlineMemberExpansion = 1000;   // groups with more members than this are not expanded; 0 means unlimited
+    [System.ComponentModel.DataAnnotations.Schema.NotMapped]
     public ObservableCollection<Permission> GroupMemberPermissions
     {
         get => _groupMemberPermissions ??= new ObservableCollection<Permission>();

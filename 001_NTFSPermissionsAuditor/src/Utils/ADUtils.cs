@@ -3,6 +3,7 @@ using System.DirectoryServices;
 using System.DirectoryServices.ActiveDirectory;
 using System.Text;
 using NTFSPermissionsAuditor.Core;
+using NTFSPermissionsAuditor.Enums;
 
 namespace NTFSPermissionsAuditor.Utils
 {

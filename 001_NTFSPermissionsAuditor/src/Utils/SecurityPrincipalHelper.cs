@@ -4,7 +4,6 @@ using System.DirectoryServices;
 using System.Data.SQLite;
 using Alphaleonis.Win32.Filesystem;
 using System.Resources;
-using NTFSPermissionsAuditor.Resources;
 using System.Security.AccessControl;
 
 namespace NTFSPermissionsAuditor.Utils

@@ -687,6 +687,7 @@ namespace NTFSPermissionsAuditor.ViewModels
                     extension = "xml";
                     break;
                 case ExportFormats.PDF:
+                case ExportFormats.NIS2ComplianceReport:
                     extension = "pdf";
                     break;
             }

@@ -73,9 +73,9 @@ public partial class HistoryViewModel : ViewModelBaseWithId
         var confirmation = _dialog.ShowYesNoQuestionDialog(
             owner: null,
             title: "Confirm deletion",
-            message: "Do you really want to delete all audit reports for this profile?",
-            yesLabel: "Yes",
-            noLabel: "No");
+            question: "Do you really want to delete all audit reports for this profile?",
+            positiveLabel: "Yes",
+            negativeLabel: "No");
 
         if (confirmation.DialogResult == DialogResult.Yes)
         {
@@ -100,9 +100,9 @@ public partial class HistoryViewModel : ViewModelBaseWithId
         var confirmation = _dialog.ShowYesNoQuestionDialog(
             owner: null,
             title: "Confirm deletion",
-            message: "Are you sure you want to delete this selected audit report?",
-            yesLabel: "Yes",
-            noLabel: "No");
+            question: "Are you sure you want to delete this selected audit report?",
+            positiveLabel: "Yes",
+            negativeLabel: "No");
 
         if (confirmation.DialogResult == DialogResult.Yes)
         {
@@ -120,9 +120,9 @@ public partial class HistoryViewModel : ViewModelBaseWithId
         var confirmation = _dialog.ShowYesNoQuestionDialog(
             owner: (System.Windows.Window)owner,
             title: "Confirm deletion",
-            message: "Do you really want to delete all audit reports older than 1 year?",
-            yesLabel: "Yes",
-            noLabel: "No");
+            question: "Do you really want to delete all audit reports older than 1 year?",
+            positiveLabel: "Yes",
+            negativeLabel: "No");
 
         if (confirmation.DialogResult == DialogResult.Yes)
         {
@@ -137,9 +137,9 @@ public partial class HistoryViewModel : ViewModelBaseWithId
         var confirmation = _dialog.ShowYesNoQuestionDialog(
             owner: (System.Windows.Window)owner,
             title: "Confirm deletion",
-            message: "Do you really want to delete all audit reports older than 2 years?",
-            yesLabel: "Yes",
-            noLabel: "No");
+            question: "Do you really want to delete all audit reports older than 2 years?",
+            positiveLabel: "Yes",
+            negativeLabel: "No");
 
         if (confirmation.DialogResult == DialogResult.Yes)
         {

@@ -1120,7 +1120,7 @@ public partial class ReportViewModel : ViewModelBaseWithId
             {
                 if (MessageBox.Show("Export done!\nWould you like to open the file now?", "Success", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
                 {
-                    string pathToOpen = exportFormat == ExportFormats.HTML && exportMode == EXPORT_MODE_FOLDERS && ExportSplitByTopFolder ? System.IO.Path.GetDirectoryName(savePath) : savePath;
+                    string pathToOpen = exportFormat == ExportFormats.Excel && exportMode == EXPORT_MODE_FOLDERS && ExportSplitByTopFolder ? System.IO.Path.GetDirectoryName(savePath) : savePath;
                     Process.Start(new ProcessStartInfo
                     {
                         FileName = pathToOpen,

@@ -21,4 +21,12 @@ public partial class ProfileUserControl : UserControl
             AltPasswordBox.Password = ((ProfileViewModel)DataContext).SelectedProfile.AltPassword;
         }
     }
+
+    private void AltPasswordBox_PasswordChanged(object sender, RoutedEventArgs e)
+    {
+        if (DataContext is ProfileViewModel vm)
+        {
+            vm.SelectedProfile.AltPassword = AltPasswordBox.Password;
+        }
+    }
 }

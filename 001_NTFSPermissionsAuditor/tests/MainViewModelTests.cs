@@ -1,0 +1,170 @@
+using System.Windows;
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using NTFSPermissionsAuditor.Core;
+using NTFSPermissionsAuditor.Database;
+using NTFSPermissionsAuditor.Dialogs;
+using NTFSPermissionsAuditor.Export;
+using NTFSPermissionsAuditor.Models;
+using NTFSPermissionsAuditor.Utils;
+using NTFSPermissionsAuditor.ViewModels;
+
+namespace NTFSPermissionsAuditor.Tests;
+
+/// <summary>
+/// MainViewModel with the services App.ConfigureServices registers, on a temp database migrated as
+/// App.Application_Startup does, and a recording IDialogFacade in place of the WPF dialogs.
+/// Not here (they can't run on Linux): the ProVersionOnly answer (only ReportViewModel raises it, and each way of
+/// opening a report tab goes on into App, WPF or an NTFS audit) and the old-database migration (DBHelper's
+/// constructor names WinForms' Application.ExecutablePath, so it can't be compiled without System.Windows.Forms,
+/// whether an old database is there or not).
+/// </summary>
+public sealed class MainViewModelTests : IDisposable
+{
+    private readonly string dir = Directory.CreateTempSubdirectory("ntfspa-vm-").FullName;
+    private readonly RecordingDialogs dialogs = new();
+    private readonly ServiceProvider services;
+
+    public MainViewModelTests()
+    {
+        string dbLocation = "Data Source=" + Path.Combine(dir, "ntfspa.db");
+        var sc = new ServiceCollection();
+        sc.AddDbContext<SQLiteDbContext>(o => o.UseSqlite(dbLocation), ServiceLifetime.Scoped, ServiceLifetime.Scoped);
+        sc.AddDbContext<ReadonlySQLiteDBContext>(o => o.UseSqlite(dbLocation), ServiceLifetime.Scoped, ServiceLifetime.Scoped);
+        sc.AddSingleton<MainViewModel>();
+        sc.AddSingleton<HomeViewModel>();
+        sc.AddSingleton<SettingsViewModel>();
+        sc.AddSingleton<TaskListViewModel>();
+        sc.AddSingleton<FilterListViewModel>();
+        sc.AddSingleton<HistoryViewModel>();
+        sc.AddTransient<ProfileViewModel>();
+        sc.AddTransient<ReportViewModel>();
+        sc.AddSingleton<IDialogFacade>(dialogs);
+        sc.AddSingleton<UserSettingsHelper>();
+        sc.AddTransient<Generator>();
+        sc.AddTransient<ExportGenerator>();
+        sc.AddTransient<PrincipalViewGenerator>();
+        sc.AddTransient<ReportComparator>();
+        sc.AddSingleton<LicenseHelper>();
+        sc.AddSingleton<DBHelper>();
+        sc.AddLogging();
+        services = sc.BuildServiceProvider();
+        services.GetRequiredService<SQLiteDbContext>().Database.Migrate();
+    }
+
+    public void Dispose()
+    {
+        services.Dispose();
+        SqliteConnection.ClearAllPools();
+        Directory.Delete(dir, true);
+    }
+
+    private MainViewModel Main => services.GetRequiredService<MainViewModel>();
+
+    [Fact]
+    public async System.Threading.Tasks.Task Tabs_OpenSwitchAndClose_WithTheirOwnIds()
+    {
+        var db = services.GetRequiredService<SQLiteDbContext>();
+        var saved = new Profile { Name = "Shares" };
+        db.Profiles.Add(saved);
+        db.SaveChanges();
+
+        var main = Main;
+        var opened = new List<NewTabEventArgs>();
+        var removed = new List<int>();
+        main.OnNewTab += (_, e) => opened.Add(e);
+        main.OnRemoveTab += (_, e) => removed.Add(e.ActionViewModelId);
+        Assert.Same(main.HomeViewModel, main.ActiveViewModel);
+
+        main.OpenProfile(saved);
+        main.OpenProfile(null);
+        var newProfile = Assert.IsType<ProfileViewModel>(main.ActiveViewModel).SelectedProfile;
+        Assert.Equal(0, newProfile.Id);
+        Assert.Equal(new[] { "Shares", newProfile.Name }, opened.Select(x => x.TabName));
+        Assert.All(opened, x => Assert.Equal(ButtonTypes.Profile, x.ButtonType));
+        int first = opened[0].ViewModelId, second = opened[1].ViewModelId;
+        Assert.Equal(second, main.ActiveViewModel.ViewModelId);
+
+        await main.SwitchActiveActionsAsyncCommand.ExecuteAsync(first);
+        Assert.Equal("Shares", Assert.IsType<ProfileViewModel>(main.ActiveViewModel).SelectedProfile.Name);
+        await main.SwitchActiveActionsAsyncCommand.ExecuteAsync(MainViewModel.FilterListViewModelId);
+        Assert.Same(main.FilterListViewModel, main.ActiveViewModel);
+        var ids = main.ActionViewModels.Select(x => x.ViewModelId).ToList();
+        Assert.Equal(4, ids.Count);
+        Assert.Equal(ids.Count, ids.Distinct().Count());
+
+        main.CloseTabCommand.Execute(MainViewModel.HomeViewModelId); // a fixed view has no close
+        main.CloseTabCommand.Execute(first);
+        Assert.Equal(new[] { first }, removed);
+        Assert.Same(main.FilterListViewModel, main.ActiveViewModel);
+
+        await main.SwitchActiveActionsAsyncCommand.ExecuteAsync(second);
+        main.CloseTabCommand.Execute(second);
+        Assert.Equal(new[] { first, second }, removed);
+        Assert.Same(main.HomeViewModel, main.ActiveViewModel);
+        Assert.DoesNotContain(main.ActionViewModels, x => x is ProfileViewModel);
+    }
+
+    [Fact]
+    public void FirstStart_WithoutLicence_OffersRegistrationThenContinuesAsFreeNotPro()
+    {
+        services.GetRequiredService<UserSettingsHelper>().AutoUpdateCheck = false; // no request to the version server
+        var main = Main;
+        Assert.False(main.LicenseInfo.HaveLicenseData);
+        Assert.False(main.IsPro());
+
+        dialogs.Answer = DialogResult.Cancel;
+        main.MainFormLoaded = true;
+
+        Assert.Contains(nameof(IDialogFacade.ShowRegisterLicenseDialog), dialogs.Shown);
+        Assert.True(main.LicenseInfo.HaveLicenseData);
+        Assert.Equal(LicenseInfo.LicenseMode.Free, main.LicenseMode);
+        Assert.False(main.IsPro());
+    }
+
+    [Fact]
+    public void DismissLicenseReminder_CountsAndStampsTheDismissal()
+    {
+        var main = Main;
+        var settings = services.GetRequiredService<UserSettingsHelper>();
+        Assert.Equal(0, main.GetDismissCount());
+
+        main.DismissLicenseReminderCommand.Execute(null);
+        main.DismissLicenseReminderCommand.Execute(null);
+
+        Assert.Equal(2, main.GetDismissCount());
+        Assert.False(main.ShowLicenseReminder);
+        Assert.InRange(settings.LastLicenseReminderDismissed, DateTime.Now.AddMinutes(-1), DateTime.Now);
+    }
+
+    /// <summary>Answers every dialog with <see cref="Answer"/> and records which were shown.</summary>
+    private sealed class RecordingDialogs : IDialogFacade
+    {
+        public DialogResult Answer = DialogResult.No;
+        public List<string> Shown { get; } = new();
+
+        private T Show<T>(string name) where T : DialogResultBase, new()
+        {
+            Shown.Add(name);
+            return new T { DialogResult = Answer };
+        }
+
+        public AddFolderDialogResult ShowAddFolderDialog(Window owner, string lastDirectory) => Show<AddFolderDialogResult>(nameof(ShowAddFolderDialog));
+        public ImportFolderDialogResult ShowImportFoldersDialog(Window owner, string lastDirectory) => Show<ImportFolderDialogResult>(nameof(ShowImportFoldersDialog));
+        public FindSharesDialogResult ShowFindSharesDialog(Window owner, string lastDirectory) => Show<FindSharesDialogResult>(nameof(ShowFindSharesDialog));
+        public DialogResultBase ShowUpdateDialog(Window owner, NewVersionInfo versionInfo) => Show<DialogResultBase>(nameof(ShowUpdateDialog));
+        public DialogResultBase ShowRegisterLicenseDialog(Window owner) => Show<DialogResultBase>(nameof(ShowRegisterLicenseDialog));
+        public DialogResultBase ShowColumnSettingsDialog(Window owner) => Show<DialogResultBase>(nameof(ShowColumnSettingsDialog));
+        public DialogResultBase ShowFilterManagerDialog(Window owner, Filters.FilterGroup editFilterGroup) => Show<DialogResultBase>(nameof(ShowFilterManagerDialog));
+        public DialogResultBase ShowTaskDialog(Window owner, Models.Task editTask) => Show<DialogResultBase>(nameof(ShowTaskDialog));
+        public DialogResultBase ShowYesNoQuestionDialog(Window owner, string title, string question, string positiveLabel, string negativeLabel, bool showAskLater)
+            => Show<DialogResultBase>(nameof(ShowYesNoQuestionDialog));
+        public CustomizeEmailDialogResult ShowCustomizeEmailDialog(Window owner, string title, string to, string cc, string subject, string body)
+            => Show<CustomizeEmailDialogResult>(nameof(ShowCustomizeEmailDialog));
+        public CustomizeEmailDialogResult ShowCustomizeEmailDialog(Window owner, string title, EmailHelper.EmailSettings emailSettings, string buttonCaption)
+            => Show<CustomizeEmailDialogResult>(nameof(ShowCustomizeEmailDialog));
+        public ExcludeItemDialogResult ShowExcludeItemDialog(Window owner, ExcludeItem.ExcludeType excludeType) => Show<ExcludeItemDialogResult>(nameof(ShowExcludeItemDialog));
+        public ExcludePrincipalDialogResult ShowExcludePrincipalDialog(Window owner, Profile profile) => Show<ExcludePrincipalDialogResult>(nameof(ShowExcludePrincipalDialog));
+    }
+}

@@ -1,0 +1,9 @@
+namespace Syncfusion.Telemetry
+{
+    /// <summary>
+    /// A batch of telemetry that an ITelemetrySender sends
+    /// </summary>
+    internal sealed class TelemetryBatch
+    {
+    }
+}
