@@ -1,5 +1,9 @@
 using System.Data.SQLite;
 using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+using NTFSPermissionsAuditor.Database;
+using Profile = NTFSPermissionsAuditor.Models.Profile;
+using DirectoryItem = NTFSPermissionsAuditor.Models.DirectoryItem;
 using NTFSPermissionsAuditorCmd;
 
 namespace NTFSPermissionsAuditor.Tests;
@@ -12,9 +16,7 @@ public class CmdTestsCollection { }
 /// directory (the local application-data folder is pointed at an empty temp folder, so no userSettings.json of this
 /// machine is read and nothing is written under the home folder), applies the migrations and runs CmdViewModel.
 /// Console output, the current directory and XDG_DATA_HOME are process-wide, so these tests run alone.
-/// Not here: a task that is in the database (CmdViewModel reads it through EF, and Models.Task's constructor reads
-/// WindowsIdentity.GetCurrent(), which throws on Linux), so neither the profile-without-directories failure nor the
-/// audit itself can run here.
+/// The audit itself reads NTFS access rules and can't run here.
 /// </summary>
 [Collection(nameof(CmdTests))]
 public sealed class CmdTests : IDisposable
@@ -53,6 +55,30 @@ public sealed class CmdTests : IDisposable
         Assert.Equal(100, result);
         Assert.Contains("The task by ID=42 cannot be found in the database.", output.ToString());
         Assert.True(File.Exists(Path.Combine(dir, "ntfspa.db"))); // the database of settings.json, migrated
+    }
+
+    [Fact]
+    public async Task ProfileWithoutSelectedDirectory_FailsAndIsRecordedInTaskHistory()
+    {
+        string dbLocation = "Data Source=" + Path.Combine(dir, "ntfspa.db");
+        int taskId;
+        using (var db = new SQLiteDbContext(new DbContextOptionsBuilder<SQLiteDbContext>().UseSqlite(dbLocation).Options))
+        {
+            db.Database.Migrate();
+            var profile = new Profile { Name = "Shares" };
+            profile.Directories.Add(new DirectoryItem { DirectoryPath = @"C:\Data", IsSelected = false });
+            var task = new Models.Task { Name = "Nightly", Profile = profile };
+            db.Tasks.Add(task);
+            db.SaveChanges();
+            taskId = task.Id;
+        }
+
+        int result = await Program.Main(["-t", taskId.ToString(), "-d"]);
+
+        Assert.Equal(100, result);
+        Assert.Contains("No directories are selected in profile 'Shares'", output.ToString());
+        using (var db = new SQLiteDbContext(new DbContextOptionsBuilder<SQLiteDbContext>().UseSqlite(dbLocation).Options))
+            Assert.Contains("No directories are selected", Assert.Single(db.TaskHistory.Where(h => h.TaskId == taskId)).Errors);
     }
 
     [Theory]

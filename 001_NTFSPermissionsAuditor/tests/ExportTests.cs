@@ -2,8 +2,6 @@ using System.Text;
 using System.Xml.Linq;
 using ClosedXML.Excel;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.EntityFrameworkCore.Diagnostics;
-using Microsoft.EntityFrameworkCore.Metadata.Conventions;
 using Microsoft.Extensions.Logging.Abstractions;
 using NTFSPermissionsAuditor.Core;
 using NTFSPermissionsAuditor.Database;
@@ -13,7 +11,6 @@ using NTFSPermissionsAuditor.Utils;
 using PdfSharp.Pdf.Content;
 using PdfSharp.Pdf.Content.Objects;
 using PdfSharp.Pdf.IO;
-using Xunit;
 using Task = System.Threading.Tasks.Task;
 
 namespace NTFSPermissionsAuditor.Tests;
@@ -30,13 +27,8 @@ public sealed class ExportTests : IDisposable
 
     public ExportTests()
     {
-        // EF can't build the program's whole model on Linux (entities have WPF brush properties), so the context
-        // gets a model of the one entity the settings use; the schema comes from the program's migrations.
-        var model = new ModelBuilder(SqliteConventionSetBuilder.Build());
-        model.Entity<UserSetting>();
-        db = new SQLiteDbContext(new DbContextOptionsBuilder<SQLiteDbContext>().UseSqlite("Data Source=" + Path.Combine(dir, "ntfspa.db"))
-            .UseModel(model.FinalizeModel()).ConfigureWarnings(w => w.Ignore(RelationalEventId.PendingModelChangesWarning)).Options);
-        db.Database.EnsureCreated();
+        db = new SQLiteDbContext(new DbContextOptionsBuilder<SQLiteDbContext>().UseSqlite("Data Source=" + Path.Combine(dir, "ntfspa.db")).Options);
+        db.Database.Migrate();
         settings = new UserSettingsHelper(NullLogger<UserSettingsHelper>.Instance, db);
     }
 

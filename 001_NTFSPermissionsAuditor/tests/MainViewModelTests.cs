@@ -15,19 +15,22 @@ namespace NTFSPermissionsAuditor.Tests;
 /// <summary>
 /// MainViewModel with the services App.ConfigureServices registers, on a temp database migrated as
 /// App.Application_Startup does, and a recording IDialogFacade in place of the WPF dialogs.
-/// Not here (they can't run on Linux): the ProVersionOnly answer (only ReportViewModel raises it, and each way of
-/// opening a report tab goes on into App, WPF or an NTFS audit) and the old-database migration (DBHelper's
-/// constructor names WinForms' Application.ExecutablePath, so it can't be compiled without System.Windows.Forms,
-/// whether an old database is there or not).
+/// The local application-data folder (where the old database is looked for) is pointed at a temp folder, which is
+/// process-wide, so these tests run in the console program's collection.
+/// Not here (it can't run on Linux): the ProVersionOnly answer (only ReportViewModel raises it, and each way of
+/// opening a report tab goes on into App, WPF or an NTFS audit).
 /// </summary>
+[Collection(nameof(CmdTests))]
 public sealed class MainViewModelTests : IDisposable
 {
+    private readonly string? oldDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
     private readonly string dir = Directory.CreateTempSubdirectory("ntfspa-vm-").FullName;
     private readonly RecordingDialogs dialogs = new();
     private readonly ServiceProvider services;
 
     public MainViewModelTests()
     {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(dir, "data"));
         string dbLocation = "Data Source=" + Path.Combine(dir, "ntfspa.db");
         var sc = new ServiceCollection();
         sc.AddDbContext<SQLiteDbContext>(o => o.UseSqlite(dbLocation), ServiceLifetime.Scoped, ServiceLifetime.Scoped);
@@ -56,7 +59,9 @@ public sealed class MainViewModelTests : IDisposable
     public void Dispose()
     {
         services.Dispose();
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", oldDataHome);
         SqliteConnection.ClearAllPools();
+        System.Data.SQLite.SQLiteConnection.ClearAllPools();
         Directory.Delete(dir, true);
     }
 
@@ -136,6 +141,49 @@ public sealed class MainViewModelTests : IDisposable
         Assert.Equal(2, main.GetDismissCount());
         Assert.False(main.ShowLicenseReminder);
         Assert.InRange(settings.LastLicenseReminderDismissed, DateTime.Now.AddMinutes(-1), DateTime.Now);
+    }
+
+    [Fact]
+    public void OldDatabase_IsCopiedWhenTheUserSaysYes_AndIsNotFoundWhenThereIsNone()
+    {
+        Assert.Equal(DbMigrateStates.NotFound, Main.MigrateOldDatabase());
+        var settings = services.GetRequiredService<UserSettingsHelper>();
+        settings.OldDbMigrateState = DbMigrateStates.AskLater;
+        using (var conn = new System.Data.SQLite.SQLiteConnection("Data Source=" + Path.Combine(VersionUtils.GetLocalAppDataFolder(), "NTFSPermissionsAuditor.db")))
+        {
+            conn.Open();
+            using var cmd = conn.CreateCommand();
+            cmd.CommandText = @"
+CREATE TABLE PROFILE(ID, NAME, ALT_ENABLED, ALT_USERNAME, ALT_PASSWORD, GET_MEMBERS, GET_NESTED_MEMBERS, LAST_DIRECTORY, FILTER_GROUP_ID,
+  EXCLUDE_SYS_DIR, EXCLUDE_REPARSE, LIMIT_DEPTH, LIMIT_DEPTH_LEVEL, EXCLUDE_DISABLED, EXCLUDE_UNRESOLVED, EXCLUDE_GROUPS_FROM_XLSX_EXPORT);
+CREATE TABLE PROFILE_DIRECTORIES(ID, PROFILE_ID, DIRECTORY_PATH, IS_SELECTED);
+CREATE TABLE PROFILE_EXCLUDES(ID, PROFILE_ID, EXCLUDE_TYPE, EXCLUDE_VALUE, EXCLUDE_SID_VALUE, EXCLUDE_DEPTH_LIMIT);
+CREATE TABLE FILTER_GROUPS(ID, NAME);
+CREATE TABLE FILTER_ITEMS(ID, FIELD, OPERATION, VALUE, FILTER_LINK, FILTER_GROUP_ID);
+CREATE TABLE TASKS(ID, NAME, PROFILE_ID, EXPORT_FORMAT, EXPORT_MODE, EXPORT_PATH, EMAIL_TO, TASK_MODE, EMAIL_IF_HAVE_CHANGES, TASK_USER_MODE,
+  CUSTOM_EMAIL_BODY_TEXT, EMAIL_TO_ROOT_OWNER);
+INSERT INTO FILTER_GROUPS VALUES (3, 'Admins');
+INSERT INTO PROFILE VALUES (7, 'File server', 0, '', '', 1, 0, 'D:\', 3, 1, 1, 1, 4, 0, 0, 0);
+INSERT INTO PROFILE_DIRECTORIES VALUES (1, 7, '\\srv\data', 1);
+INSERT INTO PROFILE_EXCLUDES VALUES (1, 7, 2, 'temp', NULL, 0), (2, 7, 3, 'CORP\guest', 'S-1-5-21-1-2-3-501', 0);
+INSERT INTO TASKS VALUES (1, 'Nightly', 7, 1, 2, 'D:\reports', 'it@example.com', 1, 0, 1, '', 0);";
+            cmd.ExecuteNonQuery();
+        }
+
+        dialogs.Answer = DialogResult.Yes;
+        Assert.Equal(DbMigrateStates.MigrationDone, Main.MigrateOldDatabase());
+
+        Assert.Contains(nameof(IDialogFacade.ShowYesNoQuestionDialog), dialogs.Shown);
+        Assert.Equal(DbMigrateStates.MigrationDone, settings.OldDbMigrateState);
+        var db = services.GetRequiredService<SQLiteDbContext>();
+        var profile = db.Profiles.Include(x => x.Directories).Include(x => x.ExcludedItems).Include(x => x.BaseFilterGroup).Single();
+        Assert.Equal(("File server", true, 4), (profile.Name, profile.LimitDepth, profile.LimitDepthLevel));
+        Assert.Equal("Admins", profile.BaseFilterGroup.Name);
+        Assert.Equal(@"\\srv\data", Assert.Single(profile.Directories).DirectoryPath);
+        Assert.Equal(new[] { (ExcludeItem.ExcludeType.DirectoryName, "temp"), (ExcludeItem.ExcludeType.PrincipalAccountName, @"CORP\guest") },
+            profile.ExcludedItems.OrderBy(x => x.Type).Select(x => (x.Type, x.Value)));
+        var task = db.Tasks.Single();
+        Assert.Equal(("Nightly", profile.Id, 2, "D:\\reports"), (task.Name, task.ProfileId, task.ExportMode, task.ExportPath));
     }
 
     /// <summary>Answers every dialog with <see cref="Answer"/> and records which were shown.</summary>

@@ -276,7 +276,7 @@ namespace NTFSPermissionsAuditor.Models
         public Task()
         {
             Name = "New task " + DateTime.Now.ToString("yyyyMMddHHmmss");
-            RunAsUsername = System.Security.Principal.WindowsIdentity.GetCurrent().Name;
+            RunAsUsername = Environment.UserDomainName + "\\" + Environment.UserName;
         }
 
         public void CheckState()

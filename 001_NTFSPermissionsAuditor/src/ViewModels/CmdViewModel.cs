@@ -663,8 +663,8 @@ namespace NTFSPermissionsAuditor.ViewModels
 
             if (exportMode == EXPORT_MODE_USERS && !principalViewPrepared && !streamedEligible)
             {
-                _principalViewGenerator.PreparePrincipalView(SelectedReport);
-                return 100;
+                SelectedReport.PrincipalTree.AddRange(await _principalViewGenerator.PreparePrincipalView(SelectedReport), false);
+                principalViewPrepared = true;
             }
             string savePath = string.Empty;
 
@@ -710,7 +710,7 @@ namespace NTFSPermissionsAuditor.ViewModels
                     DBLocation,
                     IsProfileFilterActive(SelectedProfile));
                 exported = _export.Export(exportFormat);
-                return 0;
+                return exported ? 0 : 100;
             }
             catch (AggregateException exportEx)
             {
