@@ -124,6 +124,7 @@ namespace NTFSPermissionsAuditor.Core
                 if (selectedReport._cache.AccountDataCache.TryGetValue(perm.SidString, out ac))
                 {
                     resultDictionary.Add(perm.SidString, ac);
+                    ac.ChildFolders.Clear(); // the cached account may still hold the folders of an earlier account view
                     resultDictionary[perm.SidString].ChildFolders.Add(new FolderLight(rootFolder, perm));
                 }
                 else

@@ -16,6 +16,14 @@ namespace NTFSPermissionsAuditor.Dialogs
             _log = logger;
         }
 
+        // The dialog view models are singletons: a dialog closed by its title bar's X answers Undefined, not the
+        // answer its view model kept from the last time.
+        private static void ShowModal(Window window)
+        {
+            if (window.ShowDialog() != true)
+                ((DialogViewModelBase)window.DataContext).UserDialogResult = DialogResult.Undefined;
+        }
+
         // AddFolderDialog
 
         public AddFolderDialogResult ShowAddFolderDialog(Window owner, string lastDirectory)
@@ -29,7 +37,7 @@ namespace NTFSPermissionsAuditor.Dialogs
             (window.DataContext as DirectoryViewModel).Mode = (int)DirectoryViewModel.ModeType.Single;
             if (!String.IsNullOrEmpty(lastDirectory))
                 (window.DataContext as DirectoryViewModel).FolderPath = lastDirectory;
-            window.ShowDialog();
+            ShowModal(window);
 
             return new AddFolderDialogResult()
             {
@@ -51,7 +59,7 @@ namespace NTFSPermissionsAuditor.Dialogs
             (window.DataContext as DirectoryViewModel).Mode = (int)DirectoryViewModel.ModeType.Import;
             if (!String.IsNullOrEmpty(lastDirectory))
                 (window.DataContext as DirectoryViewModel).FolderPath = lastDirectory;
-            window.ShowDialog();
+            ShowModal(window);
 
             return new ImportFolderDialogResult()
             {
@@ -73,7 +81,7 @@ namespace NTFSPermissionsAuditor.Dialogs
             (window.DataContext as DirectoryViewModel).Mode = (int)DirectoryViewModel.ModeType.Share;
             if (!String.IsNullOrEmpty(lastDirectory))
                 (window.DataContext as DirectoryViewModel).FolderPath = lastDirectory;
-            window.ShowDialog();
+            ShowModal(window);
 
             return new FindSharesDialogResult()
             {
@@ -92,7 +100,7 @@ namespace NTFSPermissionsAuditor.Dialogs
             else
                 window.Owner = Application.Current.MainWindow;
             (window.DataContext as RegisterLicenseDialogViewModel).DialogTitle = "License";
-            window.ShowDialog();
+            ShowModal(window);
 
             return new DialogResultBase()
             {
@@ -111,7 +119,7 @@ namespace NTFSPermissionsAuditor.Dialogs
                 window.Owner = Application.Current.MainWindow;
             (window.DataContext as UpdateDialogViewModel).DialogTitle = "Update";
             (window.DataContext as UpdateDialogViewModel).VersionInfo = versionInfo;
-            window.ShowDialog();
+            ShowModal(window);
 
             return new DialogResultBase()
             {
@@ -128,7 +136,7 @@ namespace NTFSPermissionsAuditor.Dialogs
                 window.Owner = owner;
             else
                 window.Owner = Application.Current.MainWindow;
-            window.ShowDialog();
+            ShowModal(window);
 
             return new DialogResultBase()
             {
@@ -149,7 +157,7 @@ namespace NTFSPermissionsAuditor.Dialogs
                 (window.DataContext as FilterManagerViewModel).EditFilterGroup(editFilterGroup);
             else
                 (window.DataContext as FilterManagerViewModel).NewFilterGroup();
-            window.ShowDialog();
+            ShowModal(window);
 
             return new DialogResultBase()
             {
@@ -170,7 +178,7 @@ namespace NTFSPermissionsAuditor.Dialogs
                 (window.DataContext as TaskDialogViewModel).EditTask(editTask);
             else
                 (window.DataContext as TaskDialogViewModel).NewTask();
-            window.ShowDialog();
+            ShowModal(window);
 
             return new DialogResultBase()
             {
@@ -195,7 +203,7 @@ namespace NTFSPermissionsAuditor.Dialogs
             (window.DataContext as YesNoQuestionDialogViewModel).ShowMiddleOption = showAskLater ? Visibility.Visible : Visibility.Collapsed;
             (window.DataContext as YesNoQuestionDialogViewModel).MiddleLabel = "Ask later";
 
-            window.ShowDialog();
+            ShowModal(window);
 
             return new DialogResultBase()
             {
@@ -214,7 +222,7 @@ namespace NTFSPermissionsAuditor.Dialogs
                 window.Owner = Application.Current.MainWindow;
             (window.DataContext as CustomizeEmailDialogViewModel).DialogTitle = title;
             (window.DataContext as CustomizeEmailDialogViewModel).Setup(to, cc, subject, body);
-            window.ShowDialog();
+            ShowModal(window);
 
             return new CustomizeEmailDialogResult()
             {
@@ -235,7 +243,7 @@ namespace NTFSPermissionsAuditor.Dialogs
                 window.Owner = Application.Current.MainWindow;
             (window.DataContext as CustomizeEmailDialogViewModel).DialogTitle = title;
             (window.DataContext as CustomizeEmailDialogViewModel).Setup(emailSettings, buttonCaption);
-            window.ShowDialog();
+            ShowModal(window);
 
             return new CustomizeEmailDialogResult()
             {
@@ -258,7 +266,7 @@ namespace NTFSPermissionsAuditor.Dialogs
                 window.Owner = Application.Current.MainWindow;
             (window.DataContext as ExcludeItemsViewModel).DialogTitle = "Add exclusion";
             (window.DataContext as ExcludeItemsViewModel).ExcludeType = excludeType;
-            window.ShowDialog();
+            ShowModal(window);
 
             return new ExcludeItemDialogResult()
             {
@@ -285,7 +293,7 @@ namespace NTFSPermissionsAuditor.Dialogs
                 (window.DataContext as ExcludePrincipalViewModel).altPass = profile.AltPassword;
             }
 
-            window.ShowDialog();
+            ShowModal(window);
 
             return new ExcludePrincipalDialogResult()
             {

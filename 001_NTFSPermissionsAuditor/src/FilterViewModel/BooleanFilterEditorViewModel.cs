@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
-using CommunityToolkit.Mvvm.ComponentModel;
 using NTFSPermissionsAuditor.Enums;
 using NTFSPermissionsAuditor.Filters;
 
@@ -32,10 +31,8 @@ namespace NTFSPermissionsAuditor.FilterViewModel
     /// Editor of a yes/no condition. Of the three value lists only the one that fits the field
     /// (FilterItem.GetBoolType) is shown.
     /// </summary>
-    public class BooleanFilterEditorViewModel : ObservableObject
+    public class BooleanFilterEditorViewModel : FilterEditorViewModelBase
     {
-        private readonly FilterItem? _filterItem;
-
         public Dictionary<int, string> BooleanFilterOperations { get; } = new();
 
         public List<BooleanFilterValue> BooleanFilterValues { get; } = new() { new("1", "Allow"), new("0", "Deny") };
@@ -45,21 +42,6 @@ namespace NTFSPermissionsAuditor.FilterViewModel
         public Visibility AllowDenyVisibility { get; } = Visibility.Collapsed;
         public Visibility YesNoVisibility { get; } = Visibility.Collapsed;
         public Visibility TrueFalseVisibility { get; } = Visibility.Collapsed;
-
-        public bool IsFilterValueEnabled { get; }
-
-        public int Operation
-        {
-            get => _filterItem?.Operation ?? 0;
-            set
-            {
-                if (_filterItem != null && _filterItem.Operation != value)
-                {
-                    _filterItem.Operation = value;
-                    OnPropertyChanged();
-                }
-            }
-        }
 
         public BooleanFilterValue? FilterValue
         {
@@ -74,15 +56,12 @@ namespace NTFSPermissionsAuditor.FilterViewModel
             }
         }
 
-        public BooleanFilterEditorViewModel()
+        public BooleanFilterEditorViewModel() : base(null, false)
         {
-            IsFilterValueEnabled = true;
         }
 
-        public BooleanFilterEditorViewModel(FilterItem filterItem, bool readOnly)
+        public BooleanFilterEditorViewModel(FilterItem filterItem, bool readOnly) : base(filterItem, readOnly)
         {
-            _filterItem = filterItem;
-            IsFilterValueEnabled = !readOnly;
             BooleanFilterOperations = FilterOperation.GetDictionary(filterItem.Field);
 
             switch (filterItem.GetBoolType())

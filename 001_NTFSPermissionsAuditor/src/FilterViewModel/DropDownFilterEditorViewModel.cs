@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using CommunityToolkit.Mvvm.ComponentModel;
 using NTFSPermissionsAuditor.Enums;
 using NTFSPermissionsAuditor.Filters;
 
@@ -10,28 +9,11 @@ namespace NTFSPermissionsAuditor.FilterViewModel
     /// ComboBox selects by the int key; the FilterItem keeps the key as text, which is what it
     /// compares.
     /// </summary>
-    public class DropDownFilterEditorViewModel : ObservableObject
+    public class DropDownFilterEditorViewModel : FilterEditorViewModelBase
     {
-        private readonly FilterItem? _filterItem;
-
         public Dictionary<int, string> DropDownFilterOperations { get; } = new();
 
         public Dictionary<int, string> DropDownFilterValuesOptions { get; } = new();
-
-        public bool IsFilterValueEnabled { get; }
-
-        public int Operation
-        {
-            get => _filterItem?.Operation ?? 0;
-            set
-            {
-                if (_filterItem != null && _filterItem.Operation != value)
-                {
-                    _filterItem.Operation = value;
-                    OnPropertyChanged();
-                }
-            }
-        }
 
         public int? FilterValue
         {
@@ -46,15 +28,12 @@ namespace NTFSPermissionsAuditor.FilterViewModel
             }
         }
 
-        public DropDownFilterEditorViewModel()
+        public DropDownFilterEditorViewModel() : base(null, false)
         {
-            IsFilterValueEnabled = true;
         }
 
-        public DropDownFilterEditorViewModel(FilterItem filterItem, bool readOnly)
+        public DropDownFilterEditorViewModel(FilterItem filterItem, bool readOnly) : base(filterItem, readOnly)
         {
-            _filterItem = filterItem;
-            IsFilterValueEnabled = !readOnly;
             DropDownFilterOperations = FilterOperation.GetDictionary(filterItem.Field);
             DropDownFilterValuesOptions = filterItem.GetFilterValue()?.GetDictionary() ?? new Dictionary<int, string>();
         }

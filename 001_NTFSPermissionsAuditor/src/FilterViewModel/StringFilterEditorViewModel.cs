@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using CommunityToolkit.Mvvm.ComponentModel;
 using NTFSPermissionsAuditor.Enums;
 using NTFSPermissionsAuditor.Filters;
 
@@ -8,26 +7,9 @@ namespace NTFSPermissionsAuditor.FilterViewModel
     /// <summary>
     /// Editor of a text condition: the operation and the text, both written into the FilterItem.
     /// </summary>
-    public class StringFilterEditorViewModel : ObservableObject
+    public class StringFilterEditorViewModel : FilterEditorViewModelBase
     {
-        private readonly FilterItem? _filterItem;
-
         public Dictionary<int, string> StringFilterOperations { get; } = new();
-
-        public bool IsFilterValueEnabled { get; }
-
-        public int Operation
-        {
-            get => _filterItem?.Operation ?? 0;
-            set
-            {
-                if (_filterItem != null && _filterItem.Operation != value)
-                {
-                    _filterItem.Operation = value;
-                    OnPropertyChanged();
-                }
-            }
-        }
 
         public string? FilterValue
         {
@@ -42,15 +24,12 @@ namespace NTFSPermissionsAuditor.FilterViewModel
             }
         }
 
-        public StringFilterEditorViewModel()
+        public StringFilterEditorViewModel() : base(null, false)
         {
-            IsFilterValueEnabled = true;
         }
 
-        public StringFilterEditorViewModel(FilterItem filterItem, bool readOnly)
+        public StringFilterEditorViewModel(FilterItem filterItem, bool readOnly) : base(filterItem, readOnly)
         {
-            _filterItem = filterItem;
-            IsFilterValueEnabled = !readOnly;
             StringFilterOperations = FilterOperation.GetDictionary(filterItem.Field);
         }
     }

@@ -30,7 +30,8 @@ public partial class ReportUserControl : UserControl
 
     void ReportUserControl_OnResetFolderTree(object? sender, EventArgs e)
     {
-        ResetFolderTree();
+        // raised from the filter's background task too: the tree belongs to the UI thread
+        Dispatcher.Invoke(ResetFolderTree);
     }
 
     private void ReportUserControl_OnExpandErrorLogSplitter(object? sender, EventArgs e)
