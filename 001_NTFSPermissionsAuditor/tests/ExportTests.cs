@@ -1,3 +1,4 @@
+using System.Security.AccessControl;
 using System.Text;
 using System.Xml.Linq;
 using ClosedXML.Excel;
@@ -5,7 +6,9 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging.Abstractions;
 using NTFSPermissionsAuditor.Core;
 using NTFSPermissionsAuditor.Database;
+using NTFSPermissionsAuditor.Enums;
 using NTFSPermissionsAuditor.Export;
+using NTFSPermissionsAuditor.Filters;
 using NTFSPermissionsAuditor.Models;
 using NTFSPermissionsAuditor.Utils;
 using PdfSharp.Pdf.Content;
@@ -17,7 +20,8 @@ namespace NTFSPermissionsAuditor.Tests;
 
 /// <summary>
 /// ExportGenerator as ReportViewModel and CmdViewModel call it (Init/InitChanges, then Export/ExportChangeReport),
-/// each written file read back. Reports hold folders only: a Permission can't be created on Linux.
+/// each written file read back. Permissions are built as Permission.LoadAsync builds them, from the report's account cache
+/// (AccountData.LoadAsync itself builds a SecurityIdentifier, which Linux can't, so the cache is filled here).
 /// </summary>
 public sealed class ExportTests : IDisposable
 {
@@ -74,6 +78,164 @@ public sealed class ExportTests : IDisposable
         newRoot.Modified = new DateTime(2024, 3, 1);
         newRoot.ChildFolders[0].Owner = @"CONTOSO\jane";
         return await new ReportComparator(NullLogger<ReportComparator>.Instance).CompareAsync(ReportOf(oldRoot), ReportOf(newRoot));
+    }
+
+    // The accounts of a report as the loader caches them: database id -> SID -> account
+    private static readonly (int Id, string Sid, string Name, int Type)[] Accounts =
+    [
+        (1, "S-1-1-0", "Everyone", AccountType.Group),
+        (2, "S-1-5-21-1-2-3-1101", @"CONTOSO\Finance", AccountType.Group),
+        (3, "S-1-5-21-1-2-3-1102", @"CONTOSO\jane", AccountType.User),
+    ];
+
+    private static Report WithAccounts(Report report)
+    {
+        foreach (var (id, sid, name, type) in Accounts)
+        {
+            report._cache.AccountDataCache[sid] = new AccountData { Id = id, SidValue = sid, AccountName = name, DisplayName = name[(name.IndexOf('\\') + 1)..], Type = type };
+            report._cache.AccountDataIDMapping[id] = sid;
+        }
+        return report;
+    }
+
+    // A permission row as Permission.LoadAsync reads it (AppliesTo 7 = this folder, subfolders and files)
+    private static Permission Perm(Report report, int accountId, FileSystemRights rights, bool inherited = false, bool allow = true, int appliesTo = 7) =>
+        new(0, accountId, inherited, allow, appliesTo, (int)rights, DBNull.Value, true, report._cache);
+
+    private const FileSystemRights ModifyAce = FileSystemRights.Modify | FileSystemRights.Synchronize;
+
+    // C:\Data: Everyone full control. Finance: Everyone inherited, CONTOSO\Finance modify on this folder and subfolders,
+    // CONTOSO\jane denied write on this folder only. HR: Everyone inherited.
+    private static Report PermissionReport()
+    {
+        var report = WithAccounts(ReportOf(Dir(@"C:\Data", Dir(@"C:\Data\Finance"), Dir(@"C:\Data\HR"))));
+        var root = report.FolderTree[0];
+        root.FolderPermissions.Add(Perm(report, 1, FileSystemRights.FullControl));
+        root.ChildFolders[0].FolderPermissions.AddRange([Perm(report, 1, FileSystemRights.FullControl, inherited: true), Perm(report, 2, ModifyAce, appliesTo: 3),
+                                                         Perm(report, 3, FileSystemRights.Write | FileSystemRights.Synchronize, allow: false, appliesTo: 1)]);
+        root.ChildFolders[1].FolderPermissions.Add(Perm(report, 1, FileSystemRights.FullControl, inherited: true));
+        return report;
+    }
+
+    private static readonly (string, string, string, string, string, string)[] PermissionRows =
+    [
+        (@"C:\Data", "Everyone", "Allow", "Full Control", "This folder, subfolders and files", "No"),
+        (@"C:\Data\Finance", "Everyone", "Allow", "Full Control", "This folder, subfolders and files", "Yes"),
+        (@"C:\Data\Finance", @"CONTOSO\Finance", "Allow", "Modify", "This folder and subfolders", "No"),
+        (@"C:\Data\Finance", @"CONTOSO\jane", "Deny", "Write", "This folder only", "No"),
+        (@"C:\Data\HR", "Everyone", "Allow", "Full Control", "This folder, subfolders and files", "Yes"),
+    ];
+
+    // The data rows of a CSV export or of an Excel sheet written without metadata, each as column name -> value
+    private static List<Dictionary<string, string>> Rows(string path)
+    {
+        List<string[]> lines;
+        if (path.EndsWith(".csv"))
+        {
+            lines = File.ReadAllLines(path).Select(l => l[1..^1].Split("\",\"")).ToList();
+        }
+        else
+        {
+            using var book = new XLWorkbook(path);
+            var sheet = book.Worksheet(1);
+            var width = sheet.Row(1).LastCellUsed()!.Address.ColumnNumber;
+            lines = sheet.RowsUsed().Select(r => r.Cells(1, width).Select(c => c.GetString()).ToArray()).ToList();
+        }
+        return lines.Skip(1).Select(l => lines[0].Zip(l).ToDictionary(x => x.First, x => x.Second)).ToList();
+    }
+
+    private string ExportFolderView(Report report, ExportFormats format, bool filterActive = false)
+    {
+        settings.ExportIncludeMetadata = false;
+        var path = Path.Combine(dir, "FolderPermissionReport." + Extensions[format]);
+        var generator = NewGenerator();
+        generator.Init(report, path, true, false, true, null, CancellationToken.None, new Profile(), "Data Source=" + Path.Combine(dir, "ntfspa.db"), filterActive);
+        Assert.True(generator.Export(format));
+        return path;
+    }
+
+    [Theory]
+    [InlineData(ExportFormats.CSV)]
+    [InlineData(ExportFormats.Excel)]
+    public void FolderView_HasOneRowPerPermission(ExportFormats format)
+    {
+        var report = PermissionReport();
+
+        var path = ExportFolderView(report, format);
+
+        var rows = Rows(path);
+        Assert.Equal(PermissionRows, rows.Select(r => (r["Path"], r["Account Name"], r["Access Type"], r["Basic Permissions"], r["Applies To"], r["Inherited"])));
+        if (format == ExportFormats.Excel)
+        {
+            // the basic permission cell is coloured as the folder tree shows it
+            static IEnumerable<Permission> All(Folder f) => f.FolderPermissions.Concat(f.ChildFolders.SelectMany(All));
+            using var book = new XLWorkbook(path);
+            var sheet = book.Worksheet("Folder View");
+            var column = sheet.Row(1).CellsUsed().First(c => c.GetString() == "Basic Permissions").Address.ColumnNumber;
+            Assert.Equal(All(report.FolderTree[0]).Select(p => (p.BasicPermissionsBGColor.Color.R, p.BasicPermissionsBGColor.Color.G, p.BasicPermissionsBGColor.Color.B)),
+                         Enumerable.Range(2, rows.Count).Select(r => sheet.Cell(r, column).Style.Fill.BackgroundColor.Color).Select(c => (c.R, c.G, c.B)));
+        }
+    }
+
+    // A condition on the account name, applied as ReportViewModel applies the profile's base filter to a loaded report
+    // (non-matching folders removed) or a quick filter chosen in the report tab; the export leaves out what doesn't match
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void FolderView_LeavesOutRowsTheFilterDoesNotMatch(bool profileFilter)
+    {
+        var report = PermissionReport();
+        var group = new FilterGroup { Name = "CONTOSO", FilterItems = { new FilterItem(true) { Field = FieldType.AccName, Operation = FilterOperation.Contains, FilterValue = "contoso" } } };
+        var groups = profileFilter ? Generator.BuildProfileFilterGroups(new Profile { BaseFilterGroup = group }) : FilterItem.PrepareFilterLinkGroups(group);
+        foreach (var folder in report.FolderTree)
+        {
+            FilterItem.GetFilterState(folder, groups, profileFilter);
+        }
+
+        var path = ExportFolderView(report, ExportFormats.CSV, filterActive: true);
+
+        Assert.Equal(PermissionRows.Where(r => r.Item2.StartsWith("CONTOSO")), Rows(path).Select(r => (r["Path"], r["Account Name"], r["Access Type"], r["Basic Permissions"], r["Applies To"], r["Inherited"])));
+    }
+
+    // ReportViewModel.PreparePrincipalView fills the report's PrincipalTree, then the account view is exported; a report
+    // audited with auto-save off (Id 0) is exported from memory. The account view names a root folder through AlphaFS
+    // (kernel32), so the root's own permission is left out here.
+    [Fact]
+    public async Task AccountView_ListsEachAccountWithItsFolders()
+    {
+        var report = PermissionReport();
+        report.Id = 0;
+        report.FolderTree[0].FolderPermissions.Clear();
+        report.PrincipalTree.AddRange(await new PrincipalViewGenerator(NullLogger<PrincipalViewGenerator>.Instance).PreparePrincipalView(report), false);
+        var path = Path.Combine(dir, "AccountPermissionsReport.csv");
+        var generator = NewGenerator();
+
+        generator.Init(report, path, false, true, true, null, CancellationToken.None, new Profile(), "Data Source=" + Path.Combine(dir, "ntfspa.db"), false);
+        Assert.True(generator.Export(ExportFormats.CSV));
+
+        Assert.Equal(new[]
+        {
+            ("Everyone", @"C:\Data\Finance", "Full Control"), ("Everyone", @"C:\Data\HR", "Full Control"),
+            (@"CONTOSO\Finance", @"C:\Data\Finance", "Modify"), (@"CONTOSO\jane", @"C:\Data\Finance", "Write"),
+        }, Rows(path).Select(r => (r["Account Name"], r["Path"], r["Basic Permissions"])));
+    }
+
+    // Old C:\Data: CONTOSO\Finance modify, CONTOSO\jane denied write. New: the same modify, Everyone full control
+    [Fact]
+    public async Task Comparator_FindsPermissionLevelChanges()
+    {
+        var oldReport = WithAccounts(ReportOf(Dir(@"C:\Data")));
+        oldReport.FolderTree[0].FolderPermissions.AddRange([Perm(oldReport, 2, ModifyAce), Perm(oldReport, 3, FileSystemRights.Write, allow: false, appliesTo: 1)]);
+        var newReport = WithAccounts(ReportOf(Dir(@"C:\Data")));
+        newReport.FolderTree[0].FolderPermissions.AddRange([Perm(newReport, 1, FileSystemRights.FullControl), Perm(newReport, 2, ModifyAce)]);
+
+        var changes = await new ReportComparator(NullLogger<ReportComparator>.Instance).CompareAsync(oldReport, newReport);
+
+        Assert.Equal(new[]
+        {
+            (ReportChanges.ChangeType.PermissionDeleted, @"C:\Data", "Removed permission - jane Deny Write This folder only"),
+            (ReportChanges.ChangeType.PermissionNew, @"C:\Data", "[NIS2 CRITICAL] New permission - Everyone Allow Full Control This folder, subfolders and files"),
+        }, changes.Select(c => (c.Type, c.FolderPath, c.Changes)));
     }
 
     [Fact]

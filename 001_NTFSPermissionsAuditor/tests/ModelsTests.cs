@@ -6,13 +6,14 @@ using NTFSPermissionsAuditor.Filters;
 using NTFSPermissionsAuditor.Models;
 using NTFSPermissionsAuditor.Utils;
 using Xunit;
+using Task = System.Threading.Tasks.Task;
 
 namespace NTFSPermissionsAuditor.Tests;
 
 /// <summary>
 /// The database as the program uses it: the migrations App.cs applies, profiles through EF, the report's streaming
-/// save through System.Data.SQLite, and the licence rows. A Permission can't be created on Linux (its static constructor
-/// builds WPF brushes), which keeps Report.LoadAsync (it reads permissions) out of reach here.
+/// save through System.Data.SQLite and Report.LoadAsync, and the licence rows. Saved reports hold folders only: loading an
+/// account builds a SecurityIdentifier, which Linux can't.
 /// </summary>
 public sealed class ModelsTests : IDisposable
 {
@@ -110,43 +111,45 @@ public sealed class ModelsTests : IDisposable
     };
 
     [Fact]
-    public void StreamingSave_WritesTheReportAndItsFolderTree()
+    public async Task StreamingSave_WritesTheReportAndLoadAsyncReadsItsFolderTreeBack()
     {
         using var db = NewContext();
         db.Profiles.Add(new Profile { Name = "Shares", GetGroupMembers = true, GetNestedGroupMembers = true });
         db.SaveChanges();
         var profile = db.Profiles.Single();
 
-        // as Generator drives it: the root with parent -10, children under their parent's Id, the state when done
+        // as Generator drives it: each root with parent -10, children under their parent's Id, the state when done
         var report = new Report { Profile = profile, State = Report.ReportState.Saving };
         report.BeginStreamingSave(DbLocation);
         var root = NewFolder(@"C:\Data", null);
         root.OwnerEmail = "owner@contoso.com";
         report.PersistFolderStreaming(root, -10);
+        var share = NewFolder(@"D:\Public", null);
+        report.PersistFolderStreaming(share, -10);
         var finance = NewFolder(@"C:\Data\Finance", root);
         var hr = NewFolder(@"C:\Data\HR", root);
-        Parallel.ForEach(new[] { finance, hr }, f => report.PersistFolderStreaming(f, root.Id));
-        foreach (var f in new[] { finance, hr, root }) report.UpdateFolderTypeStreaming(f.Id, Folder.FolderType.Successful);
+        Parallel.ForEach(new[] { hr, finance }, f => report.PersistFolderStreaming(f, root.Id));
+        foreach (var f in new[] { finance, hr, root, share }) report.UpdateFolderTypeStreaming(f.Id, Folder.FolderType.Successful);
         report.FinishStreamingSave(Report.ReportState.Done);
 
         var saved = db.Reports.AsNoTracking().Include(x => x.Profile).Single(x => x.Id == report.Id);
         Assert.Equal((Report.ReportState.Done, profile.Id, true, report.ReportCreated),
                      (saved.State, saved.Profile.Id, saved.GetNestedGroupMembers, saved.ReportCreated));
-
-        // CmdViewModel's root owner query; ExportGenerator's reading of a folder row
+        // CmdViewModel's root owner query (it takes the first root)
         Assert.Equal("owner@contoso.com", Scalar<string>("SELECT OwnerEmail FROM Folders WHERE ReportId = @reportId AND ParentFolderID IS NULL LIMIT 1", ("@reportId", report.Id)));
-        using var conn = new SQLiteConnection(DbLocation);
-        conn.Open();
-        using var cmd = new SQLiteCommand("SELECT Id AS FolderId, Name, Path, Modified, Owner, Inherited, Type, ParentFolderID FROM Folders WHERE ReportId = @reportId ORDER BY Path", conn);
-        cmd.Parameters.AddWithValue("@reportId", report.Id);
-        using var reader = cmd.ExecuteReader();
-        var rows = new List<Folder>();
-        while (reader.Read())
-            rows.Add(new Folder(reader["FolderId"], reader["Name"], reader["Path"], reader["Modified"], reader["Owner"], reader["Inherited"], reader["Type"], 0, reader["ParentFolderID"], string.Empty));
-        Assert.Equal([@"C:\Data", @"C:\Data\Finance", @"C:\Data\HR"], rows.Select(x => x.Path));
-        Assert.Equal([null, root.Id, root.Id], rows.Select(x => x.ParentFolderId));
-        Assert.All(rows, x => Assert.Equal((Folder.FolderType.Complete, (DateTime?)new DateTime(2024, 5, 6, 7, 8, 9, 123)), (x.Type, x.Modified)));
-        Assert.Equal([false, true, true], rows.Select(x => x.Inherited));
+
+        // ReportViewModel reads the saved report back (no permissions: loading accounts needs a SecurityIdentifier)
+        var loaded = await Report.LoadAsync(report.Id, DbLocation);
+        Assert.Equal((Report.ReportState.Done, profile.Id, true, report.ReportCreated),
+                     (loaded.State, loaded.ProfileId, loaded.GetNestedGroupMembers, loaded.ReportCreated));
+        Assert.Equal([(@"C:\Data", @"C:\Data", "owner@contoso.com", false), (@"D:\Public", @"D:\Public", null, false)],
+                     loaded.FolderTree.Select(x => (x.Name, x.Path, x.OwnerEmail, x.Inherited)));
+        var loadedRoot = loaded.FolderTree[0];
+        Assert.Equal([("Finance", @"C:\Data\Finance", 1), ("HR", @"C:\Data\HR", 1)], loadedRoot.ChildFolders.Select(x => (x.Name, x.Path, x.Depth)));
+        Assert.All(loadedRoot.ChildFolders, x => Assert.Same(loadedRoot, x.ParentFolder));
+        Assert.All(loadedRoot.ChildFolders.Append(loadedRoot), x => Assert.Equal((@"BUILTIN\Administrators", Folder.FolderType.Complete, (DateTime?)new DateTime(2024, 5, 6, 7, 8, 9, 123), report.Id),
+                                                                                   (x.Owner, x.Type, x.Modified, x.ReportId)));
+        Assert.All(loadedRoot.ChildFolders, x => Assert.True(x.Inherited));
     }
 
     [Fact]
