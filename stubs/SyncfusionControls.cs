@@ -19,7 +19,7 @@ namespace Syncfusion.Licensing
 
 namespace Syncfusion.Windows.Controls.Notification
 {
-    public enum AnimationTypes { SlideLeftFadeIn, SlideRightFadeIn, FadeIn, Flower, Gear }
+    public enum AnimationTypes { SlideLeftFadeIn }
 }
 
 namespace Syncfusion.UI.Xaml.ProgressBar
@@ -29,7 +29,7 @@ namespace Syncfusion.UI.Xaml.ProgressBar
 
 namespace Syncfusion.Windows.Tools.Controls
 {
-    public enum SizeMode { Normal, Small, Large }
+    public enum SizeMode { Normal, Small }
 
     /// <summary>A button that shows its Label, or its SmallIcon when it has no label.</summary>
     public class ButtonAdv : Button

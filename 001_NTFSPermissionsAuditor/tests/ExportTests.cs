@@ -26,12 +26,13 @@ namespace NTFSPermissionsAuditor.Tests;
 public sealed class ExportTests : IDisposable
 {
     private readonly string dir = Directory.CreateTempSubdirectory("ntfspa-export-").FullName;
+    private string DbLocation => "Data Source=" + Path.Combine(dir, "ntfspa.db");
     private readonly SQLiteDbContext db;
     private readonly UserSettingsHelper settings;
 
     public ExportTests()
     {
-        db = new SQLiteDbContext(new DbContextOptionsBuilder<SQLiteDbContext>().UseSqlite("Data Source=" + Path.Combine(dir, "ntfspa.db")).Options);
+        db = new SQLiteDbContext(new DbContextOptionsBuilder<SQLiteDbContext>().UseSqlite(DbLocation).Options);
         db.Database.Migrate();
         settings = new UserSettingsHelper(NullLogger<UserSettingsHelper>.Instance, db);
     }
@@ -56,7 +57,7 @@ public sealed class ExportTests : IDisposable
         var folder = new Folder
         {
             Name = path[(path.LastIndexOf('\\') + 1)..], Path = path, Owner = @"BUILTIN\Administrators",
-            Inherited = true, Modified = new DateTime(2024, 1, 1), Type = Folder.FolderType.Successful
+            Inherited = true, Modified = new DateTime(2024, 1, 1), Type = Folder.FolderType.Complete
         };
         foreach (var child in children)
         {
@@ -69,7 +70,7 @@ public sealed class ExportTests : IDisposable
     private static Report ReportOf(Folder root) => new() { Id = 1, ReportCreated = new DateTime(2024, 2, 1), FolderTree = { root } };
 
     // Old: C:\Data { Finance, Old }. New: c:\data with inheritance off and a new date { Finance with another owner, New }
-    private static async Task<List<ReportChanges>> CompareAsync(Folder.FolderType oldRootType = Folder.FolderType.Successful)
+    private static async Task<List<ReportChanges>> CompareAsync(Folder.FolderType oldRootType = Folder.FolderType.Complete)
     {
         var oldRoot = Dir(@"C:\Data", Dir(@"C:\Data\Finance"), Dir(@"C:\Data\Old"));
         oldRoot.Type = oldRootType;
@@ -149,7 +150,7 @@ public sealed class ExportTests : IDisposable
         settings.ExportIncludeMetadata = false;
         var path = Path.Combine(dir, "FolderPermissionReport." + Extensions[format]);
         var generator = NewGenerator();
-        generator.Init(report, path, true, false, true, null, CancellationToken.None, new Profile(), "Data Source=" + Path.Combine(dir, "ntfspa.db"), filterActive);
+        generator.Init(report, path, true, false, true, null, CancellationToken.None, new Profile(), DbLocation, filterActive);
         Assert.True(generator.Export(format));
         return path;
     }
@@ -210,7 +211,7 @@ public sealed class ExportTests : IDisposable
         var path = Path.Combine(dir, "AccountPermissionsReport.csv");
         var generator = NewGenerator();
 
-        generator.Init(report, path, false, true, true, null, CancellationToken.None, new Profile(), "Data Source=" + Path.Combine(dir, "ntfspa.db"), false);
+        generator.Init(report, path, false, true, true, null, CancellationToken.None, new Profile(), DbLocation, false);
         Assert.True(generator.Export(ExportFormats.CSV));
 
         Assert.Equal(new[]
@@ -257,7 +258,7 @@ public sealed class ExportTests : IDisposable
     [Theory]
     [InlineData(Folder.FolderType.Processing, false)]
     [InlineData(Folder.FolderType.Failed, false)]
-    [InlineData(Folder.FolderType.Cancelled, false)]
+    [InlineData(Folder.FolderType.Canceled, false)]
     [InlineData(Folder.FolderType.AccessDenied, true)]
     public async Task Comparator_ComparesOnlyFinishedFolders(Folder.FolderType oldRootType, bool compared)
     {
@@ -337,7 +338,7 @@ public sealed class ExportTests : IDisposable
         var path = Path.Combine(dir, "FolderPermissionReport." + Extensions[format]);
         var generator = NewGenerator();
 
-        generator.Init(report, path, true, false, true, settings.ExportColumnSettings, CancellationToken.None, profile, "Data Source=" + Path.Combine(dir, "ntfspa.db"), false);
+        generator.Init(report, path, true, false, true, settings.ExportColumnSettings, CancellationToken.None, profile, DbLocation, false);
         Assert.True(generator.Export(format));
 
         switch (format)

@@ -10,7 +10,7 @@ namespace NTFSPermissionsAuditor.Tests
     {
         // Built as the report loader builds folders from the database.
         private static Folder DbFolder(int id, string owner, bool inherited, int? parentId = null) =>
-            new Folder(id, "Data", @"D:\Data", "20240101120000", owner, inherited, (int)Folder.FolderType.Complete, 0, parentId, string.Empty);
+            new Folder(id, "Data", @"D:\Data", "2024-01-01 12:00:00", owner, inherited, (int)Folder.FolderType.Complete, 0, parentId, string.Empty);
 
         // Temp filter items, as the Generator builds them: no editor controls are created.
         private static FilterItem Condition(int field, int operation, string value) =>

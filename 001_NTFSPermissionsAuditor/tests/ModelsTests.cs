@@ -129,7 +129,7 @@ public sealed class ModelsTests : IDisposable
         var finance = NewFolder(@"C:\Data\Finance", root);
         var hr = NewFolder(@"C:\Data\HR", root);
         Parallel.ForEach(new[] { hr, finance }, f => report.PersistFolderStreaming(f, root.Id));
-        foreach (var f in new[] { finance, hr, root, share }) report.UpdateFolderTypeStreaming(f.Id, Folder.FolderType.Successful);
+        foreach (var f in new[] { finance, hr, root, share }) report.UpdateFolderTypeStreaming(f.Id, Folder.FolderType.Complete);
         report.FinishStreamingSave(Report.ReportState.Done);
 
         var saved = db.Reports.AsNoTracking().Include(x => x.Profile).Single(x => x.Id == report.Id);

@@ -188,8 +188,8 @@ namespace NTFSPermissionsAuditor.Dialogs
 
         public void Reset()
         {
-            folderPath = "";
-            importPath = "";
+            FolderPath = "";
+            ImportPath = "";
             SingleMode = true;
             SharesList.Clear();
             ScanStatusMessage = string.Empty;

@@ -51,6 +51,7 @@ namespace NTFSPermissionsAuditor.Filters
             if (!TempFilter)
             {
                 FilterEditor = GetFilterControl(value);
+                ReadOnlyFilterEditor = null; // built again for the new field when next shown
             }
         }
 

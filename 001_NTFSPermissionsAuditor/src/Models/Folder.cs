@@ -19,8 +19,6 @@ namespace NTFSPermissionsAuditor.Models
         /// </summary>
         public enum FolderType { Processing = 0, Complete = 1, Successful = Complete, Failed = 2, Canceled = 3, Cancelled = Canceled, AccessDenied = 4 };
 
-        public enum PermissionState { None = 0 };
-
         /// <summary>
         /// This class is used to sort folders list
         /// </summary>
@@ -33,11 +31,6 @@ namespace NTFSPermissionsAuditor.Models
 
         }
 
-        /// <summary>
-        /// Creates instance of folder node using DirectoryInfo
-        /// </summary>
-        /// <param name="dirInfo"></param>
-        /// <param name="parent"></param>
         public Folder()
         {
             ChildFolders = new ObservableRangeCollection<Folder>();
@@ -45,6 +38,11 @@ namespace NTFSPermissionsAuditor.Models
             SharedPermissions = new ObservableRangeCollection<SharePermission>();
         }
 
+        /// <summary>
+        /// Creates instance of folder node using DirectoryInfo
+        /// </summary>
+        /// <param name="dirInfo"></param>
+        /// <param name="parent"></param>
         public Folder(FileSystemInfo dirInfo, Folder parent) : this()
         {
             //bind to existing folder
@@ -177,13 +175,13 @@ namespace NTFSPermissionsAuditor.Models
         /// </summary>
         public DateTime? Modified { get; set; }
 
-        public const string OwnerPropertyName = "Owner";
-        private string _owner = string.Empty;
-
         /// <summary>
         /// Gets and sets the e-mail of the directory owner (empty when the owner has none)
         /// </summary>
         public string? OwnerEmail { get; set; }
+
+        public const string OwnerPropertyName = "Owner";
+        private string _owner = string.Empty;
 
         /// <summary>
         /// Gets and sets the owner of the directory

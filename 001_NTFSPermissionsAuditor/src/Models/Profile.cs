@@ -8,7 +8,6 @@ namespace NTFSPermissionsAuditor.Models
 
     using CommunityToolkit.Mvvm.ComponentModel;
 
-    using NTFSPermissionsAuditor.Core;
     using NTFSPermissionsAuditor.Filters;
     using NTFSPermissionsAuditor.Utils;
 

@@ -60,6 +60,7 @@ public partial class FilterListViewModel : ViewModelBaseWithId
 
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(EditFilterGroupCommand))]
+    [NotifyCanExecuteChangedFor(nameof(DeleteFilterGroupCommand))]
     private FilterGroup selectedFilterGroup;
 
     #endregion // Bindables

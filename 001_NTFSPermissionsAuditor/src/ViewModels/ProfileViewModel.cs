@@ -151,10 +151,7 @@ public partial class ProfileViewModel : ViewModelBaseWithId
     [RelayCommand]
     private void RemoveDirectory()
     {
-        foreach (var item in SelectedProfile.Directories.Where(x => x.IsSelected).ToList())
-        {
-            SelectedProfile.Directories.Remove(item);
-        }
+        SelectedProfile.RemoveSelectedDirectories();
     }
 
     [RelayCommand]
