@@ -16,6 +16,8 @@ namespace NTFSPermissionsAuditor.Export
             IsSelected = selected;
         }
 
+        public string ColumnName => GetColumnName(Column);
+
         /// <summary>
         /// Get Column name to display.
         /// </summary>

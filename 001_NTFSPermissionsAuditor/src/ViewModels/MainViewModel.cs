@@ -152,6 +152,10 @@ public partial class MainViewModel : ObservableObject
         {
             history.RefreshDataCommand.Execute(null);
         }
+        if (viewModel is SettingsViewModel settings && ActionViewModels.Contains(settings))
+        {
+            settings.LoadSettings();
+        }
         ShowViewModel(viewModel);
     }
 

@@ -121,6 +121,8 @@ public partial class ReportViewModel : ViewModelBaseWithId
     public string ExportFolderViewLabel => "Export Folder view" + (IsProVersion ? "" : "(Pro only)");
     public string ExportAccountViewLabel => "Export Account View" + (IsProVersion ? "" : "(Pro only)");
 
+    public bool HideNIS2Features => _settings.HideNIS2Features;
+
     public bool ExportIncludeMetadata
     {
         get { return _settings.ExportIncludeMetadata; }

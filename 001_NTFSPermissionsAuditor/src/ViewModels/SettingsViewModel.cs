@@ -107,7 +107,10 @@ public partial class SettingsViewModel : ViewModelBaseWithId
         LoadSettings();
     }
 
-    private void LoadSettings()
+    /// <summary>
+    /// Reads the stored settings (again when the view is shown: a report's export menu writes some of them).
+    /// </summary>
+    public void LoadSettings()
     {
         AutoSaveReports = _settings.AutoSaveReports;
         GetGroupEmptyStatus = _settings.GetGroupEmptyStatus;
