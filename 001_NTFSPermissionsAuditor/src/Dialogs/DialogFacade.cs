@@ -286,6 +286,9 @@ namespace NTFSPermissionsAuditor.Dialogs
             else
                 window.Owner = Application.Current.MainWindow;
             (window.DataContext as ExcludePrincipalViewModel).DialogTitle = "Add exclusion";
+            // the view model is a singleton: no account, SID or credentials of an earlier profile carry over
+            (window.DataContext as ExcludePrincipalViewModel).AccountName = string.Empty;
+            (window.DataContext as ExcludePrincipalViewModel).useAltCred = profile.UseAltCredentials;
             if (profile.UseAltCredentials)
             {
                 (window.DataContext as ExcludePrincipalViewModel).useAltCred = true;

@@ -17,6 +17,9 @@ namespace NTFSPermissionsAuditor.Dialogs
 
         public string AccountSIDValue { get; set; } = string.Empty;
 
+        // a name typed by hand has no SID: only Browse sets one, right after the name
+        partial void OnAccountNameChanged(string? value) => AccountSIDValue = string.Empty;
+
         public ExcludePrincipalViewModel(ILogger<DialogViewModelBase> logger) : base(logger)
         {
         }
