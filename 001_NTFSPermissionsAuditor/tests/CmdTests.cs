@@ -73,7 +73,7 @@ public sealed class CmdTests : IDisposable
             taskId = task.Id;
         }
 
-        int result = await Program.Main(["-t", taskId.ToString(), "-d"]);
+        int result = await Program.Main(["-t", taskId.ToString()]);
 
         Assert.Equal(100, result);
         Assert.Contains("No directories are selected in profile 'Shares'", output.ToString());
