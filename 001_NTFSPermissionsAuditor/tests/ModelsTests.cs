@@ -1,6 +1,7 @@
 using System.Data.SQLite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging.Abstractions;
+using NTFSPermissionsAuditor.Core;
 using NTFSPermissionsAuditor.Database;
 using NTFSPermissionsAuditor.Filters;
 using NTFSPermissionsAuditor.Models;
@@ -124,6 +125,10 @@ public sealed class ModelsTests : IDisposable
         var root = NewFolder(@"C:\Data", null);
         root.OwnerEmail = "owner@contoso.com";
         report.PersistFolderStreaming(root, -10);
+        // the program's other writers go on meanwhile (a setting saved on the program's own context)
+        var watch = System.Diagnostics.Stopwatch.StartNew();
+        new UserSettingsHelper(NullLogger<UserSettingsHelper>.Instance, db).AutoUpdateCheck = false;
+        Assert.True(watch.Elapsed < TimeSpan.FromSeconds(10));
         var share = NewFolder(@"D:\Public", null);
         report.PersistFolderStreaming(share, -10);
         var finance = NewFolder(@"C:\Data\Finance", root);
@@ -155,20 +160,23 @@ public sealed class ModelsTests : IDisposable
     [Fact]
     public void AbortStreamingSave_LeavesNothingAndCanBeCalledAgain()
     {
+        using var db = NewContext();
         var profile = new Profile { Name = "Shares" };
-        using (var db = NewContext())
-        {
-            db.Profiles.Add(profile);
-            db.SaveChanges();
-        }
+        db.Profiles.Add(profile);
+        db.SaveChanges();
         var report = new Report { Profile = profile, State = Report.ReportState.Saving };
         report.AbortStreamingSave();
         report.BeginStreamingSave(DbLocation);
-        report.PersistFolderStreaming(NewFolder(@"C:\Data", null), -10);
+        var root = NewFolder(@"C:\Data", null);
+        root.FolderPermissions.Add(new Permission(new AccountData { SidValue = "S-1-1-0", AccountName = "Everyone" }));
+        report.PersistFolderStreaming(root, -10);
+        // a setting's save waits for the piece with the folder to be committed
+        new UserSettingsHelper(NullLogger<UserSettingsHelper>.Instance, db).AutoUpdateCheck = false;
+        report.PersistFolderStreaming(NewFolder(@"D:\Public", null), -10);
         report.AbortStreamingSave();
         report.AbortStreamingSave();
 
-        Assert.Equal(0, Scalar<long>("SELECT (SELECT COUNT(*) FROM Reports) + (SELECT COUNT(*) FROM Folders)"));
+        Assert.Equal(0, Scalar<long>("SELECT (SELECT COUNT(*) FROM Reports) + (SELECT COUNT(*) FROM Folders) + (SELECT COUNT(*) FROM Permission) + (SELECT COUNT(*) FROM AccountData)"));
         Assert.Throws<InvalidOperationException>(() => report.PersistFolderStreaming(NewFolder(@"C:\Other", null), -10));
     }
 

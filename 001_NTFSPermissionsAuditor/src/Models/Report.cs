@@ -28,10 +28,12 @@ namespace NTFSPermissionsAuditor.Models
         /// </summary>
         public Cache _cache;
 
-        // streaming save state: one connection and one transaction for the whole audit
+        // streaming save state: one connection; the rows go in short transactions (pieces) that a timer commits
+        // once a second, so the program's other writers wait for a piece at most
         private readonly object streamingLock = new object();
         private SQLiteConnection streamingConn;
         private SQLiteTransaction streamingTransaction;
+        private System.Threading.Timer streamingTimer;
 
         /// <summary>
         /// Initializes a new instance of the Report class.
@@ -107,8 +109,8 @@ namespace NTFSPermissionsAuditor.Models
         public bool GetNestedGroupMembers { get; set; }
 
         /// <summary>
-        /// Starts saving the report: inserts the report row and keeps a transaction open, so the folders
-        /// can be written as they are audited (PersistFolderStreaming) and committed at the end (FinishStreamingSave).
+        /// Starts saving the report: inserts the report row and keeps the connection open, so the folders
+        /// can be written as they are audited (PersistFolderStreaming), committed once a second and at the end (FinishStreamingSave).
         /// </summary>
         /// <param name="dbLocation">Connection string of the database, empty for the application database</param>
         public void BeginStreamingSave(string dbLocation)
@@ -130,6 +132,7 @@ namespace NTFSPermissionsAuditor.Models
                 SQLiteConnection conn = new SQLiteConnection(dbLocation);
                 try
                 {
+                    conn.BusyTimeout = 30000; // waits for another writer's short write instead of failing
                     conn.Open();
                     SQLiteTransaction transaction = conn.BeginTransaction();
 
@@ -150,6 +153,7 @@ namespace NTFSPermissionsAuditor.Models
 
                     streamingConn = conn;
                     streamingTransaction = transaction;
+                    streamingTimer = new System.Threading.Timer(_ => CommitStreamingPiece(), null, 1000, 1000);
                 }
                 catch
                 {
@@ -170,10 +174,7 @@ namespace NTFSPermissionsAuditor.Models
         {
             lock (streamingLock)
             {
-                if (streamingTransaction == null)
-                {
-                    throw new InvalidOperationException("Streaming save is not started.");
-                }
+                StartStreamingPiece();
 
                 // accounts must be saved before the permissions which point to them
                 foreach (var permission in folder.FolderPermissions)
@@ -246,10 +247,7 @@ namespace NTFSPermissionsAuditor.Models
         {
             lock (streamingLock)
             {
-                if (streamingTransaction == null)
-                {
-                    throw new InvalidOperationException("Streaming save is not started.");
-                }
+                StartStreamingPiece();
 
                 using (SQLiteCommand command = new SQLiteCommand("UPDATE Folders SET Type = @Type WHERE Id = @Id", streamingConn, streamingTransaction))
                 {
@@ -267,10 +265,7 @@ namespace NTFSPermissionsAuditor.Models
         {
             lock (streamingLock)
             {
-                if (streamingTransaction == null)
-                {
-                    throw new InvalidOperationException("Streaming save is not started.");
-                }
+                StartStreamingPiece();
 
                 // insert principal tree data (that means accounts found within this report and not saved with a folder)
                 foreach (AccountData accountDataItem in this._cache.AccountDataCache.Values)
@@ -301,20 +296,41 @@ namespace NTFSPermissionsAuditor.Models
         }
 
         /// <summary>
-        /// Rolls back the open save, so no part of the report stays in the database. Does nothing when no save is open.
+        /// Rolls back the open piece and deletes what the committed ones wrote, so no part of the report stays in the database.
+        /// Does nothing when no save is open.
         /// </summary>
         public void AbortStreamingSave()
         {
             lock (streamingLock)
             {
-                if (streamingTransaction == null)
+                if (streamingConn == null)
                 {
                     return;
                 }
 
                 try
                 {
-                    streamingTransaction.Rollback();
+                    streamingTransaction?.Rollback();
+
+                    // the committed pieces: this report's rows, and its accounts that nothing else uses
+                    using (SQLiteTransaction transaction = streamingConn.BeginTransaction())
+                    using (SQLiteCommand command = new SQLiteCommand(streamingConn))
+                    {
+                        command.Transaction = transaction;
+                        command.Parameters.AddWithValue("@reportId", this.Id);
+                        foreach (string commandText in new[] {
+                            "DELETE FROM Permission WHERE ReportId = @reportId",
+                            "DELETE FROM SharePermissions WHERE ReportId = @reportId",
+                            "DELETE FROM Folders WHERE ReportId = @reportId",
+                            "DELETE FROM AccountData WHERE ReportId = @reportId AND NOT EXISTS (SELECT 1 FROM Permission WHERE AccountDataId = AccountData.Id) " +
+                            "AND NOT EXISTS (SELECT 1 FROM SharePermissions WHERE AccountDataId = AccountData.Id)",
+                            "DELETE FROM Reports WHERE Id = @reportId" })
+                        {
+                            command.CommandText = commandText;
+                            command.ExecuteNonQuery();
+                        }
+                        transaction.Commit();
+                    }
                 }
                 finally
                 {
@@ -327,8 +343,37 @@ namespace NTFSPermissionsAuditor.Models
         // The window program's database; App is looked up only when no location is given
         private static string ApplicationDbLocation() => App.DbLocation;
 
+        // Begins a piece at the first write after a commit
+        private void StartStreamingPiece()
+        {
+            if (streamingConn == null)
+            {
+                throw new InvalidOperationException("Streaming save is not started.");
+            }
+            streamingTransaction ??= streamingConn.BeginTransaction();
+        }
+
+        // The timer's commit; when it fails (the database stays busy) the piece stays open for the next one
+        private void CommitStreamingPiece()
+        {
+            lock (streamingLock)
+            {
+                try
+                {
+                    streamingTransaction?.Commit();
+                    streamingTransaction?.Dispose();
+                    streamingTransaction = null;
+                }
+                catch (SQLiteException)
+                {
+                }
+            }
+        }
+
         private void CloseStreaming()
         {
+            streamingTimer?.Dispose();
+            streamingTimer = null;
             streamingTransaction?.Dispose();
             streamingTransaction = null;
             streamingConn?.Dispose();
