@@ -292,33 +292,38 @@ namespace Syncfusion.Pdf.Tables
             int columns = table.Columns.Count;
             double columnWidth = (page.GetClientSize().Width - location.X) / columns, lineHeight = font.GetHeight();
             double y = location.Y;
-            bool pageHasRows = false;
 
+            // a row whose lines don't fit in what is left of the page goes on over the next page(s)
             void DrawRow(string[] cells, XFont f, XBrush? fill, XBrush textBrush)
             {
                 double clientHeight = page.GetClientSize().Height;
                 var lines = cells.Select(c => Wrap(c, ch => CharWidth(f, ch), columnWidth - 2 * Padding)).ToArray();
-                int maxLines = Math.Max(1, (int)((clientHeight - 2 * Padding) / lineHeight));
-                int rowLines = Math.Min(maxLines, lines.Max(l => l.Count));
-                double height = rowLines * lineHeight + 2 * Padding;
-                if (y + height > clientHeight && (pageHasRows || y > 0))
+                int total = lines.Max(l => l.Count);
+                for (int first = 0; first < total;)
                 {
-                    page = page.Document.Pages.Insert(page.Document.Pages.IndexOf(page) + 1);
-                    y = 0;
+                    int fits = (int)((clientHeight - y - 2 * Padding) / lineHeight);
+                    if (fits < 1 && y > 0)
+                    {
+                        page = page.Document.Pages.Insert(page.Document.Pages.IndexOf(page) + 1);
+                        y = 0;
+                        continue;
+                    }
+                    int rowLines = Math.Min(total - first, Math.Max(1, fits));
+                    double height = rowLines * lineHeight + 2 * Padding;
+                    var gfx = page.Open();
+                    var origin = page.ClientOrigin;
+                    for (int c = 0; c < columns; c++)
+                    {
+                        var cell = new XRect(origin.X + location.X + c * columnWidth, origin.Y + y, columnWidth, height);
+                        if (fill != null) gfx.DrawRectangle(fill, cell);
+                        gfx.DrawRectangle(pen, cell);
+                        for (int l = first; l < Math.Min(first + rowLines, lines[c].Count); l++)
+                            if (lines[c][l].Length > 0)
+                                gfx.DrawString(lines[c][l], f, textBrush, cell.X + Padding, cell.Y + Padding + (l - first) * lineHeight, XStringFormats.TopLeft);
+                    }
+                    y += height;
+                    first += rowLines;
                 }
-                var gfx = page.Open();
-                var origin = page.ClientOrigin;
-                for (int c = 0; c < columns; c++)
-                {
-                    var cell = new XRect(origin.X + location.X + c * columnWidth, origin.Y + y, columnWidth, height);
-                    if (fill != null) gfx.DrawRectangle(fill, cell);
-                    gfx.DrawRectangle(pen, cell);
-                    for (int l = 0; l < Math.Min(rowLines, lines[c].Count); l++)
-                        if (lines[c][l].Length > 0)
-                            gfx.DrawString(lines[c][l], f, textBrush, cell.X + Padding, cell.Y + Padding + l * lineHeight, XStringFormats.TopLeft);
-                }
-                y += height;
-                pageHasRows = true;
             }
 
             if (Style.ShowHeader)
