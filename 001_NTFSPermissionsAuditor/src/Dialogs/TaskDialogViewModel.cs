@@ -22,6 +22,7 @@ namespace NTFSPermissionsAuditor.Dialogs;
 public partial class TaskDialogViewModel : DialogViewModelBase
 {
     private readonly SQLiteDbContext _db;
+    private readonly UserSettingsHelper _settings;
 
     #region Observable Properties
     [ObservableProperty]
@@ -62,9 +63,10 @@ public partial class TaskDialogViewModel : DialogViewModelBase
     [ObservableProperty]
     private string errorMessage = string.Empty;
 
-    public TaskDialogViewModel(ILogger<DialogViewModelBase> logger, SQLiteDbContext dbContext) : base(logger)
+    public TaskDialogViewModel(ILogger<DialogViewModelBase> logger, SQLiteDbContext dbContext, UserSettingsHelper settings) : base(logger)
     {
         _db = dbContext;
+        _settings = settings;
     }
 
     public override bool SaveData(object owner)
@@ -162,6 +164,8 @@ public partial class TaskDialogViewModel : DialogViewModelBase
         SelectedTask = null;
         SelectedTask = new Task();
         SelectedTask.ExportMode = (int)ExportModes.FolderView;
+        SelectedTask.EmailTo = _settings.SMTPDefaultEmailRecipient ?? string.Empty;
+        SelectedTask.CustomEmailBodyText = _settings.CustomEmailBodyText;
 
         var fp = ProfileList?.FirstOrDefault();
         if (fp != null) 
@@ -176,6 +180,7 @@ public partial class TaskDialogViewModel : DialogViewModelBase
     public void EditTask(Task editTask)
     {
         SelectedTask = null;
+        editTask.NameReadOnly = editTask.Id != 0; // the Windows task is found by its name
         SelectedTask = editTask;
 
         OnPropertyChanged(nameof(IsFolderViewMode));

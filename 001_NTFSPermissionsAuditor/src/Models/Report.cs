@@ -101,7 +101,9 @@ namespace NTFSPermissionsAuditor.Models
         /// </summary>
         public int ProfileId { get; set; }
 
-        public Profile Profile { get; set; }
+        private Profile profile;
+
+        public Profile Profile { get => profile; set => SetProperty(ref profile, value); }
 
         /// <summary>
         /// Gets or sets whether this report processed nested group members

@@ -446,9 +446,10 @@ public partial class ReportViewModel : ViewModelBaseWithId
 
     public async Task CompareReportAsync(int firstId, int secondId)
     {
+        Report firstReportDto = null;
         try
         {
-            var firstReportDto = _db.Reports.AsNoTracking().Include(x => x.Profile).FirstOrDefault(x => x.Id == firstId);
+            firstReportDto = _db.Reports.AsNoTracking().Include(x => x.Profile).FirstOrDefault(x => x.Id == firstId);
             ShowChangeReport = false;
             
             if (MenuTextBlock != null)
@@ -516,6 +517,10 @@ public partial class ReportViewModel : ViewModelBaseWithId
         finally
         {
             IsRunning = false;
+            if (MenuTextBlock != null && firstReportDto != null)
+            {
+                MenuTextBlock.Text = firstReportDto.Profile.Name;
+            }
         }
     }
 
@@ -527,11 +532,12 @@ public partial class ReportViewModel : ViewModelBaseWithId
     /// <returns>A task that represents the asynchronous operation.</returns>
     public async Task LoadReportAsync(int reportId)
     {
+        Report reportData = null;
         try
         {
             // Get profile data, but we only need the data for the labels
             // If we load all report data here, it takes much longer and ist not necessary for this current situation
-            Report reportData = _db.Reports.AsNoTracking()
+            reportData = _db.Reports.AsNoTracking()
                 .Include(x => x.Profile)
                     .ThenInclude(p => p.BaseFilterGroup)
                         .ThenInclude(g => g.FilterItems)
@@ -572,6 +578,10 @@ public partial class ReportViewModel : ViewModelBaseWithId
         finally
         {
             IsRunning = false;
+            if (MenuTextBlock != null && reportData != null)
+            {
+                MenuTextBlock.Text = reportData.Profile.Name;
+            }
         }
     }
 
