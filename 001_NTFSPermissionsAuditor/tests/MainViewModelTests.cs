@@ -129,6 +129,23 @@ public sealed class MainViewModelTests : IDisposable
     }
 
     [Fact]
+    public async System.Threading.Tasks.Task Tasks_WithAFreeLicence_ShowTheProOnlyAnswerAndLeaveTheActiveView()
+    {
+        services.GetRequiredService<UserSettingsHelper>().AutoUpdateCheck = false; // no request to the version server
+        var main = Main;
+        dialogs.Answer = DialogResult.Cancel;
+        main.MainFormLoaded = true; // first start without a key: Free
+        Assert.Equal(LicenseInfo.LicenseMode.Free, main.LicenseMode);
+        dialogs.Shown.Clear();
+
+        await main.SwitchActiveActionsAsyncCommand.ExecuteAsync(MainViewModel.TaskListViewModelId);
+
+        Assert.Same(main.HomeViewModel, main.ActiveViewModel);
+        Assert.DoesNotContain(main.ActionViewModels, x => x is TaskListViewModel);
+        Assert.Equal([nameof(IDialogFacade.ShowYesNoQuestionDialog)], dialogs.Shown);
+    }
+
+    [Fact]
     public void DismissLicenseReminder_CountsAndStampsTheDismissal()
     {
         var main = Main;

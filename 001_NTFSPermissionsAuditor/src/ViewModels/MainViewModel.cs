@@ -138,6 +138,11 @@ public partial class MainViewModel : ObservableObject
 
     private async Task SwitchActiveActionsAsync(int viewModelId)
     {
+        if (viewModelId == TaskListViewModelId && !IsPro())
+        {
+            ShowProOnlyMessage("Scheduled tasks are a Pro feature that runs saved audits, exports and e-mails them on a schedule.");
+            return;
+        }
         var viewModel = ActionViewModels.FirstOrDefault(x => x.ViewModelId == viewModelId) ?? GetFixedViewModel(viewModelId);
         if (viewModel == null || viewModel == ActiveViewModel)
         {
