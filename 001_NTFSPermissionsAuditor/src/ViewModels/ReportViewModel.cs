@@ -806,7 +806,7 @@ public partial class ReportViewModel : ViewModelBaseWithId
             {
                 if (streaming)
                 {
-                    // No folders were committed; remove the in-progress report row.
+                    // Remove the in-progress report: its open piece and the folders already committed.
                     SelectedReport.AbortStreamingSave();
                 }
 
