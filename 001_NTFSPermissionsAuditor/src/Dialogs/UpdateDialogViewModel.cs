@@ -86,7 +86,11 @@ public class UpdateDialogViewModel : DialogViewModelBase
 
         if (e.Error != null)
         {
-            throw e.Error;
+            _log.LogError(e.Error, "Update download failed");
+            MessageBox.Show("The update could not be downloaded: " + e.Error.Message, "Update", MessageBoxButton.OK, MessageBoxImage.Warning);
+            IsInstalling = false;
+            CanInstall = true;
+            return;
         }
 
         if (e.Cancelled)

@@ -43,10 +43,10 @@ namespace NTFSPermissionsAuditor.View
                     scheduleMode = true;
                     Logger.CmdMode = true;
                     // The task id is the argument right after the task switch, e.g. "/task 7"
-                    // gives 7. With nothing after the switch it stays -1.
-                    if ((argIndex + 1) < args.Length)
+                    // gives 7. With nothing or no number after the switch it stays -1.
+                    if ((argIndex + 1) < args.Length && int.TryParse(args[(argIndex + 1)], out int id))
                     {
-                        taskId = int.Parse(args[(argIndex + 1)]);
+                        taskId = id;
                     }
                 }
                 argIndex++;

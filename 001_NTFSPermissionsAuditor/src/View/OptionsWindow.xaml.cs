@@ -37,7 +37,6 @@ namespace NTFSPermissionsAuditor.View
         {
             InitializeComponent();
             SkinStorage.SetVisualStyle(this, "Metro");
-            this.DataContext = this;
             this.AutoSave = NTFSPermissionsAuditor.Utils.Options.AutoSaveReports;
             this.GroupMemberState = NTFSPermissionsAuditor.Utils.Options.GetGroupEmptyStatus;
             this.EnableLogging = NTFSPermissionsAuditor.Utils.Logger.LoggerEnabled;
@@ -51,6 +50,7 @@ namespace NTFSPermissionsAuditor.View
             // PasswordBox.Password cannot be bound. The password is copied in here and read back
             // from smtpPwd on save and on test.
             this.smtpPwd.Password = this.SMTPPassword;
+            this.DataContext = this;
 
             this.SaveCommand = new RelayCommand(() =>
             {

@@ -64,7 +64,10 @@ namespace NTFSPermissionsAuditor.View
             client.DownloadFileCompleted -= OnDownloadComplete;
             if (e.Error != null)
             {
-                throw  e.Error;
+                MessageBox.Show("The update could not be downloaded: " + e.Error.Message, "Update", MessageBoxButton.OK, MessageBoxImage.Warning);
+                progressBar.Visibility = Visibility.Collapsed;
+                IsInstalling = false;
+                return;
             }
             if (e.Cancelled)
             { 

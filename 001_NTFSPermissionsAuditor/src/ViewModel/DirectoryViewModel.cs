@@ -118,7 +118,18 @@ namespace NTFSPermissionsAuditor.ViewModel
 
         public string ShareComputers { get; set; }
 
-        public string ShareDomain { get; set; }
+        private string shareDomain;
+        public string ShareDomain
+        {
+            get
+            {
+                return shareDomain;
+            }
+            set
+            {
+                Set(() => ShareDomain, ref shareDomain, value);
+            }
+        }
 
         public ObservableRangeCollection<ShareItem> SharesList { get; set; }
 
@@ -168,9 +179,9 @@ namespace NTFSPermissionsAuditor.ViewModel
 
         public void Reset()
         {
-            folderPath = string.Empty;
-            importPath = string.Empty;
-            SingleMode = true;
+            FolderPath = string.Empty;
+            ImportPath = string.Empty;
+            Mode = 1;
             SharesList.Clear();
         }
 

@@ -872,7 +872,7 @@ namespace NTFSPermissionsAuditor.ViewModel
             {
                 Set(FilterGroupsPropertyName, ref _filterGroups, value);
                 if (selectedProfile != null && _filterGroups != null) {
-                    selectedProfile.BaseFilterGroup = selectedProfile.FilterGroupID > 0 ? FilterGroups.First(x => x.ID == selectedProfile.FilterGroupID) : null;
+                    selectedProfile.BaseFilterGroup = selectedProfile.FilterGroupID > 0 ? FilterGroups.FirstOrDefault(x => x.ID == selectedProfile.FilterGroupID) : null;
                 }
             }
         }
@@ -1941,7 +1941,7 @@ namespace NTFSPermissionsAuditor.ViewModel
 
                     ProgressMessage = "Exporting...";
                     IsProgressCancelEnabled = true;
-                    AuditProgressAnimation = animationTypesList[random.Next(animationTypesList.Count - 1)];
+                    AuditProgressAnimation = animationTypesList[random.Next(animationTypesList.Count)];
                     IsRunning = true;
 
                     ExportGenerator exportGenerator = new ExportGenerator(ChangeReport.ToList(), savePath, token);
@@ -2021,7 +2021,7 @@ namespace NTFSPermissionsAuditor.ViewModel
 
                     ProgressMessage = "Comparing...";
                     IsProgressCancelEnabled = false;
-                    AuditProgressAnimation = animationTypesList[random.Next(animationTypesList.Count - 1)];
+                    AuditProgressAnimation = animationTypesList[random.Next(animationTypesList.Count)];
                     IsRunning = true;
 
                     var firstReport = Report.Load(FirstReport.ReportID);
@@ -2164,7 +2164,7 @@ namespace NTFSPermissionsAuditor.ViewModel
                 try {
                     ProgressMessage = "Clearing...";
                     IsProgressCancelEnabled = false;
-                    AuditProgressAnimation = animationTypesList[random.Next(animationTypesList.Count - 1)];
+                    AuditProgressAnimation = animationTypesList[random.Next(animationTypesList.Count)];
                     IsRunning = true;
 
                     if (SelectedReport != null) {
@@ -2215,7 +2215,7 @@ namespace NTFSPermissionsAuditor.ViewModel
                 try {
                     ProgressMessage = "Filtering...";
                     IsProgressCancelEnabled = false;
-                    AuditProgressAnimation = animationTypesList[random.Next(animationTypesList.Count - 1)];
+                    AuditProgressAnimation = animationTypesList[random.Next(animationTypesList.Count)];
                     IsRunning = true;
 
                     foreach (var folder in SelectedReport.FolderTree) {
@@ -2429,7 +2429,7 @@ namespace NTFSPermissionsAuditor.ViewModel
             Logger.WriteInfoLog("Export: " + exportMode + " " + exportFormat + " " + savePathCmd);
 
             if (exportMode == EXPORT_MODE_USERS && !PrincipalViewPrepared) {
-                PreparePrincipalView(true, exportMode, exportFormat);
+                PreparePrincipalView(true, exportMode, exportFormat, savePathCmd, task);
                 return;
             } else {
                 if (!ScheduleMode) {
@@ -2496,7 +2496,7 @@ namespace NTFSPermissionsAuditor.ViewModel
 
                     ProgressMessage = "Exporting...";
                     IsProgressCancelEnabled = true;
-                    AuditProgressAnimation = animationTypesList[random.Next(animationTypesList.Count - 1)];
+                    AuditProgressAnimation = animationTypesList[random.Next(animationTypesList.Count)];
                     IsRunning = true;
 
                     ExportGenerator exportGenerator = new ExportGenerator(SelectedReport, savePath, exportMode == EXPORT_MODE_FOLDERS, exportMode == EXPORT_MODE_USERS, IsProVersion, Options.ColumnSettings, token);
@@ -2588,7 +2588,7 @@ namespace NTFSPermissionsAuditor.ViewModel
 
                     ProgressMessage = "Exporting...";
                     IsProgressCancelEnabled = false;
-                    AuditProgressAnimation = animationTypesList[random.Next(animationTypesList.Count - 1)];
+                    AuditProgressAnimation = animationTypesList[random.Next(animationTypesList.Count)];
                     IsRunning = true;
 
                     ExportFormats exportFormat = (ExportFormats)exportFormatInt;
@@ -2741,7 +2741,7 @@ namespace NTFSPermissionsAuditor.ViewModel
                 ClearProgressLogs();
                 ClearSelectedReport();
 
-                AuditProgressAnimation = animationTypesList[random.Next(animationTypesList.Count - 1)];
+                AuditProgressAnimation = animationTypesList[random.Next(animationTypesList.Count)];
 
                 StartTime = DateTime.Now.ToString("HH:mm:ss");
                 ShowReportTimes = true;
@@ -2755,6 +2755,9 @@ namespace NTFSPermissionsAuditor.ViewModel
                     Report report = null;
                     try {
                         report = Report.Load(reportHistory.ReportID);
+                    } catch (Exception ex) {
+                        ExceptionHelperLog.Log(ex, "Error while loading report.");
+                        AddErrorLog(new ErrorLog(ex, string.Empty, "Error while loading report"));
                     } finally {
                         SelectedReport = report;
                         IsRunning = false;
@@ -2819,8 +2822,10 @@ namespace NTFSPermissionsAuditor.ViewModel
         public void CancelReport()
         {
             if (IsRunning) {
-                tokenSource.Cancel();
-                SelectedReport.State = Report.ReportState.Cancelling;
+                tokenSource?.Cancel();
+                if (SelectedReport != null) {
+                    SelectedReport.State = Report.ReportState.Cancelling;
+                }
                 RaisePropertyChanged("ReportState");
                 ProgressMessage = "Cancelling...";
             }
@@ -3003,7 +3008,7 @@ namespace NTFSPermissionsAuditor.ViewModel
                     RaisePropertyChanged("ReportState");
                 });
 
-                AuditProgressAnimation = animationTypesList[random.Next(animationTypesList.Count - 1)];
+                AuditProgressAnimation = animationTypesList[random.Next(animationTypesList.Count)];
                 ProgressMessage = "Auditing...";
 
                 IsRunning = true;
@@ -3057,9 +3062,9 @@ namespace NTFSPermissionsAuditor.ViewModel
                         foreach (Task<Folder> result in tasks) {
                             if (!result.IsCanceled && !result.IsFaulted && result.Result != null) {
                                 
-                                DispatcherHelper.CheckBeginInvokeOnUI(() => {              
+                                DispatcherHelper.RunAsync(() => {              
                                     SelectedReport.FolderTree.InsertSorted(result.Result, comparer);
-                                });
+                                }).Wait();
                             }
                         }
                     }
@@ -3149,7 +3154,7 @@ namespace NTFSPermissionsAuditor.ViewModel
         }
         #endregion
         #region Report Views
-        public void PreparePrincipalView(bool callExport = false, int exportMode = 0, ExportFormats exportFormat = ExportFormats.CSV)
+        public void PreparePrincipalView(bool callExport = false, int exportMode = 0, ExportFormats exportFormat = ExportFormats.CSV, string savePathCmd = "", Model.Task task = null)
         {
             if (!PrincipalViewPrepared) {
                 PrincipalViewPrepared = true;
@@ -3168,7 +3173,7 @@ namespace NTFSPermissionsAuditor.ViewModel
 
                         ProgressMessage = "Preparing account view...";
                         IsProgressCancelEnabled = false;
-                        AuditProgressAnimation = animationTypesList[random.Next(animationTypesList.Count - 1)];
+                        AuditProgressAnimation = animationTypesList[random.Next(animationTypesList.Count)];
                         IsRunning = true;
 
                         resultDictionary = new Dictionary<string, AccountData>();
@@ -3200,7 +3205,7 @@ namespace NTFSPermissionsAuditor.ViewModel
 
                         if (callExport) {                    
                             DispatcherHelper.CheckBeginInvokeOnUI(() => {                   
-                                ExportReport(exportMode, exportFormat);
+                                ExportReport(exportMode, exportFormat, savePathCmd, task);
                             });   
                         }
                     }

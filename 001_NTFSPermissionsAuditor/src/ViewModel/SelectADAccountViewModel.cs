@@ -364,11 +364,12 @@ namespace NTFSPermissionsAuditor.ViewModel
                 else
                 {
                     MultiResults = true;
-                    MultiAccounts = new ObservableCollection<AccountData>();
+                    var accounts = new ObservableCollection<AccountData>();
                     foreach(AccountData accData in foundAccounts)
                     {
-                        MultiAccounts.Add(accData);
+                        accounts.Add(accData);
                     }
+                    MultiAccounts = accounts;
                     ADAccountName = string.Empty;
                 }
             }
