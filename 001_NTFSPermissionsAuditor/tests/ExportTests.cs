@@ -178,6 +178,44 @@ public sealed class ExportTests : IDisposable
         }
     }
 
+    // An account's display name and description holding double quotes and a comma: the CSV doubles the quotes, so a
+    // CSV reader reads each row with its columns and the text as it was, in the folder view and in the account view
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task Csv_DoublesQuotesInAccountText(bool folderView)
+    {
+        var report = PermissionReport();
+        var jane = report._cache.AccountDataCache["S-1-5-21-1-2-3-1102"];
+        jane.DisplayName = "Jane \"JJ\" Doe";
+        jane.Description = "Finance, \"core\" team";
+        report.Id = 0;
+        report.FolderTree[0].FolderPermissions.Clear();
+        if (!folderView)
+        {
+            report.PrincipalTree.AddRange(await new PrincipalViewGenerator(NullLogger<PrincipalViewGenerator>.Instance).PreparePrincipalView(report), false);
+        }
+        var path = Path.Combine(dir, "Report.csv");
+        var generator = NewGenerator();
+
+        generator.Init(report, path, folderView, !folderView, true, null, CancellationToken.None, new Profile(), DbLocation, false);
+        Assert.True(generator.Export(ExportFormats.CSV));
+
+        using var parser = new Microsoft.VisualBasic.FileIO.TextFieldParser(path) { HasFieldsEnclosedInQuotes = true };
+        parser.SetDelimiters(",");
+        var header = parser.ReadFields()!;
+        var rows = new List<string[]>();
+        while (!parser.EndOfData)
+        {
+            rows.Add(parser.ReadFields()!);
+        }
+        Assert.Equal(4, rows.Count);
+        Assert.All(rows, r => Assert.Equal(header.Length, r.Length));
+        var janeRow = Assert.Single(rows, r => r[Array.IndexOf(header, "Account Name")] == @"CONTOSO\jane");
+        Assert.Equal(("Jane \"JJ\" Doe", "Finance, \"core\" team", "Write"),
+                     (janeRow[Array.IndexOf(header, "Display Name")], janeRow[Array.IndexOf(header, "Description")], janeRow[Array.IndexOf(header, "Basic Permissions")]));
+    }
+
     // A condition on the account name, applied as ReportViewModel applies the profile's base filter to a loaded report
     // (non-matching folders removed) or a quick filter chosen in the report tab; the export leaves out what doesn't match
     [Theory]
@@ -381,9 +419,10 @@ public sealed class ExportTests : IDisposable
         }
     }
 
-    // Excel + folder view + Pro + "split by top folder": one file per top folder, named after it; otherwise one file
+    // Excel + folder view + Pro + "split by top folder": one file per top folder, named after it, and the chosen file for
+    // the root folders themselves; otherwise one file
     [Theory]
-    [InlineData(true, new[] { "FolderPermissionReport_Finance.xlsx", "FolderPermissionReport_HR.xlsx" })]
+    [InlineData(true, new[] { "FolderPermissionReport_Finance.xlsx", "FolderPermissionReport_HR.xlsx", "FolderPermissionReport.xlsx" })]
     [InlineData(false, new[] { "FolderPermissionReport.xlsx" })]
     public void FolderView_Excel_SplitsByTopFolder(bool isProVersion, string[] expectedFiles)
     {
@@ -402,6 +441,25 @@ public sealed class ExportTests : IDisposable
             using var book = new XLWorkbook(file);
             Assert.Equal("Folder Name", book.Worksheet("Folder View").Cell(1, 1).GetString());
         }
+    }
+
+    // Split by top folder: each permission lands in one file; the roots' own ones, those of a root without
+    // subfolders too, in the chosen file
+    [Fact]
+    public void FolderView_Excel_SplitByTopFolder_KeepsTheRootsOwnPermissions()
+    {
+        settings.ExportSplitByTopFolder = true;
+        var report = PermissionReport();
+        var archive = Dir(@"D:\Archive");
+        archive.FolderPermissions.Add(Perm(report, 2, ModifyAce));
+        report.FolderTree.Add(archive);
+
+        ExportFolderView(report, ExportFormats.Excel);
+
+        var files = Directory.GetFiles(dir, "*.xlsx").Order(StringComparer.Ordinal).ToList();
+        Assert.Equal(new[] { "FolderPermissionReport.xlsx", "FolderPermissionReport_Finance.xlsx", "FolderPermissionReport_HR.xlsx" }, files.Select(Path.GetFileName));
+        Assert.Equal(PermissionRows.Take(1).Append((@"D:\Archive", @"CONTOSO\Finance", "Allow", "Modify", "This folder, subfolders and files", "No")).Concat(PermissionRows.Skip(1)),
+                     files.SelectMany(Rows).Select(r => (r["Path"], r["Account Name"], r["Access Type"], r["Basic Permissions"], r["Applies To"], r["Inherited"])));
     }
 
     // ReportViewModel.DoExportNIS2ReportAsync: Init with neither view, then Export(NIS2ComplianceReport)

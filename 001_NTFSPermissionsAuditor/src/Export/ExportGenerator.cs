@@ -140,6 +140,8 @@ namespace NTFSPermissionsAuditor.Export
         // When splitting the XLSX export by top-level folder, holds the folders of the current part:
         // "this folder's own permissions plus everything under that folder". Null = export the whole tree.
         private List<Folder> splitSubtree;
+        // True while the split XLSX export writes the root folders' own permissions without their subfolders.
+        private bool splitRootsOnly;
         private Report reportData;
         private bool folderView;
         private bool principalView;
@@ -437,7 +439,7 @@ namespace NTFSPermissionsAuditor.Export
                 {
                     streamWriter.Write("\"" + item.TypeText + "\"");
                     streamWriter.Write(",\"" + item.FolderPath + "\"");
-                    streamWriter.Write(",\"" + item.Changes + "\"");
+                    streamWriter.Write(",\"" + item.Changes?.Replace("\"", "\"\"") + "\"");
                     streamWriter.WriteLine();
                 }
 
@@ -667,8 +669,8 @@ namespace NTFSPermissionsAuditor.Export
 
         /// <summary>
         /// Exports the report to XLSX split by top-level folder: each top folder plus its whole subtree
-        /// goes to its own file (named after the top folder). If the report has no top-level folders, it
-        /// falls back to a single normal export to the user-chosen file name.
+        /// goes to its own file (named after the top folder). The root folders' own permissions go to the
+        /// user-chosen file name; if the report has no top-level folders, that file holds the whole tree.
         /// </summary>
         private bool ExportXLSXSplit()
         {
@@ -711,9 +713,22 @@ namespace NTFSPermissionsAuditor.Export
                         splitCount++;
                     }
                 }
+
+                // The root folders' own permissions, roots without subfolders included, go to the user-chosen file name.
+                if (splitCount > 0)
+                {
+                    splitSubtree = null;
+                    splitRootsOnly = true;
+                    savePath = originalSavePath;
+                    if (!ExportXLSX())
+                    {
+                        allSucceeded = false;
+                    }
+                }
             }
             finally
             {
+                splitRootsOnly = false;
                 splitSubtree = null;
                 savePath = originalSavePath;
             }
@@ -1378,7 +1393,8 @@ namespace NTFSPermissionsAuditor.Export
                         }
                         cancellationToken.ThrowIfCancellationRequested();
 
-                        metaRowIndex = FillXLSXRecursive(workbook, ref migrantRange, rootFolder, metaRowIndex);
+                        if (!splitRootsOnly)
+                            metaRowIndex = FillXLSXRecursive(workbook, ref migrantRange, rootFolder, metaRowIndex);
                     }
                 }
 
@@ -1474,8 +1490,8 @@ namespace NTFSPermissionsAuditor.Export
                 if (!_userSettings.ImproveExportPerformance)
                 {
                     WeakReferenceMessenger.Default.Send(new ProgressStatusMessage("Formatting and saving...", PROGRESS_STATUS));
-                    var wsCount = workbook.Worksheets.Count;
-                    var splitData = (workbook.Worksheets.Count > 1 && !_userSettings.ExportIncludeMembers) || (workbook.Worksheets.Count > 2 && _userSettings.ExportIncludeMembers);
+                    var wsCount = workbook.Worksheets.Count - (_userSettings.ExportIncludeMembers && isGetGroupMembersEnabled ? 1 : 0); // data sheets only
+                    var splitData = wsCount > 1;
                     var wsIndex = 1;
                     var stopLoop = wsCount;
 
@@ -1982,11 +1998,11 @@ namespace NTFSPermissionsAuditor.Export
             {
                 if (isFirstRow)
                 {
-                    streamWriter.Write("\"" + GetColumnValue(column, folder, folderPermission) + "\"");
+                    streamWriter.Write("\"" + GetColumnValue(column, folder, folderPermission)?.Replace("\"", "\"\"") + "\"");
                 }
                 else
                 {
-                    streamWriter.Write(",\"" + GetColumnValue(column, folder, folderPermission) + "\"");
+                    streamWriter.Write(",\"" + GetColumnValue(column, folder, folderPermission)?.Replace("\"", "\"\"") + "\"");
                 }
                 return false;
             }
@@ -1999,11 +2015,11 @@ namespace NTFSPermissionsAuditor.Export
             {
                 if (isFirstRow)
                 {
-                    streamWriter.Write("\"" + GetColumnValue(column, folderLight, accountData) + "\"");
+                    streamWriter.Write("\"" + GetColumnValue(column, folderLight, accountData)?.Replace("\"", "\"\"") + "\"");
                 }
                 else
                 {
-                    streamWriter.Write(",\"" + GetColumnValue(column, folderLight, accountData) + "\"");
+                    streamWriter.Write(",\"" + GetColumnValue(column, folderLight, accountData)?.Replace("\"", "\"\"") + "\"");
                 }
                 return false;
             }
