@@ -139,7 +139,7 @@ namespace NTFSPermissionsAuditor.ViewModels
                     // report serves as both sides of the comparison.
                     if (lastReportId == -1)
                         lastReportId = SelectedReport.Id;
-                    await CompareReportAsync(lastReportId, SelectedReport.Id, task);
+                    res = await CompareReportAsync(lastReportId, SelectedReport.Id, task);
                 }
                 else //Export
                 {
@@ -490,10 +490,11 @@ namespace NTFSPermissionsAuditor.ViewModels
             {
                 _export.InitChanges(ChangeReport.ToList(), savePath, token, true);
                 exported = _export.ExportChangeReport(exportFormat);
-                return 0;
+                return exported ? 0 : 100;
             }
             catch (AggregateException exportEx)
             {
+                errorSB.AppendLine(exportEx.Message);
                 foreach (var innerEx in exportEx.InnerExceptions)
                 {
                     if (innerEx is TaskCanceledException)
@@ -513,7 +514,7 @@ namespace NTFSPermissionsAuditor.ViewModels
                         _log.LogError(innerEx, "Exception: " + innerEx.GetType().Name);
                     }
                 }
-                return 0;
+                return 100;
             }
             catch (Exception ex)
             {
@@ -714,6 +715,7 @@ namespace NTFSPermissionsAuditor.ViewModels
             }
             catch (AggregateException exportEx)
             {
+                errorSB.AppendLine(exportEx.Message);
                 foreach (var innerEx in exportEx.InnerExceptions)
                 {
                     if (innerEx is TaskCanceledException)
@@ -733,7 +735,7 @@ namespace NTFSPermissionsAuditor.ViewModels
                         _log.LogError(innerEx, "Exception: " + innerEx.GetType().Name);
                     }
                 }
-                return 0;
+                return 100;
             }
             catch (Exception ex)
             {
