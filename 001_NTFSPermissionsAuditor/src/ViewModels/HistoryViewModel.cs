@@ -128,6 +128,11 @@ public partial class HistoryViewModel : ViewModelBaseWithId
         {
             int rhv = DeleteReportHistory1YearOld();
             DeletedItemsCount = $"Deleted: {rhv}";
+            if (rhv > 0)
+            {
+                // reload history data
+                ReloadReportHistoryData();
+            }
         }
     }
 
@@ -145,6 +150,11 @@ public partial class HistoryViewModel : ViewModelBaseWithId
         {
             int rhv = DeleteReportHistory2YearOld();
             DeletedItemsCount = $"Deleted: {rhv}";
+            if (rhv > 0)
+            {
+                // reload history data
+                ReloadReportHistoryData();
+            }
         }
     }
 
@@ -494,6 +504,7 @@ public partial class HistoryViewModel : ViewModelBaseWithId
         catch (Exception ex)
         {
             _log.LogError(ex, "DeleteReportHistory. Problems while deleting data.");
+            _ = MessageBox.Show("The audit report could not be deleted: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
 
         }
         return result;

@@ -398,6 +398,10 @@ public partial class ReportViewModel : ViewModelBaseWithId
             {
                 result = new ExportResult();
             }
+            else
+            {
+                result = new ExportResult("NIS2 report export failed!");
+            }
         }
         catch (OperationCanceledException)
         {
@@ -574,6 +578,7 @@ public partial class ReportViewModel : ViewModelBaseWithId
         catch (Exception e)
         {
             _log.LogError(e, "Failed to load report from DB");
+            MessageBox.Show("Failed to load the report.\n\n" + e.Message, "Load Error", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
         finally
         {
@@ -784,6 +789,11 @@ public partial class ReportViewModel : ViewModelBaseWithId
         catch (System.OperationCanceledException)
         {
             _log.LogDebug("Audit cancelled by user.");
+        }
+        catch (Exception ex)
+        {
+            // await rethrows a faulted audit task's own exception, not an AggregateException
+            _log.LogError(ex, $"Exception: {ex.GetType().Name}");
         }
         finally
         {
@@ -1201,6 +1211,10 @@ public partial class ReportViewModel : ViewModelBaseWithId
             {
                 result = new ExportResult();
             }
+            else
+            {
+                result = new ExportResult("Export failed!");
+            }
         }
         catch (OperationCanceledException)
         {
@@ -1260,6 +1274,8 @@ public partial class ReportViewModel : ViewModelBaseWithId
         catch (Exception ex)
         {
             _log.LogError(ex, "An error occurred while preparing the principal view.");
+            PrincipalViewPrepared = false;
+            callExport = false;
         }
         finally
         {
