@@ -180,6 +180,7 @@ public sealed class ExportTests : IDisposable
 
     // An account's display name and description holding double quotes and a comma: the CSV doubles the quotes, so a
     // CSV reader reads each row with its columns and the text as it was, in the folder view and in the account view
+    // (the root's own permission left out, as in AccountView_ListsEachAccountWithItsFolders)
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
