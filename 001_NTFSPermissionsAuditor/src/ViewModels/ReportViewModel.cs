@@ -356,7 +356,7 @@ public partial class ReportViewModel : ViewModelBaseWithId
             ShowReportTimes = true;
             ProgressMessage = "Generating NIS2 compliance report...";
             IsProgressCancelEnabled = true;
-            AuditProgressAnimation = animationTypesList[random.Next(animationTypesList.Count - 1)];
+            AuditProgressAnimation = animationTypesList[random.Next(animationTypesList.Count)];
             IsRunning = true;
 
             var colSettings = _settings.ExportColumnSettings;
@@ -465,7 +465,7 @@ public partial class ReportViewModel : ViewModelBaseWithId
             ShowProfileInfo = false;
             ProgressMessage = "Comparing...";
             IsProgressCancelEnabled = false;
-            AuditProgressAnimation = animationTypesList[random.Next(animationTypesList.Count - 1)];
+            AuditProgressAnimation = animationTypesList[random.Next(animationTypesList.Count)];
             IsRunning = true;
 
             ClearProgressLogs();
@@ -552,7 +552,7 @@ public partial class ReportViewModel : ViewModelBaseWithId
                 MenuTextBlock.Text = reportData.Profile.Name + " [Loading]";
             }
 
-            AuditProgressAnimation = animationTypesList[random.Next(animationTypesList.Count - 1)];
+            AuditProgressAnimation = animationTypesList[random.Next(animationTypesList.Count)];
             ProgressMessage = "Loading...";
             IsRunning = true;
             Report report = await Report.LoadAsync(reportId, App.DbLocation);
@@ -679,7 +679,7 @@ public partial class ReportViewModel : ViewModelBaseWithId
             MenuTextBlock.Text = SelectedProfile.Name + " [" + SelectedReport.State.ToString() + "]";
         }
 
-        AuditProgressAnimation = animationTypesList[random.Next(animationTypesList.Count - 1)];
+        AuditProgressAnimation = animationTypesList[random.Next(animationTypesList.Count)];
         ProgressMessage = "Auditing...";
         IsRunning = true;
 
@@ -1169,7 +1169,7 @@ public partial class ReportViewModel : ViewModelBaseWithId
             ShowReportTimes = true;
             ProgressMessage = "Exporting...";
             IsProgressCancelEnabled = true;
-            AuditProgressAnimation = animationTypesList[random.Next(animationTypesList.Count - 1)];
+            AuditProgressAnimation = animationTypesList[random.Next(animationTypesList.Count)];
             IsRunning = true;
 
             var colSettings = _settings.ExportColumnSettings;
@@ -1259,7 +1259,7 @@ public partial class ReportViewModel : ViewModelBaseWithId
 
         ProgressMessage = "Preparing account view...";
         IsProgressCancelEnabled = false;
-        AuditProgressAnimation = animationTypesList[random.Next(animationTypesList.Count - 1)];
+        AuditProgressAnimation = animationTypesList[random.Next(animationTypesList.Count)];
         IsRunning = true;
 
         try
@@ -1363,7 +1363,7 @@ public partial class ReportViewModel : ViewModelBaseWithId
             ShowReportTimes = true;
             ProgressMessage = "Exporting...";
             IsProgressCancelEnabled = true;
-            AuditProgressAnimation = animationTypesList[random.Next(animationTypesList.Count - 1)];
+            AuditProgressAnimation = animationTypesList[random.Next(animationTypesList.Count)];
             IsRunning = true;
 
             var exportGenerator = App.ServiceProvider.GetRequiredService<ExportGenerator>();
@@ -1469,7 +1469,7 @@ public partial class ReportViewModel : ViewModelBaseWithId
             {
                 ProgressMessage = "Filtering...";
                 IsProgressCancelEnabled = false;
-                AuditProgressAnimation = animationTypesList[random.Next(animationTypesList.Count - 1)];
+                AuditProgressAnimation = animationTypesList[random.Next(animationTypesList.Count)];
                 IsRunning = true;
                 foreach (var folder in SelectedReport.FolderTree)
                 {
@@ -1535,7 +1535,7 @@ public partial class ReportViewModel : ViewModelBaseWithId
             {
                 ProgressMessage = "Clearing...";
                 IsProgressCancelEnabled = false;
-                AuditProgressAnimation = animationTypesList[random.Next(animationTypesList.Count - 1)];
+                AuditProgressAnimation = animationTypesList[random.Next(animationTypesList.Count)];
                 IsRunning = true;
                 // Stelle sicher, dass SelectedReport nicht null ist, falls ein Bericht geladen ist
                 if (SelectedReport != null)
