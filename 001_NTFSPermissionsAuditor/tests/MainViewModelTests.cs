@@ -166,26 +166,12 @@ public sealed class MainViewModelTests : IDisposable
         Assert.Equal(DbMigrateStates.NotFound, Main.MigrateOldDatabase());
         var settings = services.GetRequiredService<UserSettingsHelper>();
         settings.OldDbMigrateState = DbMigrateStates.AskLater;
-        using (var conn = new System.Data.SQLite.SQLiteConnection("Data Source=" + Path.Combine(VersionUtils.GetLocalAppDataFolder(), "NTFSPermissionsAuditor.db")))
-        {
-            conn.Open();
-            using var cmd = conn.CreateCommand();
-            cmd.CommandText = @"
-CREATE TABLE PROFILE(ID, NAME, ALT_ENABLED, ALT_USERNAME, ALT_PASSWORD, GET_MEMBERS, GET_NESTED_MEMBERS, LAST_DIRECTORY, FILTER_GROUP_ID,
-  EXCLUDE_SYS_DIR, EXCLUDE_REPARSE, LIMIT_DEPTH, LIMIT_DEPTH_LEVEL, EXCLUDE_DISABLED, EXCLUDE_UNRESOLVED, EXCLUDE_GROUPS_FROM_XLSX_EXPORT);
-CREATE TABLE PROFILE_DIRECTORIES(ID, PROFILE_ID, DIRECTORY_PATH, IS_SELECTED);
-CREATE TABLE PROFILE_EXCLUDES(ID, PROFILE_ID, EXCLUDE_TYPE, EXCLUDE_VALUE, EXCLUDE_SID_VALUE, EXCLUDE_DEPTH_LIMIT);
-CREATE TABLE FILTER_GROUPS(ID, NAME);
-CREATE TABLE FILTER_ITEMS(ID, FIELD, OPERATION, VALUE, FILTER_LINK, FILTER_GROUP_ID);
-CREATE TABLE TASKS(ID, NAME, PROFILE_ID, EXPORT_FORMAT, EXPORT_MODE, EXPORT_PATH, EMAIL_TO, TASK_MODE, EMAIL_IF_HAVE_CHANGES, TASK_USER_MODE,
-  CUSTOM_EMAIL_BODY_TEXT, EMAIL_TO_ROOT_OWNER);
+        WriteOldDatabase(@"
 INSERT INTO FILTER_GROUPS VALUES (3, 'Admins');
 INSERT INTO PROFILE VALUES (7, 'File server', 0, '', '', 1, 0, 'D:\', 3, 1, 1, 1, 4, 0, 0, 0);
 INSERT INTO PROFILE_DIRECTORIES VALUES (1, 7, '\\srv\data', 1);
 INSERT INTO PROFILE_EXCLUDES VALUES (1, 7, 2, 'temp', NULL, 0), (2, 7, 3, 'CORP\guest', 'S-1-5-21-1-2-3-501', 0);
-INSERT INTO TASKS VALUES (1, 'Nightly', 7, 1, 2, 'D:\reports', 'it@example.com', 1, 0, 1, '', 0);";
-            cmd.ExecuteNonQuery();
-        }
+INSERT INTO TASKS VALUES (1, 'Nightly', 7, 1, 2, 'D:\reports', 'it@example.com', 1, 0, 1, '', 0);");
 
         dialogs.Answer = DialogResult.Yes;
         Assert.Equal(DbMigrateStates.MigrationDone, Main.MigrateOldDatabase());
@@ -201,6 +187,47 @@ INSERT INTO TASKS VALUES (1, 'Nightly', 7, 1, 2, 'D:\reports', 'it@example.com',
             profile.ExcludedItems.OrderBy(x => x.Type).Select(x => (x.Type, x.Value)));
         var task = db.Tasks.Single();
         Assert.Equal(("Nightly", profile.Id, 2, "D:\\reports"), (task.Name, task.ProfileId, task.ExportMode, task.ExportPath));
+    }
+
+    [Fact]
+    public void OldDatabase_KeepsPasswordAndTaskMode_AndGetsPastAMissingFilterGroupOrProfile()
+    {
+        var settings = services.GetRequiredService<UserSettingsHelper>();
+        settings.OldDbMigrateState = DbMigrateStates.AskLater;
+        WriteOldDatabase(@"
+INSERT INTO PROFILE VALUES (7, 'File server', 1, 'CORP\auditor', '" + Crypto.Encrypt("S3cret!") + @"', 1, 0, 'D:\', -1, 1, 1, 0, 0, 0, 0, 0);
+INSERT INTO PROFILE VALUES (8, 'Web server', 0, '', '', 1, 0, 'E:\', 9, 1, 1, 0, 0, 0, 0, 0);
+INSERT INTO TASKS VALUES (1, 'Changes', 7, 1, 2, 'D:\reports', 'it@example.com', 2, 0, 1, '', 0);
+INSERT INTO TASKS VALUES (2, 'Orphan', 5, 1, 2, 'D:\reports', 'it@example.com', 1, 0, 1, '', 0);");
+
+        dialogs.Answer = DialogResult.Yes;
+        Assert.Equal(DbMigrateStates.MigrationDone, Main.MigrateOldDatabase());
+
+        var db = services.GetRequiredService<SQLiteDbContext>();
+        var profiles = db.Profiles.OrderBy(x => x.Name).ToList();
+        Assert.Equal(new[] { "File server", "Web server" }, profiles.Select(x => x.Name));
+        Assert.Equal((true, @"CORP\auditor", "S3cret!"), (profiles[0].UseAltCredentials, profiles[0].AltUsername, profiles[0].AltPassword));
+        Assert.Null(profiles[1].FilterGroupID);
+        var task = db.Tasks.Single();
+        Assert.Equal(("Changes", profiles[0].Id, Enums.TaskMode.ChangeMode), (task.Name, task.ProfileId, task.TaskMode));
+    }
+
+    /// <summary>Writes an old version's database, with its tables and the given rows, where DBHelper looks for it.</summary>
+    private static void WriteOldDatabase(string rows)
+    {
+        using var conn = new System.Data.SQLite.SQLiteConnection("Data Source=" + Path.Combine(VersionUtils.GetLocalAppDataFolder(), "NTFSPermissionsAuditor.db"));
+        conn.Open();
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = @"
+CREATE TABLE PROFILE(ID, NAME, ALT_ENABLED, ALT_USERNAME, ALT_PASSWORD, GET_MEMBERS, GET_NESTED_MEMBERS, LAST_DIRECTORY, FILTER_GROUP_ID,
+  EXCLUDE_SYS_DIR, EXCLUDE_REPARSE, LIMIT_DEPTH, LIMIT_DEPTH_LEVEL, EXCLUDE_DISABLED, EXCLUDE_UNRESOLVED, EXCLUDE_GROUPS_FROM_XLSX_EXPORT);
+CREATE TABLE PROFILE_DIRECTORIES(ID, PROFILE_ID, DIRECTORY_PATH, IS_SELECTED);
+CREATE TABLE PROFILE_EXCLUDES(ID, PROFILE_ID, EXCLUDE_TYPE, EXCLUDE_VALUE, EXCLUDE_SID_VALUE, EXCLUDE_DEPTH_LIMIT);
+CREATE TABLE FILTER_GROUPS(ID, NAME);
+CREATE TABLE FILTER_ITEMS(ID, FIELD, OPERATION, VALUE, FILTER_LINK, FILTER_GROUP_ID);
+CREATE TABLE TASKS(ID, NAME, PROFILE_ID, EXPORT_FORMAT, EXPORT_MODE, EXPORT_PATH, EMAIL_TO, TASK_MODE, EMAIL_IF_HAVE_CHANGES, TASK_USER_MODE,
+  CUSTOM_EMAIL_BODY_TEXT, EMAIL_TO_ROOT_OWNER);" + rows;
+        cmd.ExecuteNonQuery();
     }
 
     /// <summary>Answers every dialog with <see cref="Answer"/> and records which were shown.</summary>

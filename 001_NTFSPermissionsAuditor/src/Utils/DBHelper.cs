@@ -89,7 +89,7 @@ namespace NTFSPermissionsAuditor.Utils
                 if (!localDBExists)
                 {
                     localDBExists = File.Exists(Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), DBFilePath));
-                    connectionDBPath = DBFilePath;
+                    connectionDBPath = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), DBFilePath);
                 }
             }
 
@@ -509,6 +509,7 @@ namespace NTFSPermissionsAuditor.Utils
                 if (dbConnection.IsReadOnly(null))
                 {
                     GlobalLogger.LogDebug("Database is in ReadOnly mode.");
+                    dbConnection.Close();
                     return false;
                 }
                 {
@@ -588,6 +589,7 @@ namespace NTFSPermissionsAuditor.Utils
             }
             catch (Exception ex)
             {
+                dbConnection.Close();
                 _log.LogError(ex, "Problems while reading profiles from DB. SQl: " + sql);
                 throw new ApplicationException("Unexpected database error!", ex);
             }
@@ -619,6 +621,7 @@ namespace NTFSPermissionsAuditor.Utils
             }
             catch (Exception ex)
             {
+                dbConnection.Close();
                 _log.LogError(ex, "Problems while reading profiles from DB. SQl: " + sql);
                 throw new ApplicationException("Unexpected database error!", ex);
             }
@@ -651,6 +654,7 @@ namespace NTFSPermissionsAuditor.Utils
             }
             catch (Exception ex)
             {
+                dbConnection.Close();
                 _log.LogError(ex, "Problems while reading profiles from DB. SQl: " + sql);
                 throw new ApplicationException("Unexpected database error!", ex);
             }
@@ -709,6 +713,7 @@ namespace NTFSPermissionsAuditor.Utils
             }
             catch (Exception ex)
             {
+                dbConnection.Close();
                 _log.LogError(ex, "Problems while reading tasks from DB. SQl: " + sql);
                 throw new ApplicationException("Unexpected database error!", ex);
             }
@@ -762,13 +767,14 @@ namespace NTFSPermissionsAuditor.Utils
                     LimitDepth = profile.LimitDepth,
                     LimitDepthLevel = profile.LimitDepthLevel,
                     UseAltCredentials = profile.UseAltCredentials,
-                    AltUsername = profile.AltUsername
+                    AltUsername = profile.AltUsername,
+                    AltPassword = profile.AltPassword
                 };
 
                 if (profile.FilterGroupID > 0)
                 {
                     var fg = filterGroups.FirstOrDefault(x => x.ID == profile.FilterGroupID);
-                    p.FilterGroupID = fg.NewID;
+                    p.FilterGroupID = fg?.NewID;
                 }
 
                 foreach (var d in profile.Directories)
@@ -814,7 +820,7 @@ namespace NTFSPermissionsAuditor.Utils
 
         public void MigrateTasks()
         {
-            foreach (var oldTask in taskList)
+            foreach (var oldTask in taskList.Where(x => profileList.Any(p => p.ID == x.ProfileID)))
             {
                 var t = new NTFSPermissionsAuditor.Models.Task()
                 {
@@ -830,7 +836,8 @@ namespace NTFSPermissionsAuditor.Utils
                     StartDate = oldTask.StartDate,
                     DailyInterval = oldTask.DailyInterval,
                     RunAsUsername = oldTask.RunAsUsername,
-                    TaskUserMode = oldTask.TaskUserMode
+                    TaskUserMode = oldTask.TaskUserMode,
+                    TaskMode = oldTask.TaskMode
                 };
 
                 _db.Tasks.Add(t);
