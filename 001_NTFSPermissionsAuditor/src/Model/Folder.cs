@@ -291,7 +291,7 @@ namespace NTFSPermissionsAuditor.Model
                     new SQLiteParameter("@REPORT_ID", reportID),
                     new SQLiteParameter("@NAME", Name),
                     new SQLiteParameter("@PATH", Path),
-                    new SQLiteParameter("@MODIFIED", Modified),
+                    new SQLiteParameter("@MODIFIED", Modified?.ToString("yyyyMMddHHmmss")),
                     new SQLiteParameter("@OWNER", Owner),
                     new SQLiteParameter("@INHERITED", Inherited),
                     new SQLiteParameter("@TYPE", Type),

@@ -60,10 +60,11 @@ namespace NTFSPermissionsAuditor.Utils
 
             try
             {
-                var domain = Domain.GetDomain(new System.DirectoryServices.ActiveDirectory.DirectoryContext(DirectoryContextType.Domain, domainName));
+                using var domain = Domain.GetDomain(new System.DirectoryServices.ActiveDirectory.DirectoryContext(DirectoryContextType.Domain, domainName));
 
                 // Get the directory entry for the domain
-                using (var entry = new DirectoryEntry(domain.GetDirectoryEntry().Path))
+                using var domainEntry = domain.GetDirectoryEntry();
+                using (var entry = new DirectoryEntry(domainEntry.Path))
                 {
                     using (var searcher = new DirectorySearcher(entry))
                     {
