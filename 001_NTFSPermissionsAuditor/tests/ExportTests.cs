@@ -239,14 +239,20 @@ public sealed class ExportTests : IDisposable
 
     // ReportViewModel.PreparePrincipalView fills the report's PrincipalTree, then the account view is exported; a report
     // audited with auto-save off (Id 0) is exported from memory. The account view names a root folder through AlphaFS
-    // (kernel32), so the root's own permission is left out here.
-    [Fact]
-    public async Task AccountView_ListsEachAccountWithItsFolders()
+    // (kernel32), so the root's own permission is left out here. A changed filter builds the account view again.
+    [Theory]
+    [InlineData(1)]
+    [InlineData(2)]
+    public async Task AccountView_ListsEachAccountWithItsFolders(int runs)
     {
         var report = PermissionReport();
         report.Id = 0;
         report.FolderTree[0].FolderPermissions.Clear();
-        report.PrincipalTree.AddRange(await new PrincipalViewGenerator(NullLogger<PrincipalViewGenerator>.Instance).PreparePrincipalView(report), false);
+        for (var run = 0; run < runs; run++)
+        {
+            report.PrincipalTree.Clear();
+            report.PrincipalTree.AddRange(await new PrincipalViewGenerator(NullLogger<PrincipalViewGenerator>.Instance).PreparePrincipalView(report), false);
+        }
         var path = Path.Combine(dir, "AccountPermissionsReport.csv");
         var generator = NewGenerator();
 

@@ -23,6 +23,7 @@ namespace NTFSPermissionsAuditor.Tests
         [InlineData(FieldType.DirectoryOwner, FilterOperation.NotContains, "admins", false)]
         [InlineData(FieldType.DirectoryInherits, FilterOperation.IsEqual, "1", true)]
         [InlineData(FieldType.DirectoryInherits, FilterOperation.NotEquals, "1", false)]
+        [InlineData(FieldType.PermMatchParent, FilterOperation.IsEqual, "1", false)]
         public void FilterFolder_EvaluatesFolderConditions(int field, int operation, string value, bool expected)
         {
             var folder = DbFolder(1, @"CONTOSO\File-Admins", inherited: true);
@@ -41,6 +42,27 @@ namespace NTFSPermissionsAuditor.Tests
             var condition = Assert.Single(Assert.Single(groups).Group);
             Assert.True(condition.FilterFolder(root));
             Assert.False(condition.FilterFolder(child));
+        }
+
+        // A profile's base filter applied to a loaded report removes the folders that match nothing, at every depth
+        [Fact]
+        public void GetFilterState_WithDelete_RemovesNonMatchingFoldersBelowTheFirstLevel()
+        {
+            var groups = FilterItem.PrepareFilterLinkGroups(new FilterGroup { FilterItems = { Condition(FieldType.DirectoryOwner, FilterOperation.Contains, "admins") } });
+            var root = DbFolder(1, @"CONTOSO\File-Admins", inherited: false);
+            var child = DbFolder(2, @"CONTOSO\File-Admins", inherited: true, parentId: 1);
+            var grandchild = DbFolder(3, @"CONTOSO\Users", inherited: true, parentId: 2);
+            foreach (var folder in new[] { root, child, grandchild })
+            {
+                folder.FolderPermissions.Add(new Permission(new AccountData()));
+            }
+            root.ChildFolders.Add(child);
+            child.ChildFolders.Add(grandchild);
+
+            FilterItem.GetFilterState(root, groups, true);
+
+            Assert.Same(child, Assert.Single(root.ChildFolders));
+            Assert.Empty(child.ChildFolders);
         }
     }
 }

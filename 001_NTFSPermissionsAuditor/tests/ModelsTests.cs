@@ -195,4 +195,18 @@ public sealed class ModelsTests : IDisposable
         Assert.Equal((LicenseInfo.LicenseMode.Free, true), (info.Mode, info.HaveLicenseData));
         Assert.Equal([UserSetting.Option.FreeKey], db.UserSettings.AsNoTracking().Select(x => x.Id).ToList());
     }
+
+    // A filter sets FilterState on the displayed permission rows; the report grid binds their colour to ForeGroundColor
+    [Fact]
+    public void Permission_FilterStateChangeNotifiesForeGroundColor()
+    {
+        var permission = new Permission(new AccountData());
+        var changed = new List<string?>();
+        permission.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+
+        permission.FilterState = FilterItem.FilterStates.DoesNotMatch;
+
+        Assert.Contains(nameof(Permission.ForeGroundColor), changed);
+        Assert.Same(Permission.ColorBrushDarkGray, permission.ForeGroundColor);
+    }
 }

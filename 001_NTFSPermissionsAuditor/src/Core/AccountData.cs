@@ -258,7 +258,7 @@ namespace NTFSPermissionsAuditor.Core
                 return false;
             }
 
-            return Sid.Equals(temp.Sid);
+            return Sid != null ? Sid.Equals(temp.Sid) : ReferenceEquals(this, temp);
         }
 
         public int CompareTo(AccountData other)
@@ -268,7 +268,7 @@ namespace NTFSPermissionsAuditor.Core
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return Sid != null ? Sid.GetHashCode() : base.GetHashCode();
         }
 
 

@@ -1052,6 +1052,10 @@ namespace NTFSPermissionsAuditor.Core
                                                 }
                                             }
                                         }
+                                        else
+                                        {
+                                            accountData.GroupMembersNotLoaded = true;
+                                        }
                                         if (!getGroupMembers && _settings.GetGroupEmptyStatusCached)
                                         {
                                             try
@@ -1067,7 +1071,7 @@ namespace NTFSPermissionsAuditor.Core
                                                 ErrorCallback.Invoke(new ErrorLog(ex, folderPath, "Failed to determine number of group members in group " + accountData.DisplayName));
                                             }
                                         }
-                                        else
+                                        else if (getGroupMembers)
                                         {
                                             accountData.NoGroupMembers = accountData.GroupMembers.Count == 0;
                                         }
@@ -1092,7 +1096,7 @@ namespace NTFSPermissionsAuditor.Core
                     Monitor.PulseAll(accountData.accountStateLock);//Tell other threads that this account is now processed
                 }
                 accountData.GroupSIDs.Clear();
-                accountData.GroupSIDs = null;
+                accountData.GroupSIDs.TrimExcess(); // kept: the account may be processed again for its members
 
                 OnProgressChanged(new ProgressChangedArgs(SelectedReport._cache.AccountDataCache.Count.ToString(), "Principals processed"));
             }

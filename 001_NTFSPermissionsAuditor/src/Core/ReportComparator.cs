@@ -290,7 +290,7 @@ namespace NTFSPermissionsAuditor.Core
             
             // Check for sensitive folders
             string[] sensitiveFolders = { "\\finance\\", "\\hr\\", "\\admin\\", "\\backup\\", "\\security\\", "\\confidential\\", "\\management\\" };
-            if (sensitiveFolders.Any(folder => change.FolderPath.ToLower().Contains(folder)))
+            if (sensitiveFolders.Any(folder => (change.FolderPath.ToLower() + "\\").Contains(folder)))
                 return true;
             
             // Check for external accounts

@@ -338,7 +338,7 @@ namespace NTFSPermissionsAuditor.Filters
                 toDelete = new List<Folder>();
             foreach (Folder childFolder in folder.ChildFolders)
             {
-                FilterStates tempState = GetFilterState(childFolder, reportFilterGroups);
+                FilterStates tempState = GetFilterState(childFolder, reportFilterGroups, deleteNoMatches);
                 if (tempState != FilterStates.DoesNotMatch)
                 {
                     folderFilterState = FilterStates.ChildMeetFilterConditions;
@@ -473,7 +473,7 @@ namespace NTFSPermissionsAuditor.Filters
                 case FieldType.PermMatchParent:
                     filterValue = 0; //not inherits
                     if (folder.ParentFolder == null) //Top Folder, does not inherit
-                        return true;
+                        return FilterByOperation(filterValue);
 
                     if (folder.ParentFolder.PermissionsCount != folder.PermissionsCount)
                     {

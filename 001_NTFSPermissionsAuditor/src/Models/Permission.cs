@@ -441,7 +441,7 @@ public partial class Permission : ObservableObject, IEquatable<Permission>
 
     private Filters.FilterItem.FilterStates filterState = Filters.FilterItem.FilterStates.NotApplicable;
     [System.ComponentModel.DataAnnotations.Schema.NotMapped]
-    public Filters.FilterItem.FilterStates FilterState { get => filterState; set => SetProperty(ref filterState, value); }
+    public Filters.FilterItem.FilterStates FilterState { get => filterState; set { SetProperty(ref filterState, value); OnPropertyChanged(nameof(ForeGroundColor)); } }
     /// <summary>
     /// Rows that fail the active filter are dimmed rather than hidden.
     /// </summary>
