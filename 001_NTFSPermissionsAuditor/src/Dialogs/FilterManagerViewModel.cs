@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using NTFSPermissionsAuditor.Database;
+using NTFSPermissionsAuditor.Enums;
 using NTFSPermissionsAuditor.Filters;
 
 namespace NTFSPermissionsAuditor.Dialogs
@@ -93,7 +94,7 @@ namespace NTFSPermissionsAuditor.Dialogs
 
                 if(ActiveFilterGroup.FilterItems.Count > 0)
                 {
-                    ActiveFilterGroup.FilterItems[0].FilterLink = -1;
+                    ActiveFilterGroup.FilterItems[0].FilterLink = FilterItem.NO_LINK;
                 }
             }
         }
@@ -128,7 +129,7 @@ namespace NTFSPermissionsAuditor.Dialogs
                     return false;
                 }
 
-                if (String.IsNullOrEmpty(item.FilterValue) && item.Operation != 10 && item.Operation != 9)
+                if (String.IsNullOrEmpty(item.FilterValue) && item.Operation != FilterOperation.NotEmpty && item.Operation != FilterOperation.IsEmpty)
                 {
                     ErrorMessage = "Condition value is mandatory!";
                     return false;
