@@ -475,7 +475,7 @@ namespace NTFSPermissionsAuditor.Utils
             public bool EmailIfHaveChanges = false;
             public bool EmailToRootOwner = false;
             public int ExportMode = 1;
-            public int TaskMode = 1;
+            public int TaskMode = Enums.TaskMode.AuditMode;
 
             private readonly DateTime noTriggerSetDate = new DateTime(1999, 11, 30);
 
@@ -483,7 +483,7 @@ namespace NTFSPermissionsAuditor.Utils
             public string RunAsUsername = string.Empty;
             public DateTime StartDate = DateTime.Now;
             public int DailyInterval = 1;
-            public bool IsChangeReportMode { get { return (this.TaskMode == 2); } }
+            public bool IsChangeReportMode { get { return (this.TaskMode == Enums.TaskMode.ChangeMode); } }
             public string CustomEmailBodyText = "";           
         }
             
