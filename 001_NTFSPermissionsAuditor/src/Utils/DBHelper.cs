@@ -95,8 +95,7 @@ namespace NTFSPermissionsAuditor.Utils
 
             if (localDBExists)
             {
-                string connStr = string.Format(ConnectionString, connectionDBPath);
-                return connStr;
+                return string.Format(ConnectionString, connectionDBPath);
             }
             else
             {

@@ -84,8 +84,7 @@ namespace NTFSPermissionsAuditor.Utils
             try
             {
                 // Get the task from our user's tasks in Windows Scheduler library
-                TaskScheduler.Task task = TaskService.Instance.RootFolder.GetTasks(new Regex("^" + Regex.Escape(taskName) + "$", RegexOptions.IgnoreCase)).FirstOrDefault();
-                return task;
+                return TaskService.Instance.RootFolder.GetTasks(new Regex("^" + Regex.Escape(taskName) + "$", RegexOptions.IgnoreCase)).FirstOrDefault();
             }
             catch (Exception ex)
             {
