@@ -146,16 +146,16 @@ namespace NTFSPermissionsAuditor.Utils
                 {
                     if (s_StringReferences.Count == 0) return;
 
-                    var orderedKeys = new List<int>(s_StringReferences.Count / 4 + 1);
+                    var emptyKeys = new List<int>(s_StringReferences.Count / 4 + 1);
 
                     foreach (var pair in s_StringReferences)
                     {
                         var list = pair.Value;
                         ReleaseCollectedNodes(list);
-                        if (list.Count == 0) orderedKeys.Add(pair.Key); //remove empty buckets
+                        if (list.Count == 0) emptyKeys.Add(pair.Key); //remove empty buckets
                     }
 
-                    foreach (int key in orderedKeys)
+                    foreach (int key in emptyKeys)
                     {
                         s_StringReferences.Remove(key);
                     }
