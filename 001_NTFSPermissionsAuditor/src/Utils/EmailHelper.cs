@@ -11,7 +11,7 @@ namespace NTFSPermissionsAuditor.Utils
             public int Port { get; set; }
             public bool SSL { get; set; }
             public string Username { get; set; }
-            public string PasswordCrypted { get; set; }
+            public string Password { get; set; }
             public string FromEmail { get; set; }
         }
 
@@ -67,7 +67,7 @@ namespace NTFSPermissionsAuditor.Utils
                 using (SmtpClient smtp = new SmtpClient(settings.SMTPAddress, settings.Port))
                 {
                     if (!String.IsNullOrEmpty(settings.Username))
-                        smtp.Credentials = new System.Net.NetworkCredential(settings.Username, settings.PasswordCrypted);
+                        smtp.Credentials = new System.Net.NetworkCredential(settings.Username, settings.Password);
 
                     smtp.EnableSsl = settings.SSL;
 

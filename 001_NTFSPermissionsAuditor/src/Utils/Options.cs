@@ -115,7 +115,7 @@ namespace NTFSPermissionsAuditor.Utils
                 emailSettings.Port = int.Parse(SMTPServerPort);
                 emailSettings.SSL = SMTPServerUseSSL;
                 emailSettings.Username = SMTPUserName;
-                emailSettings.PasswordCrypted = SMTPUserPass;
+                emailSettings.Password = SMTPUserPass;
                 emailSettings.FromEmail = SMTPEmailFrom;
             }
             catch (Exception ex)

@@ -470,7 +470,7 @@ namespace NTFSPermissionsAuditor.Utils
                 ret.Port = int.Parse(SMTPServerPort);
                 ret.SSL = SMTPServerUseSSL;
                 ret.Username = SMTPUserName;
-                ret.PasswordCrypted = SMTPUserPass;
+                ret.Password = SMTPUserPass;
                 ret.FromEmail = SMTPEmailFrom;
             }
             catch (Exception ex)

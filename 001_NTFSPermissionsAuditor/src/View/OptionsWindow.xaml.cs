@@ -104,7 +104,7 @@ namespace NTFSPermissionsAuditor.View
                 md.SSL = this.SMTPUseSSL;
                 md.Username = this.SMTPUserName;
                 this.SMTPPassword = this.smtpPwd.Password;
-                md.PasswordCrypted = this.SMTPPassword;
+                md.Password = this.SMTPPassword;
 
                 md.FromEmail = this.SMTPEmailFrom;
             }

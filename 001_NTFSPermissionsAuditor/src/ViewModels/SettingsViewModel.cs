@@ -211,7 +211,7 @@ public partial class SettingsViewModel : ViewModelBaseWithId
             Port = int.Parse(SMTPServerPort),
             SSL = SMTPServerUseSSL,
             Username = SMTPUserName,
-            PasswordCrypted = SMTPUserPass,
+            Password = SMTPUserPass,
             FromEmail = SMTPEmailFrom
         };
 
