@@ -61,21 +61,18 @@ namespace NTFSPermissionsAuditor.Enums
                 case FieldType.AccGroupNoMembers:
                 case FieldType.AccLookupFailed:
                 case FieldType.PermMatchParent:
-                    // Keys 1 and 2 are written as literals and must be kept equal to IsEqual and
-                    // NotEquals if those constants change.
                     return new Dictionary<int, string>
                     {
-                        { 1, GetEnumName(IsEqual) },
-                        { 2, GetEnumName(NotEquals) }
+                        { IsEqual, GetEnumName(IsEqual) },
+                        { NotEquals, GetEnumName(NotEquals) }
                     };
                 case FieldType.DirectoryFullPerm:
                 case FieldType.PermBasic:
                 case FieldType.PermAdvanced:
-                    // Likewise, 3 and 4 must stay equal to Contains and NotContains.
                     return new Dictionary<int, string>
                     {
-                        { 3, GetEnumName(Contains) },
-                        { 4, GetEnumName(NotContains) }
+                        { Contains, GetEnumName(Contains) },
+                        { NotContains, GetEnumName(NotContains) }
                     };
                 default:
                     return new Dictionary<int, string>();
