@@ -1,5 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using NTFSPermissionsAuditor.Core;
+using NTFSPermissionsAuditor.Enums;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -35,7 +36,7 @@ public partial class Permission : ObservableObject, IEquatable<Permission>
     /// Display order of the basic columns. 999999999 is the marker the code uses for Special, not a
     /// rights mask.
     /// </summary>
-    private static readonly List<int> SortedAllBasicPermissions = new() { 2032127, 197055, 131241, 1, 131209, 278, 999999999 };
+    private static readonly List<int> SortedAllBasicPermissions = new() { BasicPermissionType.FullControl, BasicPermissionType.Modify, BasicPermissionType.ReadAndExecute, BasicPermissionType.ListFolderContents, BasicPermissionType.Read, BasicPermissionType.Write, BasicPermissionType.Special };
     private static readonly List<FileSystemRights> SortedAllAdvancedPermissions = new()
     {
         FileSystemRights.FullControl, FileSystemRights.ExecuteFile, FileSystemRights.ListDirectory,
@@ -225,26 +226,26 @@ public partial class Permission : ObservableObject, IEquatable<Permission>
         // the basic sets remains. Full Control returns at once with all six basic codes and never
         // gets Special.
         if ((remainingPermissionRights & FileSystemRights.FullControl) == FileSystemRights.FullControl)
-            return [2032127, 197055, 131241, 1, 131209, 278];
+            return [BasicPermissionType.FullControl, BasicPermissionType.Modify, BasicPermissionType.ReadAndExecute, BasicPermissionType.ListFolderContents, BasicPermissionType.Read, BasicPermissionType.Write];
 
         if ((remainingPermissionRights & FileSystemRights.Modify) == FileSystemRights.Modify)
         {
-            localBasicPermList.Add(197055);
-            localBasicPermList.Add(131241);
-            localBasicPermList.Add(1);
-            localBasicPermList.Add(131209);
-            localBasicPermList.Add(278);
+            localBasicPermList.Add(BasicPermissionType.Modify);
+            localBasicPermList.Add(BasicPermissionType.ReadAndExecute);
+            localBasicPermList.Add(BasicPermissionType.ListFolderContents);
+            localBasicPermList.Add(BasicPermissionType.Read);
+            localBasicPermList.Add(BasicPermissionType.Write);
             remainingPermissionRights ^= FileSystemRights.Modify;
             // Leftover bits other than Synchronize mark the entry as Modify plus Special. For
             // example, Modify with Synchronize gives the five codes with no Special.
             if (remainingPermissionRights != FileSystemRights.Synchronize && remainingPermissionRights != 0)
-                localBasicPermList.Add(999999999); //Special
+                localBasicPermList.Add(BasicPermissionType.Special);
             return localBasicPermList;
         }
 
         if ((remainingPermissionRights & FileSystemRights.Write) == FileSystemRights.Write)
         {
-            localBasicPermList.Add(278);
+            localBasicPermList.Add(BasicPermissionType.Write);
             remainingPermissionRights ^= FileSystemRights.Write;
         }
 
@@ -254,20 +255,20 @@ public partial class Permission : ObservableObject, IEquatable<Permission>
         // returns Special at once without checking the Read bits.
         if ((remainingPermissionRights & FileSystemRights.ReadAndExecute) == FileSystemRights.ReadAndExecute)
         {
-            if (AppliesTo == 3) { localBasicPermList.Add(1); }
+            if (AppliesTo == 3) { localBasicPermList.Add(BasicPermissionType.ListFolderContents); }
             else if (AppliesTo == 7)
             {
-                localBasicPermList.Add(131241);
-                localBasicPermList.Add(131209);
-                localBasicPermList.Add(1);
+                localBasicPermList.Add(BasicPermissionType.ReadAndExecute);
+                localBasicPermList.Add(BasicPermissionType.Read);
+                localBasicPermList.Add(BasicPermissionType.ListFolderContents);
             }
-            else { localBasicPermList.Add(999999999); return localBasicPermList; }
+            else { localBasicPermList.Add(BasicPermissionType.Special); return localBasicPermList; }
             remainingPermissionRights ^= FileSystemRights.ReadAndExecute;
         }
 
         if ((remainingPermissionRights & FileSystemRights.Read) == FileSystemRights.Read)
         {
-            localBasicPermList.Add(131209);
+            localBasicPermList.Add(BasicPermissionType.Read);
             remainingPermissionRights ^= FileSystemRights.Read;
         }
 
@@ -275,9 +276,9 @@ public partial class Permission : ObservableObject, IEquatable<Permission>
         // added so the list is never empty.
         if (remainingPermissionRights == 0 || remainingPermissionRights == FileSystemRights.Synchronize)
         {
-            if (localBasicPermList.Count == 0) localBasicPermList.Add(999999999);
+            if (localBasicPermList.Count == 0) localBasicPermList.Add(BasicPermissionType.Special);
         }
-        else { localBasicPermList.Add(999999999); }
+        else { localBasicPermList.Add(BasicPermissionType.Special); }
 
         return localBasicPermList;
     }
@@ -303,28 +304,28 @@ public partial class Permission : ObservableObject, IEquatable<Permission>
         string strPermissions = string.Empty;
         // Full Control and Modify return early, and Read and Execute hides the separate Read and
         // List labels. An empty result becomes "Special".
-        if (BasicPermList.Contains(2032127)) return "Full Control";
-        if (BasicPermList.Contains(197055)) { strPermissions = "Modify"; if (BasicPermList.Contains(999999999)) strPermissions += ", Special"; return strPermissions; }
-        if (BasicPermList.Contains(131241)) strPermissions = "Read and Execute";
+        if (BasicPermList.Contains(BasicPermissionType.FullControl)) return "Full Control";
+        if (BasicPermList.Contains(BasicPermissionType.Modify)) { strPermissions = "Modify"; if (BasicPermList.Contains(BasicPermissionType.Special)) strPermissions += ", Special"; return strPermissions; }
+        if (BasicPermList.Contains(BasicPermissionType.ReadAndExecute)) strPermissions = "Read and Execute";
         else
         {
-            if (BasicPermList.Contains(131209)) strPermissions = "Read";
-            if (BasicPermList.Contains(1)) { if (!string.IsNullOrEmpty(strPermissions)) strPermissions += ", "; strPermissions += "List Folder Contents"; }
+            if (BasicPermList.Contains(BasicPermissionType.Read)) strPermissions = "Read";
+            if (BasicPermList.Contains(BasicPermissionType.ListFolderContents)) { if (!string.IsNullOrEmpty(strPermissions)) strPermissions += ", "; strPermissions += "List Folder Contents"; }
         }
-        if (BasicPermList.Contains(278)) { if (!string.IsNullOrEmpty(strPermissions)) strPermissions += ", "; strPermissions += "Write"; }
-        if (BasicPermList.Contains(999999999)) { if (!string.IsNullOrEmpty(strPermissions)) strPermissions += ", "; strPermissions += "Special"; }
+        if (BasicPermList.Contains(BasicPermissionType.Write)) { if (!string.IsNullOrEmpty(strPermissions)) strPermissions += ", "; strPermissions += "Write"; }
+        if (BasicPermList.Contains(BasicPermissionType.Special)) { if (!string.IsNullOrEmpty(strPermissions)) strPermissions += ", "; strPermissions += "Special"; }
         if (string.IsNullOrEmpty(strPermissions)) return "Special";
         return strPermissions;
     }
 
     private string GetBasicPermissionsString(int Permissions)
     {
-        if (Permissions == 2032127) return "Full Control";
-        if (Permissions == 197055) return "Modify";
-        if (Permissions == 131241) return "Read and Execute";
-        if (Permissions == 131209) return "Read";
-        if (Permissions == 278) return "Write";
-        if (Permissions == 1) return "List Folder Contents";
+        if (Permissions == BasicPermissionType.FullControl) return "Full Control";
+        if (Permissions == BasicPermissionType.Modify) return "Modify";
+        if (Permissions == BasicPermissionType.ReadAndExecute) return "Read and Execute";
+        if (Permissions == BasicPermissionType.Read) return "Read";
+        if (Permissions == BasicPermissionType.Write) return "Write";
+        if (Permissions == BasicPermissionType.ListFolderContents) return "List Folder Contents";
         return "Special";
     }
 
@@ -505,10 +506,10 @@ public partial class Permission : ObservableObject, IEquatable<Permission>
     /// codes also gets the Special colour.
     /// </summary>
     public SolidColorBrush BasicPermissionsBGColor =>
-        BasicPermList.Contains(2032127) ? FullControlColor :
-        BasicPermList.Contains(999999999) ? SpecialColor :
-        BasicPermList.Contains(278) || BasicPermList.Contains(197055) ? ModifyColor :
-        !BasicPermList.Contains(1) && !BasicPermList.Contains(131209) && !BasicPermList.Contains(131241) ? SpecialColor : ReadColor;
+        BasicPermList.Contains(BasicPermissionType.FullControl) ? FullControlColor :
+        BasicPermList.Contains(BasicPermissionType.Special) ? SpecialColor :
+        BasicPermList.Contains(BasicPermissionType.Write) || BasicPermList.Contains(BasicPermissionType.Modify) ? ModifyColor :
+        !BasicPermList.Contains(BasicPermissionType.ListFolderContents) && !BasicPermList.Contains(BasicPermissionType.Read) && !BasicPermList.Contains(BasicPermissionType.ReadAndExecute) ? SpecialColor : ReadColor;
 
 
     ObservableCollection<Permission> _groupMemberPermissions = null;
@@ -562,13 +563,13 @@ public partial class Permission : ObservableObject, IEquatable<Permission>
 
     public int Type => AccountData.Type;
 
-    public bool BPFullControl => BasicPermList.Contains(2032127);
-    public bool BPModify => BasicPermList.Contains(197055);
-    public bool BPReadAndExecute => BasicPermList.Contains(131241);
-    public bool BPListFolderContents => BasicPermList.Contains(1);
-    public bool BPRead => BasicPermList.Contains(131209);
-    public bool BPWrite => BasicPermList.Contains(278);
-    public bool BPSpecial => BasicPermList.Contains(999999999);
+    public bool BPFullControl => BasicPermList.Contains(BasicPermissionType.FullControl);
+    public bool BPModify => BasicPermList.Contains(BasicPermissionType.Modify);
+    public bool BPReadAndExecute => BasicPermList.Contains(BasicPermissionType.ReadAndExecute);
+    public bool BPListFolderContents => BasicPermList.Contains(BasicPermissionType.ListFolderContents);
+    public bool BPRead => BasicPermList.Contains(BasicPermissionType.Read);
+    public bool BPWrite => BasicPermList.Contains(BasicPermissionType.Write);
+    public bool BPSpecial => BasicPermList.Contains(BasicPermissionType.Special);
 
     public bool APFullControl => (PermissionRights & FileSystemRights.FullControl) == FileSystemRights.FullControl;
     public bool APExecuteFile => (PermissionRights & FileSystemRights.ExecuteFile) == FileSystemRights.ExecuteFile;
