@@ -158,21 +158,21 @@ public partial class Permission : ObservableObject, IEquatable<Permission>
         // drops the 1 bit. Any other flag pair, such as one with NoPropagateInherit, gives 0,
         // which AppliesToText shows as "Unknown".
         if (propagationFlags == PropagationFlags.None && (inheritanceFlags == (InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit)))
-            return 7;
+            return AppliesToType.ThisFolderSubFoldersAndFiles;
         else if (propagationFlags == PropagationFlags.None && inheritanceFlags == InheritanceFlags.ContainerInherit)
-            return 3;
+            return AppliesToType.ThisFolderAndSubFolders;
         else if (propagationFlags == PropagationFlags.None && inheritanceFlags == InheritanceFlags.None)
-            return 1;
+            return AppliesToType.ThisFolderOnly;
         else if (propagationFlags == PropagationFlags.None && inheritanceFlags == InheritanceFlags.ObjectInherit)
-            return 5;
+            return AppliesToType.ThisFolderAndFiles;
         else if (propagationFlags == PropagationFlags.InheritOnly && (inheritanceFlags == (InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit)))
-            return 6;
+            return AppliesToType.SubFoldersAndFilesOnly;
         else if (propagationFlags == PropagationFlags.InheritOnly && inheritanceFlags == InheritanceFlags.ContainerInherit)
-            return 2;
+            return AppliesToType.SubFoldersOnly;
         else if (propagationFlags == PropagationFlags.InheritOnly && inheritanceFlags == InheritanceFlags.ObjectInherit)
-            return 4;
+            return AppliesToType.FilesOnly;
         else
-            return 0;
+            return AppliesToType.Unknown;
     }
 
     /// <summary>
@@ -255,8 +255,8 @@ public partial class Permission : ObservableObject, IEquatable<Permission>
         // returns Special at once without checking the Read bits.
         if ((remainingPermissionRights & FileSystemRights.ReadAndExecute) == FileSystemRights.ReadAndExecute)
         {
-            if (AppliesTo == 3) { localBasicPermList.Add(BasicPermissionType.ListFolderContents); }
-            else if (AppliesTo == 7)
+            if (AppliesTo == AppliesToType.ThisFolderAndSubFolders) { localBasicPermList.Add(BasicPermissionType.ListFolderContents); }
+            else if (AppliesTo == AppliesToType.ThisFolderSubFoldersAndFiles)
             {
                 localBasicPermList.Add(BasicPermissionType.ReadAndExecute);
                 localBasicPermList.Add(BasicPermissionType.Read);
@@ -475,13 +475,13 @@ public partial class Permission : ObservableObject, IEquatable<Permission>
         {
             switch (AppliesTo)
             {
-                case 1: return "This folder only";
-                case 7: return "This folder, subfolders and files";
-                case 3: return "This folder and subfolders";
-                case 5: return "This folder and files";
-                case 6: return "Subfolders and files only";
-                case 2: return "Subfolders only";
-                case 4: return "Files only";
+                case AppliesToType.ThisFolderOnly: return "This folder only";
+                case AppliesToType.ThisFolderSubFoldersAndFiles: return "This folder, subfolders and files";
+                case AppliesToType.ThisFolderAndSubFolders: return "This folder and subfolders";
+                case AppliesToType.ThisFolderAndFiles: return "This folder and files";
+                case AppliesToType.SubFoldersAndFilesOnly: return "Subfolders and files only";
+                case AppliesToType.SubFoldersOnly: return "Subfolders only";
+                case AppliesToType.FilesOnly: return "Files only";
                 default: return "Unknown";
             }
         }
