@@ -1,3 +1,4 @@
+using NTFSPermissionsAuditor.Enums;
 using NTFSPermissionsAuditor.Models;
 using System.Windows.Data;
 using System.Windows.Media.Imaging;
@@ -27,7 +28,7 @@ namespace NTFSPermissionsAuditor.Converters
             {
                 switch ((int)values[0])
                 {
-                    case 1://User
+                    case AccountType.User:
                         if ((bool)values[1])
                         {
                             return UserDisabledSmall;
@@ -36,9 +37,9 @@ namespace NTFSPermissionsAuditor.Converters
                         {
                             return UserSmall;
                         }
-                    case 3://Group
+                    case AccountType.Group:
                         return GroupSmall;
-                    case 4://Computer
+                    case AccountType.Computer:
                         if ((bool)values[1])
                         {
                             return ComputerDisabledSmall;
