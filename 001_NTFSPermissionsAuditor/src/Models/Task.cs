@@ -137,7 +137,7 @@ namespace NTFSPermissionsAuditor.Models
         public string TaskRunAsUsername => ScheduledTask?.Definition.Principal.UserId;
 
         public const string ExportModePropertyName = "ExportMode";
-        private int _exportMode = 1;
+        private int _exportMode = (int)ExportModes.FolderView;
 
         public int ExportMode
         {
