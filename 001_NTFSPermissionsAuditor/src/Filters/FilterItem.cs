@@ -517,7 +517,7 @@ namespace NTFSPermissionsAuditor.Filters
                     filterValue = bool.FalseString; //default
                     FilterItem permissionFilter = new FilterItem(true);
                     permissionFilter.Field = FieldType.AccName; 
-                    permissionFilter.Operation = (int)FilterOperation.IsEqual;
+                    permissionFilter.Operation = FilterOperation.IsEqual;
                     permissionFilter.FilterValue = this.FilterValue;
 
                     foreach (Permission p in folder.FolderPermissions)
@@ -550,11 +550,11 @@ namespace NTFSPermissionsAuditor.Filters
                 case FieldType.DirectoryFullPerm:
                     switch (this.Operation)
                     {
-                        case (int)FilterOperation.Contains:
+                        case FilterOperation.Contains:
                             {
                                 return filterValue.Equals(bool.TrueString);
                             }
-                        case (int)FilterOperation.NotContains:
+                        case FilterOperation.NotContains:
                             {
                                 return filterValue.Equals(bool.FalseString);
                             }
@@ -565,11 +565,11 @@ namespace NTFSPermissionsAuditor.Filters
                 case FieldType.PermAdvanced:
                     switch (this.Operation)
                     {
-                        case (int)FilterOperation.Contains:
+                        case FilterOperation.Contains:
                             {
                                 return (((int)(FileSystemRights)filterValue & Convert.ToInt32(this.FilterValue)) == Convert.ToInt32(this.FilterValue));
                             }
-                        case (int)FilterOperation.NotContains:
+                        case FilterOperation.NotContains:
                             {
                                 return ((((int)(FileSystemRights)filterValue & Convert.ToInt32(this.FilterValue)) == Convert.ToInt32(this.FilterValue)) ? false : true);
                             }
@@ -579,11 +579,11 @@ namespace NTFSPermissionsAuditor.Filters
                 case FieldType.PermBasic:
                     switch (this.Operation)
                     {
-                        case (int)FilterOperation.Contains:
+                        case FilterOperation.Contains:
                             {
                                 return ((List<int>)filterValue).Contains(Convert.ToInt32(this.FilterValue));
                             }
-                        case (int)FilterOperation.NotContains:
+                        case FilterOperation.NotContains:
                             {
                                 return (((List<int>)filterValue).Contains(Convert.ToInt32(this.FilterValue)) ? false : true);
                             } 
@@ -594,43 +594,43 @@ namespace NTFSPermissionsAuditor.Filters
                 default:
                     switch (this.Operation)
                     {
-                        case (int)FilterOperation.IsEqual:
+                        case FilterOperation.IsEqual:
                             {
                                 return Convert.ToString(filterValue).ToLower().Equals(this.FilterValue.ToLower());
                             }
-                        case (int)FilterOperation.NotEquals:
+                        case FilterOperation.NotEquals:
                             {
                                 return (Convert.ToString(filterValue).ToLower().Equals(this.FilterValue.ToLower()) ? false : true);
                             }
-                        case (int)FilterOperation.Contains:
+                        case FilterOperation.Contains:
                             {
                                 return Convert.ToString(filterValue).ToLower().Contains(this.FilterValue.ToLower());
                             }
-                        case (int)FilterOperation.NotContains:
+                        case FilterOperation.NotContains:
                             {
                                 return (Convert.ToString(filterValue).ToLower().Contains(this.FilterValue.ToLower()) ? false : true);
                             }
-                        case (int)FilterOperation.StartsWith:
+                        case FilterOperation.StartsWith:
                             {
                                 return Convert.ToString(filterValue).ToLower().StartsWith(this.FilterValue.ToLower());
                             }
-                        case (int)FilterOperation.EndsWith:
+                        case FilterOperation.EndsWith:
                             {
                                 return Convert.ToString(filterValue).ToLower().EndsWith(this.FilterValue.ToLower());
                             }
-                        case (int)FilterOperation.NotStartsWith:
+                        case FilterOperation.NotStartsWith:
                             {
                                 return (Convert.ToString(filterValue).ToLower().StartsWith(this.FilterValue.ToLower()) ? false : true);
                             }
-                        case (int)FilterOperation.NotEndsWith:
+                        case FilterOperation.NotEndsWith:
                             {
                                 return (Convert.ToString(filterValue).ToLower().EndsWith(this.FilterValue.ToLower()) ? false : true);
                             }
-                        case (int)FilterOperation.IsEmpty:
+                        case FilterOperation.IsEmpty:
                             {
                                 return string.IsNullOrEmpty(Convert.ToString(filterValue));
                             }
-                        case (int)FilterOperation.NotEmpty:
+                        case FilterOperation.NotEmpty:
                             {
                                 return (string.IsNullOrEmpty(Convert.ToString(filterValue)) ? false : true);
                             }
