@@ -53,27 +53,27 @@ namespace NTFSPermissionsAuditor.Core
         {
             get
             {
-                return Type == (int)ObjectType.Group && App.ServiceProvider.GetRequiredService<UserSettingsHelper>().GetGroupEmptyStatusCached;
+                return Type == ObjectType.Group && App.ServiceProvider.GetRequiredService<UserSettingsHelper>().GetGroupEmptyStatusCached;
             }
         }
 
-        public bool IsAccountType => Type == (int)ObjectType.User || Type == (int)ObjectType.Computer;
+        public bool IsAccountType => Type == ObjectType.User || Type == ObjectType.Computer;
         public string TypeString
         {
             get
             {
                 switch (Type)
                 {
-                    case (int)ObjectType.User:
+                    case ObjectType.User:
                         return "User";
 
-                    case (int)ObjectType.Group:
+                    case ObjectType.Group:
                         return "Group";
 
-                    case (int)ObjectType.Computer:
+                    case ObjectType.Computer:
                         return "Computer";
 
-                    case (int)ObjectType.Other:
+                    case ObjectType.Other:
                         return "Other";
 
                     default:
@@ -194,24 +194,24 @@ namespace NTFSPermissionsAuditor.Core
                 String accountName = Sid.Value;
                 String domainName = String.Empty;
 
-                int type = (int)ObjectType.Unknown;
+                int type = ObjectType.Unknown;
                 accountName = lpName.ToString();
                 domainName = ReferencedDomainName.ToString();
                 switch (sidUse)
                 {
                     case WindowsAPI.SID_NAME_USE.SidTypeUser:
-                        type = (int)ObjectType.User;
+                        type = ObjectType.User;
                         break;
                     case WindowsAPI.SID_NAME_USE.SidTypeComputer:
-                        type = (int)ObjectType.Computer;
+                        type = ObjectType.Computer;
                         break;
                     case WindowsAPI.SID_NAME_USE.SidTypeGroup:
                     case WindowsAPI.SID_NAME_USE.SidTypeAlias:
                     case WindowsAPI.SID_NAME_USE.SidTypeWellKnownGroup:
-                        type = (int)ObjectType.Group;
+                        type = ObjectType.Group;
                         break;
                     default:
-                        type = (int)ObjectType.Unknown;
+                        type = ObjectType.Unknown;
                         break;
                 }
 
@@ -241,7 +241,7 @@ namespace NTFSPermissionsAuditor.Core
             {
                 AccountName = Sid.Value;
                 DisplayName = AccountName;
-                Type = (int)ObjectType.Unknown;
+                Type = ObjectType.Unknown;
                 CannotFindSIDDetails = true;
             }
 
