@@ -8,7 +8,7 @@ using System.ComponentModel.DataAnnotations.Schema;
 using CommunityToolkit.Mvvm.ComponentModel;
 using NTFSPermissionsAuditor.Utils;
 using NTFSPermissionsAuditor.Models;
-using ObjectType = NTFSPermissionsAuditor.Enums.AccountType;
+using NTFSPermissionsAuditor.Enums;
 using Microsoft.Extensions.DependencyInjection;
 using Task = System.Threading.Tasks.Task;
 
@@ -53,27 +53,27 @@ namespace NTFSPermissionsAuditor.Core
         {
             get
             {
-                return Type == ObjectType.Group && App.ServiceProvider.GetRequiredService<UserSettingsHelper>().GetGroupEmptyStatusCached;
+                return Type == AccountType.Group && App.ServiceProvider.GetRequiredService<UserSettingsHelper>().GetGroupEmptyStatusCached;
             }
         }
 
-        public bool IsAccountType => Type == ObjectType.User || Type == ObjectType.Computer;
+        public bool IsAccountType => Type == AccountType.User || Type == AccountType.Computer;
         public string TypeString
         {
             get
             {
                 switch (Type)
                 {
-                    case ObjectType.User:
+                    case AccountType.User:
                         return "User";
 
-                    case ObjectType.Group:
+                    case AccountType.Group:
                         return "Group";
 
-                    case ObjectType.Computer:
+                    case AccountType.Computer:
                         return "Computer";
 
-                    case ObjectType.Other:
+                    case AccountType.Other:
                         return "Other";
 
                     default:
@@ -194,24 +194,24 @@ namespace NTFSPermissionsAuditor.Core
                 String accountName = Sid.Value;
                 String domainName = String.Empty;
 
-                int type = ObjectType.Unknown;
+                int type = AccountType.Unknown;
                 accountName = lpName.ToString();
                 domainName = ReferencedDomainName.ToString();
                 switch (sidUse)
                 {
                     case WindowsAPI.SID_NAME_USE.SidTypeUser:
-                        type = ObjectType.User;
+                        type = AccountType.User;
                         break;
                     case WindowsAPI.SID_NAME_USE.SidTypeComputer:
-                        type = ObjectType.Computer;
+                        type = AccountType.Computer;
                         break;
                     case WindowsAPI.SID_NAME_USE.SidTypeGroup:
                     case WindowsAPI.SID_NAME_USE.SidTypeAlias:
                     case WindowsAPI.SID_NAME_USE.SidTypeWellKnownGroup:
-                        type = ObjectType.Group;
+                        type = AccountType.Group;
                         break;
                     default:
-                        type = ObjectType.Unknown;
+                        type = AccountType.Unknown;
                         break;
                 }
 
@@ -241,7 +241,7 @@ namespace NTFSPermissionsAuditor.Core
             {
                 AccountName = Sid.Value;
                 DisplayName = AccountName;
-                Type = ObjectType.Unknown;
+                Type = AccountType.Unknown;
                 CannotFindSIDDetails = true;
             }
 
