@@ -912,7 +912,7 @@ namespace NTFSPermissionsAuditor.Core
                             {
                                 adSearcher.PageSize = 1000;
                                 adSearcher.PropertiesToLoad.AddRange(new string[] { "cn", "sAMAccountType", "objectSid", "displayName", "name", "description", "userAccountControl", "department", "title", "manager", "managedBy", "mail" });
-                                var buffer = new byte[(int)accountData.Sid.BinaryLength];
+                                var buffer = new byte[accountData.Sid.BinaryLength];
                                 accountData.Sid.GetBinaryForm(buffer, 0);
                                 StringBuilder strSID = new StringBuilder();
                                 for (var temp = 0; temp < buffer.Length; temp++)

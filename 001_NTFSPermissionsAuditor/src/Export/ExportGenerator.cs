@@ -2370,7 +2370,7 @@ namespace NTFSPermissionsAuditor.Export
             {
                 modulo = (dividend - 1) % 26;
                 columnName = Convert.ToChar(65 + modulo) + columnName;
-                dividend = (int)((dividend - modulo) / 26);
+                dividend = (dividend - modulo) / 26;
             }
             return columnName;
         }
