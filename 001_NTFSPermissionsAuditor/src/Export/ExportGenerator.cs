@@ -195,7 +195,7 @@ namespace NTFSPermissionsAuditor.Export
 
         private int CountExcessivePermissions()
         {
-            return reportData.FolderTree.SelectMany(f => GetAllFolders(f)).SelectMany(f => f.FolderPermissions).Count(p => p.BPFullControl && p.AccountData.Type == 1);
+            return reportData.FolderTree.SelectMany(f => GetAllFolders(f)).SelectMany(f => f.FolderPermissions).Count(p => p.BPFullControl && p.AccountData.Type == Enums.AccountType.User);
         }
 
         private bool IsAdminAccount(AccountData accountData)
