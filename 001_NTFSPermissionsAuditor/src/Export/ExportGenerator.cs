@@ -1697,28 +1697,28 @@ namespace NTFSPermissionsAuditor.Export
 
         private object[] FillXMLColumns(FolderLight childFolder, AccountData accountData, params ExportColumn[] columns)
         {
-            var rslt2 = new List<XElement>();
+            var columnElements = new List<XElement>();
             foreach (var column in columns)
             {
                 if (folderViewColumns.Contains(column))
                 {
-                    rslt2.Add(new XElement(GetXMLColumnName(column), GetColumnValue(column, childFolder, accountData)));
+                    columnElements.Add(new XElement(GetXMLColumnName(column), GetColumnValue(column, childFolder, accountData)));
                 }
             }
-            return rslt2.ToArray();
+            return columnElements.ToArray();
         }
 
         private object[] FillXMLColumns(Folder folder, Permission permission, params ExportColumn[] columns)
         {
-            var rslt2 = new List<XElement>();
+            var columnElements = new List<XElement>();
             foreach (var column in columns)
             {
                 if (folderViewColumns.Contains(column))
                 {
-                    rslt2.Add(new XElement(GetXMLColumnName(column), GetColumnValue(column, folder, permission)));
+                    columnElements.Add(new XElement(GetXMLColumnName(column), GetColumnValue(column, folder, permission)));
                 }
             }
-            return rslt2.ToArray();
+            return columnElements.ToArray();
         }
 
         private string GetXMLColumnName(ExportColumn exportColumn)
