@@ -936,8 +936,7 @@ namespace NTFSPermissionsAuditor.Export
                         foreach (var currentAccountData in reportData.PrincipalTree)
                         {
                             rowIndex++;
-                            XElement principalElement = null;
-                            principalElement = new XElement("principal", FillXMLColumns(null, currentAccountData, ExportColumn.PrincipalAccountName, ExportColumn.PrincipalDisplayName, ExportColumn.PrincipalAccountType, ExportColumn.PrincipalSID, ExportColumn.PrincipalDescription, ExportColumn.PrincipalDepartment, ExportColumn.PrincipalManager, ExportColumn.PrincipalJobTitle, ExportColumn.PrincipalAccountDisabled));
+                            XElement principalElement = new XElement("principal", FillXMLColumns(null, currentAccountData, ExportColumn.PrincipalAccountName, ExportColumn.PrincipalDisplayName, ExportColumn.PrincipalAccountType, ExportColumn.PrincipalSID, ExportColumn.PrincipalDescription, ExportColumn.PrincipalDepartment, ExportColumn.PrincipalManager, ExportColumn.PrincipalJobTitle, ExportColumn.PrincipalAccountDisabled));
                             principalsElement.Add(principalElement);
 
                             var foldersElement = new XElement("folders");
@@ -1666,8 +1665,7 @@ namespace NTFSPermissionsAuditor.Export
             foreach (var folderPermission in folder.FolderPermissions)
             {
                 rowIndex++;
-                XElement permissionElement = null;
-                permissionElement = new XElement("permission", FillXMLColumns(null, folderPermission, ExportColumn.PrincipalAccountName, ExportColumn.PrincipalDisplayName, ExportColumn.PrincipalAccountType, ExportColumn.PrincipalParentGroup, ExportColumn.PrincipalSID, ExportColumn.PrincipalDescription, ExportColumn.PrincipalDepartment, ExportColumn.PrincipalManager, ExportColumn.PrincipalJobTitle, ExportColumn.PrincipalAccountDisabled,
+                XElement permissionElement = new XElement("permission", FillXMLColumns(null, folderPermission, ExportColumn.PrincipalAccountName, ExportColumn.PrincipalDisplayName, ExportColumn.PrincipalAccountType, ExportColumn.PrincipalParentGroup, ExportColumn.PrincipalSID, ExportColumn.PrincipalDescription, ExportColumn.PrincipalDepartment, ExportColumn.PrincipalManager, ExportColumn.PrincipalJobTitle, ExportColumn.PrincipalAccountDisabled,
                                                                              ExportColumn.PermissionType, ExportColumn.PermissionBasic, ExportColumn.PermissionAdvanced, ExportColumn.PermissionAppliesTo, ExportColumn.PermissionInherited));
                 permissionsElement.Add(permissionElement);
 
