@@ -70,31 +70,31 @@ namespace NTFSPermissionsAuditor.Core
         private void ProcessPrincipalView(Folder rootFolder, Dictionary<string, AccountData> resultDictionary, bool filterResults = false)
         {
             // Process every permission entry for a root folder
-            foreach (Permission permission1 in rootFolder.FolderPermissions)
+            foreach (Permission permission in rootFolder.FolderPermissions)
             {
                 if (filterResults)
                 {
-                    if (permission1.FilterState != FilterStates.DoesNotMatch)
+                    if (permission.FilterState != FilterStates.DoesNotMatch)
                     {
-                        if (permission1.FilterState != FilterStates.ChildMemberMeetFilterConditions)
+                        if (permission.FilterState != FilterStates.ChildMemberMeetFilterConditions)
                         {
-                            ProcessAccountData(permission1, rootFolder, resultDictionary);
+                            ProcessAccountData(permission, rootFolder, resultDictionary);
                         }
-                        foreach (Permission permission2 in permission1.GroupMemberPermissions)
+                        foreach (Permission memberPermission in permission.GroupMemberPermissions)
                         {
-                            if (permission2.FilterState != FilterStates.DoesNotMatch)
+                            if (memberPermission.FilterState != FilterStates.DoesNotMatch)
                             {
-                                ProcessAccountData(permission2, rootFolder, resultDictionary);
+                                ProcessAccountData(memberPermission, rootFolder, resultDictionary);
                             }
                         }
                     }
                 }
                 else
                 {
-                    ProcessAccountData(permission1, rootFolder, resultDictionary);
-                    foreach (Permission permission2 in permission1.GroupMemberPermissions)
+                    ProcessAccountData(permission, rootFolder, resultDictionary);
+                    foreach (Permission memberPermission in permission.GroupMemberPermissions)
                     {
-                        ProcessAccountData(permission2, rootFolder, resultDictionary);
+                        ProcessAccountData(memberPermission, rootFolder, resultDictionary);
                     }
                 }
             }
