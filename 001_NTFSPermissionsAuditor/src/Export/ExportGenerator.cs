@@ -2167,8 +2167,8 @@ namespace NTFSPermissionsAuditor.Export
                     if (folderPermission.BasicPermissionsBGColor != null)
                     {
                         //Get the color whose background should be changed in Excel
-                        System.Windows.Media.Color pdfColor = folderPermission.BasicPermissionsBGColor.Color;
-                        System.Drawing.Color excelActualColor = System.Drawing.Color.FromArgb(pdfColor.A, pdfColor.R, pdfColor.G, pdfColor.B);
+                        System.Windows.Media.Color mediaColor = folderPermission.BasicPermissionsBGColor.Color;
+                        System.Drawing.Color excelActualColor = System.Drawing.Color.FromArgb(mediaColor.A, mediaColor.R, mediaColor.G, mediaColor.B);
                         //convert System.Windows.Media Color to System.Drawing Color And pass it to cell color
                         migrantRange.CellStyle.Color = excelActualColor;
                     }
@@ -2199,8 +2199,8 @@ namespace NTFSPermissionsAuditor.Export
                     if (folderLight.BasicPermissionsBGColor != null)
                     {
                         //Get the color whose background should be changed in Excel
-                        System.Windows.Media.Color pdfColor = folderLight.BasicPermissionsBGColor.Color;
-                        System.Drawing.Color excelActualColor = System.Drawing.Color.FromArgb(pdfColor.A, pdfColor.R, pdfColor.G, pdfColor.B);
+                        System.Windows.Media.Color mediaColor = folderLight.BasicPermissionsBGColor.Color;
+                        System.Drawing.Color excelActualColor = System.Drawing.Color.FromArgb(mediaColor.A, mediaColor.R, mediaColor.G, mediaColor.B);
                         //convert System.Windows.Media Color to System.Drawing Color And pass it to cell color
                         migrantRange.CellStyle.Color = excelActualColor;
                     }
