@@ -163,9 +163,9 @@ namespace NTFSPermissionsAuditor.Core
                     groups = new List<Filters.FilterLinkGroup>();
                 }
                 // A "must-stay" criterion: permissions differ from the parent's ("1" = identical).
-                Filters.FilterLinkGroup afp = new Filters.FilterLinkGroup();
-                afp.Group.Add(new Filters.FilterItem(true) { Field = Enums.FieldType.PermMatchParent, Operation = Enums.FilterOperation.NotEquals, FilterValue = "1", FilterLink = Filters.FilterItem.NO_LINK });
-                groups.Add(afp);
+                Filters.FilterLinkGroup changedFoldersGroup = new Filters.FilterLinkGroup();
+                changedFoldersGroup.Group.Add(new Filters.FilterItem(true) { Field = Enums.FieldType.PermMatchParent, Operation = Enums.FilterOperation.NotEquals, FilterValue = "1", FilterLink = Filters.FilterItem.NO_LINK });
+                groups.Add(changedFoldersGroup);
             }
             return groups;
         }
