@@ -732,14 +732,14 @@ namespace NTFSPermissionsAuditor.Core
                             if (processIt)
                             {
                                 // This is a small extra safeguard to periodically "update" this thread so it don't stay in a non-responding state
-                                int WaitCount2 = 0;
-                                const int MaxWaitCount2 = 5;
+                                int MembersWaitCount = 0;
+                                const int MaxMembersWaitCount = 5;
                                 lock (accountData.accountStateLock)
                                 {
                                     //Ok last resort, something went wrong so Wait for max 5 seconds for some other thread to finish this account. Max 5 * 5 sec.
-                                    while (!accountData.Processed && WaitCount2 < MaxWaitCount2)
+                                    while (!accountData.Processed && MembersWaitCount < MaxMembersWaitCount)
                                     {
-                                        WaitCount2++;
+                                        MembersWaitCount++;
                                         _log.LogInformation("Thread - " + Thread.CurrentThread.ManagedThreadId + " Waiting 2 for " + accountData.DisplayName + " (getMembersOnly=" + getMembersOnly + ") to be processed...");
                                         Monitor.Wait(accountData.accountStateLock, 5000);
                                     }
