@@ -1096,7 +1096,7 @@ namespace NTFSPermissionsAuditor.Core
                     Monitor.PulseAll(accountData.accountStateLock);//Tell other threads that this account is now processed
                 }
                 accountData.GroupSIDs.Clear();
-                accountData.GroupSIDs.TrimExcess(); // kept: the account may be processed again for its members
+                accountData.GroupSIDs.TrimExcess(); // the account may be processed again for its members
 
                 OnProgressChanged(new ProgressChangedArgs(SelectedReport._cache.AccountDataCache.Count.ToString(), "Principals processed"));
             }
