@@ -21,7 +21,7 @@ public partial class FilterListViewModel : ViewModelBaseWithId
 {
     // Ref. to generic descendant to allow for polymorphism
     public override int ViewModelId { get { return _viewModelId; } }
-    private int _viewModelId = 6;
+    private int _viewModelId = MainViewModel.FilterListViewModelId;
 
     private readonly ILogger<SettingsViewModel> _log;
     private readonly SQLiteDbContext _db;

@@ -23,7 +23,7 @@ public partial class HistoryViewModel : ViewModelBaseWithId
     private readonly SQLiteDbContext _db;
     private readonly IDialogFacade _dialog;
 
-    private int _viewModelId = 7;
+    private int _viewModelId = MainViewModel.HistoryViewModelId;
 
     #endregion
 

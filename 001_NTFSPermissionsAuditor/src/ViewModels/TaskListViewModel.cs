@@ -40,7 +40,7 @@ namespace NTFSPermissionsAuditor.ViewModels
 		private Models.Task selectedTask;
 
 		public override int ViewModelId => _viewModelId;
-		private int _viewModelId = 5;
+		private int _viewModelId = MainViewModel.TaskListViewModelId;
 
 		private int defaultProfileId = -1;
 
