@@ -123,7 +123,7 @@ namespace NTFSPermissionsAuditor.ViewModels
             if (auditStatus == 0 && tasks != null)
             {
                 _log.LogInformation("--Audit end.");
-                if (task.TaskMode == 2)//Compare
+                if (task.TaskMode == Enums.TaskMode.ChangeMode)//Compare
                 {
                     _log.LogInformation("--Compare start.");
                     //Compare audit results with the last audit saved.
@@ -589,7 +589,7 @@ namespace NTFSPermissionsAuditor.ViewModels
         {
             return SelectedTask != null
                 && _settings.AutoSaveReports
-                && SelectedTask.TaskMode != 2
+                && SelectedTask.TaskMode != Enums.TaskMode.ChangeMode
                 && IsStreamedAccountViewEligible(SelectedTask.ExportMode, SelectedTask.ExportFormat);
         }
 
