@@ -477,13 +477,13 @@ namespace NTFSPermissionsAuditor.ViewModels
                     extension = "pdf";
                     break;
             }
-            string filePath2 = task.ExportPath;
-            if (!(filePath2.EndsWith("\\")))
+            string exportFolder = task.ExportPath;
+            if (!(exportFolder.EndsWith("\\")))
             {
-                filePath2 = filePath2 + "\\";
+                exportFolder = exportFolder + "\\";
             }
             filename = "ChangeReport_" + DateTime.Now.ToString("yyyyMMddHHmmss") + "." + extension;
-            savePath = filePath2 + filename;
+            savePath = exportFolder + filename;
 
             bool exported = false;
             try
@@ -692,14 +692,14 @@ namespace NTFSPermissionsAuditor.ViewModels
                     extension = "pdf";
                     break;
             }
-            string filePath2 = savePathCmd;
-            if (!(filePath2.EndsWith("\\")))
+            string exportFolder = savePathCmd;
+            if (!(exportFolder.EndsWith("\\")))
             {
-                filePath2 = filePath2 + "\\";
+                exportFolder = exportFolder + "\\";
             }
             //Export audit. File name = report type + current date/time + extension
             filename = (exportMode == EXPORT_MODE_USERS ? "AccountPermissionsReport" : "FolderPermissionReport") + "_" + DateTime.Now.ToString("yyyyMMddHHmmss") + "." + extension;
-            savePath = filePath2 + filename;
+            savePath = exportFolder + filename;
             bool exported = false;
             try
             {
