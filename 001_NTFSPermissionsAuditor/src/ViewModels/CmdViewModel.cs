@@ -15,7 +15,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using TaskExp = System.Threading.Tasks.Task;
+using Task = System.Threading.Tasks.Task;
 
 namespace NTFSPermissionsAuditor.ViewModels
 {
@@ -232,7 +232,7 @@ namespace NTFSPermissionsAuditor.ViewModels
             foreach (Models.DirectoryItem dirItemInfo in SelectedProfile.Directories.Where(i => i.IsSelected).OrderBy(dir => dir.DirectoryPath))
             {
                 Alphaleonis.Win32.Filesystem.DirectoryInfo rootDirInfo = new Alphaleonis.Win32.Filesystem.DirectoryInfo(PathUtils.AddSeparators(dirItemInfo.DirectoryPath));
-                Task<Models.Folder> task = TaskExp.Factory.StartNew<Models.Folder>(() =>
+                Task<Models.Folder> task = Task.Factory.StartNew<Models.Folder>(() =>
                 {
                     return new NTFSPermissionsAuditor.Core.Generator(_logGenerator, _settings, SelectedProfile, errorCallback, SelectedReport)
                     {
@@ -243,7 +243,7 @@ namespace NTFSPermissionsAuditor.ViewModels
             }
             try
             {
-                await TaskExp.WhenAll(tasks);
+                await Task.WhenAll(tasks);
                 if (streaming)
                 {
                     Console.WriteLine("Saving...");
