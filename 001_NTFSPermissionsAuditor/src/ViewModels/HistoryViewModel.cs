@@ -79,9 +79,9 @@ public partial class HistoryViewModel : ViewModelBaseWithId
 
         if (confirmation.DialogResult == DialogResult.Yes)
         {
-            int rhv = DeleteProfileHistory(reportHistory.ProfileID);
-            DeletedItemsCount = $"Deleted: {rhv}";
-            if (rhv > 0)
+            int deletedCount = DeleteProfileHistory(reportHistory.ProfileID);
+            DeletedItemsCount = $"Deleted: {deletedCount}";
+            if (deletedCount > 0)
             {
                 // reload history data
                 ReloadReportHistoryData();
@@ -126,9 +126,9 @@ public partial class HistoryViewModel : ViewModelBaseWithId
 
         if (confirmation.DialogResult == DialogResult.Yes)
         {
-            int rhv = DeleteReportHistory1YearOld();
-            DeletedItemsCount = $"Deleted: {rhv}";
-            if (rhv > 0)
+            int deletedCount = DeleteReportHistory1YearOld();
+            DeletedItemsCount = $"Deleted: {deletedCount}";
+            if (deletedCount > 0)
             {
                 // reload history data
                 ReloadReportHistoryData();
@@ -148,9 +148,9 @@ public partial class HistoryViewModel : ViewModelBaseWithId
 
         if (confirmation.DialogResult == DialogResult.Yes)
         {
-            int rhv = DeleteReportHistory2YearOld();
-            DeletedItemsCount = $"Deleted: {rhv}";
-            if (rhv > 0)
+            int deletedCount = DeleteReportHistory2YearOld();
+            DeletedItemsCount = $"Deleted: {deletedCount}";
+            if (deletedCount > 0)
             {
                 // reload history data
                 ReloadReportHistoryData();
