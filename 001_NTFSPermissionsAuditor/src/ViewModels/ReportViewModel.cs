@@ -619,7 +619,7 @@ public partial class ReportViewModel : ViewModelBaseWithId
     {
         SelectedProfile = profile;
         // progress track
-        var progressTrackerTurbo = new Progress<ProgressChangedArgs>(args =>
+        var progressTracker = new Progress<ProgressChangedArgs>(args =>
         {
             foreach (var progressItem in AuditorFolderProgress)
             {
@@ -744,7 +744,7 @@ public partial class ReportViewModel : ViewModelBaseWithId
             {
                 var generator = new Core.Generator(_logGenerator, _settings, SelectedProfile, errorCallback, SelectedReport);
                 generator.Cancellation = CTSource.Token;
-                generator.Progress = progressTrackerTurbo;
+                generator.Progress = progressTracker;
                 generator.Streaming = streaming;
                 return generator.AuditRootDirectory(rootDirInfo);
             }, CTSource.Token);
