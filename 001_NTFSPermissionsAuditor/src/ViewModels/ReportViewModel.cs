@@ -330,10 +330,9 @@ public partial class ReportViewModel : ViewModelBaseWithId
         {
             if (MessageBox.Show("NIS2 Compliance Report export done!\nWould you like to open the file now?", "Success", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
             {
-                string pathToOpen = savePath;
                 Process.Start(new ProcessStartInfo
                 {
-                    FileName = pathToOpen,
+                    FileName = savePath,
                     UseShellExecute = true
                 });
             }
@@ -1338,10 +1337,9 @@ public partial class ReportViewModel : ViewModelBaseWithId
         {
             if (MessageBox.Show("Export done!\nWould you like to open the file now?", "Success", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
             {
-                string pathToOpen = savePath;
                 Process.Start(new ProcessStartInfo
                 {
-                    FileName = pathToOpen,
+                    FileName = savePath,
                     UseShellExecute = true
                 });
             }
