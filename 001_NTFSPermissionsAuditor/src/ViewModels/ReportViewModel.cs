@@ -477,8 +477,6 @@ public partial class ReportViewModel : ViewModelBaseWithId
             {
                 Report firstReport = await Report.LoadAsync(firstId, App.DbLocation);
                 Report secondReport = await Report.LoadAsync(secondId, App.DbLocation);
-                _ = firstReport?.ReportCreated.ToString();
-                _ = secondReport?.ReportCreated.ToString();
 
                 var result = await _comparator.CompareAsync(firstReport, secondReport);
                 ChangeReport.AddRange(result, false);
