@@ -57,8 +57,8 @@ namespace NTFSPermissionsAuditor {
             }
             else
             {
-                var config2 = new ConfigurationBuilder().AddJsonFile(userSettingsPath, optional: true, reloadOnChange: true).Build();
-                DbLocation = config2.GetConnectionString("SqliteConnection");
+                var userConfig = new ConfigurationBuilder().AddJsonFile(userSettingsPath, optional: true, reloadOnChange: true).Build();
+                DbLocation = userConfig.GetConnectionString("SqliteConnection");
             }
 
             // Configure SQLite Database
