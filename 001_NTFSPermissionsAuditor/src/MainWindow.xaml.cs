@@ -49,16 +49,16 @@ namespace NTFSPermissionsAuditor {
             if (e.ButtonType == ButtonTypes.GenerateReport)
                 imgUrl = "/NTFSPermissionsAuditor;component/Views/SubViews/Images/folder-19.png";
 
-            var sp2 = new StackPanel();
+            var buttonContent = new StackPanel();
             var img = new Image { Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(imgUrl, UriKind.Relative)), Height = 25 };
             var tb = new TextBlock { HorizontalAlignment = System.Windows.HorizontalAlignment.Center, TextAlignment = System.Windows.TextAlignment.Center, TextWrapping = System.Windows.TextWrapping.Wrap, Text = e.TabName };
-            sp2.Children.Add(img);
-            sp2.Children.Add(tb);
-            rtb.Content = sp2;
+            buttonContent.Children.Add(img);
+            buttonContent.Children.Add(tb);
+            rtb.Content = buttonContent;
 
-            var b = new System.Windows.Data.Binding("SwitchActiveActionsAsyncCommand") { Source = DataContext };
+            var switchBinding = new System.Windows.Data.Binding("SwitchActiveActionsAsyncCommand") { Source = DataContext };
             rtb.CommandParameter = e.ViewModelId;
-            rtb.SetBinding(ButtonBase.CommandProperty, b);
+            rtb.SetBinding(ButtonBase.CommandProperty, switchBinding);
 
             var cb = new ButtonAdv
             {
@@ -70,9 +70,9 @@ namespace NTFSPermissionsAuditor {
                 Width = 22
             };
 
-            var bcb = new System.Windows.Data.Binding("CloseTabCommand") { Source = DataContext };
+            var closeBinding = new System.Windows.Data.Binding("CloseTabCommand") { Source = DataContext };
             cb.CommandParameter = e.ViewModelId;
-            cb.SetBinding(ButtonBase.CommandProperty, bcb);
+            cb.SetBinding(ButtonBase.CommandProperty, closeBinding);
 
             sp.Children.Add(rtb);
             sp.Children.Add(cb);
