@@ -586,17 +586,17 @@ namespace NTFSPermissionsAuditor.Model
 
                 foreach (Model.DirectoryItem item in this.Directories)
                 {
-                    item.Save(dbEngine, (int)this.ID, true);
+                    item.Save(dbEngine, this.ID, true);
                 }
 
                 foreach (ExcludeItem exItem in this.ExcludedDirectories)
                 {
-                    exItem.Save(dbEngine, (int)this.ID, true);
+                    exItem.Save(dbEngine, this.ID, true);
                 }
 
                 foreach (ExcludeItem exItem in this.ExcludedAccounts)
                 {
-                    exItem.Save(dbEngine, (int)this.ID, true);
+                    exItem.Save(dbEngine, this.ID, true);
                 }
             }
 
@@ -608,17 +608,17 @@ namespace NTFSPermissionsAuditor.Model
 
                 foreach (Model.DirectoryItem item in this.Directories)
                 {
-                    item.Save(dbEngine, (int)this.ID, false);
+                    item.Save(dbEngine, this.ID, false);
                 }
 
                 foreach (ExcludeItem exItem in this.ExcludedDirectories)
                 {
-                    exItem.Save(dbEngine, (int)this.ID, false);
+                    exItem.Save(dbEngine, this.ID, false);
                 }
 
                 foreach (ExcludeItem exItem in this.ExcludedAccounts)
                 {
-                    exItem.Save(dbEngine, (int)this.ID, false);
+                    exItem.Save(dbEngine, this.ID, false);
                 }
 
                 // delete all storedSettings directories that are marked for deletion
