@@ -488,7 +488,7 @@ namespace NTFSPermissionsAuditor.Model
 
         private List<int> GetBasicPermissionsList()
         {
-            Tuple<FileSystemRights, int> cacheKey = Tuple.Create(this.PermissionRights, (int)this.AppliesTo);
+            Tuple<FileSystemRights, int> cacheKey = Tuple.Create(this.PermissionRights, this.AppliesTo);
             if (!BasicPermissionListCache.ContainsKey(cacheKey))
             {
                 BasicPermissionListCache[cacheKey] = GeneratePermissionsList();
@@ -816,7 +816,7 @@ namespace NTFSPermissionsAuditor.Model
             {
                 if (permission.Allow || permission.Deny)
                 {
-                    allAdvancedPermissions += ((PermissionItem)permission).Name + ", ";
+                    allAdvancedPermissions += permission.Name + ", ";
                 }
             }
             return allAdvancedPermissions.Trim().TrimEnd(',');
