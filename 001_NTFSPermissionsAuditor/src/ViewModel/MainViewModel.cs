@@ -3033,8 +3033,7 @@ namespace NTFSPermissionsAuditor.ViewModel
                     tasks.Add(task_result);
                 }
                 try {
-                    Task[] taskArr = tasks.ToArray();
-                    Task.WaitAll(taskArr);
+                    Task.WaitAll(tasks.ToArray());
                 } catch (AggregateException aex) {
                     foreach (var ex in aex.InnerExceptions) {
                         if (ex is TaskCanceledException) {
