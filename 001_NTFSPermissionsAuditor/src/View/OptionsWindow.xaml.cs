@@ -91,22 +91,22 @@ namespace NTFSPermissionsAuditor.View
         /// </summary>
         void TestEmail()
         {
-            Utils.EmailHelper.EmailSettings md = new Utils.EmailHelper.EmailSettings();
+            Utils.EmailHelper.EmailSettings emailSettings = new Utils.EmailHelper.EmailSettings();
             if (!String.IsNullOrEmpty(this.SMTPServerName))
             {
                 if (!ValidateSMTP())
                 {
                     return;
                 }
-                md.SMTPAddress = this.SMTPServerName;
+                emailSettings.SMTPAddress = this.SMTPServerName;
                 // ValidateSMTP has already confirmed that the port parses as an int.
-                md.Port = int.Parse(this.SMTPServerPort);
-                md.SSL = this.SMTPUseSSL;
-                md.Username = this.SMTPUserName;
+                emailSettings.Port = int.Parse(this.SMTPServerPort);
+                emailSettings.SSL = this.SMTPUseSSL;
+                emailSettings.Username = this.SMTPUserName;
                 this.SMTPPassword = this.smtpPwd.Password;
-                md.Password = this.SMTPPassword;
+                emailSettings.Password = this.SMTPPassword;
 
-                md.FromEmail = this.SMTPEmailFrom;
+                emailSettings.FromEmail = this.SMTPEmailFrom;
             }
             else
             {
@@ -134,7 +134,7 @@ namespace NTFSPermissionsAuditor.View
 
             if (!String.IsNullOrEmpty(emailTo))
             {
-                if (EmailHelper.SendEmail(md, emailTo, emailCC, emailSubject, emailMsg, null, null))
+                if (EmailHelper.SendEmail(emailSettings, emailTo, emailCC, emailSubject, emailMsg, null, null))
                 {
                     System.Windows.MessageBox.Show("Test message sent successfully. Please check recipient mailbox.", "Test message sent", MessageBoxButton.OK, MessageBoxImage.Information);
                 }
